@@ -1,0 +1,8 @@
+namespace QUALARA.HybridSearch.Domain.HybridMenu
+{
+    public enum BrandSortOrder
+    {
+        Alphabetical,
+        DisplayOrder
+    }
+}

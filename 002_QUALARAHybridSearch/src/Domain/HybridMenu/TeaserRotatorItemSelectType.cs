@@ -1,0 +1,12 @@
+namespace QUALARA.HybridSearch.Domain.HybridMenu
+{
+    public enum TeaserRotatorItemSelectType
+    {
+        Custom,
+        Top,
+        Random,
+        DeepTop,
+        DeepRandom,
+        AIMatching
+    }
+}

@@ -1,0 +1,9 @@
+namespace QUALARA.HybridSearch.Domain.HybridMenu
+{
+    public enum TeaserType
+    {
+        None,
+        Html,
+        AIMatching
+    }
+}

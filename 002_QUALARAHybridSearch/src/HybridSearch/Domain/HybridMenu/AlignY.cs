@@ -1,0 +1,3 @@
+namespace QUALARA.HybridSearch.Domain.HybridMenu;
+
+public enum AlignY { Top, Center, Bottom }
