@@ -40,6 +40,7 @@ namespace QUALARA.TranslationService
     public partial class TranslationService : ITranslationService
     {
         private readonly QUALARA.TranslationService.Service.ICRSTranslationService _qualaraTranslationService;
+        private readonly TranslationSettings _settings;
 
         private readonly Lazy<ICommonServices> _services;
         private readonly Lazy<Smartstore.Core.Localization.ILanguageService> _languageService;

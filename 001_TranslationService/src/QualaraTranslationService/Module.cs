@@ -1,7 +1,5 @@
 using QUALARA.Licensing;
-using QUALARA.TranslationService.Components.Widgets;
 using QUALARA.TranslationService.Settings;
-using DouglasCrockford.JsMin;
 using Smartstore.Core.Data;
 using Smartstore.Core.Identity;
 using Smartstore.Core.Security;

@@ -13,6 +13,7 @@ namespace QUALARA.TranslationService.Services;
 public partial class DeepLTranslationService : ICRSTranslationService
 {
     protected readonly Translator _translator;
+    private readonly TranslationSettings _settings;
     private readonly Uri _baseUrl;
     private readonly string _bearerToken;
     private readonly Func<string, Task> _onCustomInstructionsRejected;
@@ -30,7 +31,7 @@ public partial class DeepLTranslationService : ICRSTranslationService
             _baseUrl = new Uri(_settings.QualaraDataServicesUrl);
         }
 
-        _translator = new Translator(settings.DeepLAuthenticationKey);
+        _translator = new Translator(settings.DeepLAuthenticationKey, new TranslatorOptions { ServerUrl = settings.DeepLServerUrl.NullEmpty() });
 
         _onCustomInstructionsRejected = onCustomInstructionsRejected;
     }
@@ -198,6 +199,37 @@ public partial class DeepLTranslationService : ICRSTranslationService
                 units.Add(child);
             else
                 CollectLeafUnits(child, units);
+        }
+    }
+
+    /// <summary>Translates one text (HTML per node when PreserveHtmlStructure is on), with the custom instructions unless the target language is excluded.</summary>
+    public async Task<KeyValuePair<string, string>> SingleText(string targetLanguageCode, string text, string sourceLanguageCode = null, string glossaryId = null)
+    {
+        if (sourceLanguageCode == string.Empty || sourceLanguageCode == "??")
+        {
+            sourceLanguageCode = null;
+        }
+
+        var options = new TextTranslateOptions { TagHandling = "html", OutlineDetection = true, GlossaryId = glossaryId.NullEmpty() };
+        if (!_settings.DeepLInstructions.IsNullOrEmpty() && !IsInstructionsExcluded(targetLanguageCode))
+        {
+            options.CustomInstructions.Add(_settings.DeepLInstructions);
+        }
+
+        try
+        {
+            if (_settings.PreserveHtmlStructure && text.Contains('<'))
+            {
+                return new KeyValuePair<string, string>(sourceLanguageCode, await TranslateHtmlPerNodeAsync(text, sourceLanguageCode, targetLanguageCode, options));
+            }
+
+            var result = await _translator.TranslateTextAsync(text, sourceLanguageCode, targetLanguageCode, options);
+            return new KeyValuePair<string, string>(result.DetectedSourceLanguageCode, result.Text);
+        }
+        catch (Exception ex) when (options.CustomInstructions.Count > 0 && IsCustomInstructionsUnsupported(ex))
+        {
+            await RememberUnsupportedAsync(targetLanguageCode);
+            return await SingleText(targetLanguageCode, text, sourceLanguageCode, glossaryId);
         }
     }
 

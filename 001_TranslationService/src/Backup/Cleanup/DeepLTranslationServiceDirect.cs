@@ -19,6 +19,7 @@ namespace QUALARA.TranslationService.Services;
 public partial class DeepLTranslationServiceDirect : ICRSTranslationService
 {
     protected readonly DeepLTranslator _translator;
+    private readonly TranslationSettings _settings;
     private readonly System.Uri _baseUrl;
     private readonly string _bearerToken;
 

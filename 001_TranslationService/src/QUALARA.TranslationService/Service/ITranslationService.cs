@@ -4,7 +4,7 @@ namespace QUALARA.TranslationService.Service
 {
     public interface ICRSTranslationService
     {
-        bool Translate(string text, out string translation, string sourceLangage, string targetLanguage, out string status, out int nrOfChars, out int nrOfCharsEffective, bool autoDetectSrcLang, bool sandbox, string glossaryId);
+        bool Translate(string text, out string translation, string sourceLanguageCode, string targetLanguageCode, out string status, out int charsUsed, out int charsLimit, bool autoDetectSourceLanguage, bool sandboxMode, string glossaryId);
 
         bool CheckLicense(string moduleName = "smartstore5.translation");
 

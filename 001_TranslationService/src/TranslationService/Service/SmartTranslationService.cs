@@ -1,4 +1,3 @@
-using QUALARA.Core;
 using QUALARA.Licensing;
 using QUALARA.TranslationService.Settings;
 using QUALARA.TranslationServiceApiClient.Model;
@@ -16,6 +15,7 @@ namespace QUALARA.TranslationService.Service;
 public partial class SmartTranslationService : ICRSTranslationService
 {
     #region Fields
+    private readonly TranslationSettings _settings;
     //Data Access Service URL
     private readonly Uri _baseUrl;
     //Data Access Service Bearer Token
