@@ -461,7 +461,7 @@ namespace QUALARA.TranslationService.Controllers
 
                         await Task.Run( async () =>
                         {
-                            await _translationService.Value.TranslateAsync(updateContent, translateContent, translateUIData, CancellationSource.Token);
+                            await _translationService.Value.TranslateAsync(updateContent, translateUIData, translateContent, CancellationSource.Token);
                         }, CancellationSource.Token);
 
                         UpdateResult(x =>
@@ -574,6 +574,7 @@ namespace QUALARA.TranslationService.Controllers
                     await _services.Value.Settings.ApplySettingAsync("translationsettings.DeepLAccountLimit", usage.Character.Limit);
                     await _services.Value.Settings.ApplySettingAsync("translationsettings.DeepLAccountLimitReached", usage.Character.LimitReached);
                     await _services.Value.Settings.ApplySettingAsync("translationsettings.DeepLRemainingChars", usage.Character.Limit - usage.Character.Count);
+                    await _services.Value.Settings.SaveChangesAsync();
                     success = true;
                 }
                 this.NotifySuccess(T("Plugins.QUALARA.TranslationService.DeepLUpdateSuccess"));

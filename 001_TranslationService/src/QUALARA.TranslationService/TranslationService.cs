@@ -967,7 +967,7 @@ namespace QUALARA.TranslationService
                         if (source != null && !this.summernoteEmptyPageTag.Contains(source))
                         {
                             // compute checksum
-                            string sourceCheckSum = XxHash32.Hash(source.GetBytes()).ToString().FormatInvariant();
+                            string sourceCheckSum = XxHash32.HashToUInt32(source.GetBytes()).ToString().FormatInvariant();
 
                             _db.Value.LocalizedProperties.Add(new LocalizedProperty { LocaleKeyGroup = localeKeyGroup, LanguageId = language, LocaleKey = localeKey, EntityId = entityId, LocaleValue = source, IsHidden = true, CreatedOnUtc = _settings.LatestTranslationTimeUtc, CreatedBy = "QUALARA.TranslationService", MasterChecksum = sourceCheckSum, TranslatedOnUtc = DateTime.UtcNow });
                         }
@@ -1053,7 +1053,8 @@ namespace QUALARA.TranslationService
                     IList<ProductAttributeOptionsSet> productAttributeOptionsSets = this._externalDataService.Value.GetProductAttributeOptionsSetList(productAttribute.Id);
                     foreach (var productAttributeOptionsSet in productAttributeOptionsSets)
                     {
-                        this.CheckPropertyDefaultLanguage(productAttribute.Name, defaultLanguage, productAttribute.Id, "ProductAttributeOption", "Name", list);
+                        foreach (var option in _db.Value.ProductAttributeOptions.Where(x => x.ProductAttributeOptionsSetId == productAttributeOptionsSet.Id).ToList())
+                            this.CheckPropertyDefaultLanguage(option.Name, defaultLanguage, option.Id, "ProductAttributeOption", "Name", list);
                     }
                 }
 
@@ -1078,7 +1079,7 @@ namespace QUALARA.TranslationService
                     this.CheckPropertyDefaultLanguage(c.Description, defaultLanguage, c.Id, "Manufacturer", "Description", list);
                     this.CheckPropertyDefaultLanguage(c.MetaDescription, defaultLanguage, c.Id, "Manufacturer", "MetaDescription", list);
                     this.CheckPropertyDefaultLanguage(c.MetaKeywords, defaultLanguage, c.Id, "Manufacturer", "MetaKeywords", list);
-                    this.CheckPropertyDefaultLanguage(c.MetaDescription, defaultLanguage, c.Id, "Manufacturer", "MetaDescription", list);
+                    this.CheckPropertyDefaultLanguage(c.MetaTitle, defaultLanguage, c.Id, "Manufacturer", "MetaTitle", list);
                 }
 
                 IList<QUALARA.TranslationService.Service.ExternalDataService.NewsItem> newsItems = _externalDataService.Value.GetAllNews();
@@ -1109,7 +1110,7 @@ namespace QUALARA.TranslationService
                 {
                     this.CheckPropertyDefaultLanguage(c.Name, defaultLanguage, c.Id, "MeasureWeight", "Name", list);
                 }
-                IList<Smartstore.Core.Common.MeasureWeight> measureDimensions = _externalDataService.Value.GetMeasureWeights();
+                IList<Smartstore.Core.Common.MeasureDimension> measureDimensions = _externalDataService.Value.GetMeasureDimensions();
                 foreach (var c in measureDimensions)
                 {
                     this.CheckPropertyDefaultLanguage(c.Name, defaultLanguage, c.Id, "MeasureDimension", "Name", list);
@@ -1328,7 +1329,7 @@ namespace QUALARA.TranslationService
 
             foreach (var masterProp in masterProps)
             {
-                string masterHash = XxHash32.Hash(masterProp.LocaleValue.GetBytes()).ToString().FormatInvariant();
+                string masterHash = XxHash32.HashToUInt32(masterProp.LocaleValue.GetBytes()).ToString().FormatInvariant();
                 foreach (var l in listActivatedLanguages)
                 {
                     LocalizedProperty locProp = locPropLookup.Get(new PropertyKey(masterProp.EntityId, masterProp.LocaleKey, l.Id));
@@ -1421,7 +1422,7 @@ namespace QUALARA.TranslationService
                         var value = e[k].Convert<string>();
                         if (value != null)
                         {
-                            string hash = XxHash32.Hash(value.GetBytes()).ToString().FormatInvariant();
+                            string hash = XxHash32.HashToUInt32(value.GetBytes()).ToString().FormatInvariant();
                             var prop = new LocalizedProperty
                             {
                                 LocaleKeyGroup = keyGroup,

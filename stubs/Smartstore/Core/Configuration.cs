@@ -72,11 +72,11 @@ namespace Smartstore.Core.Configuration
             var k = key.ToLowerInvariant();
             var row = await db.Settings.FirstOrDefaultAsync(x => x.Name.ToLower() == k && x.StoreId == storeId);
             var str = SettingConvert.ToStorage(value);
+            row ??= db.Settings.Local.FirstOrDefault(x => x.Name.ToLowerInvariant() == k && x.StoreId == storeId);
             if (row == null)
                 db.Settings.Add(new Setting { Name = key, Value = str, StoreId = storeId });
             else
                 row.Value = str;
-            await db.SaveChangesAsync();
         }
 
         public Task<bool> SettingExistsAsync(string key, int storeId = 0)

@@ -164,7 +164,7 @@ namespace Smartstore.Core.Data
         void Configure(IServiceProvider services, DbContextOptionsBuilder builder);
     }
 
-    public class SmartDbContext : DbContext
+    public partial class SmartDbContext : DbContext
     {
         public SmartDbContext(DbContextOptions<SmartDbContext> options) : base(options)
         {
@@ -220,7 +220,12 @@ namespace Smartstore.Core.Data
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
+            // Smartstore's table names: the entity name, but for a few
+            foreach (var prop in GetType().GetProperties().Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>)))
+                modelBuilder.Entity(prop.PropertyType.GetGenericArguments()[0]).ToTable(prop.PropertyType.GetGenericArguments()[0].Name);
             modelBuilder.Entity<TaskDescriptor>().ToTable("ScheduleTask");
+            modelBuilder.Entity<MenuEntity>().ToTable("MenuRecord");
+            modelBuilder.Entity<MenuItemEntity>().ToTable("MenuItemRecord");
             modelBuilder.Entity<LocalizedProperty>().HasOne(x => x.Language).WithMany().HasForeignKey(x => x.LanguageId);
             modelBuilder.Entity<LocaleStringResource>().HasOne(x => x.Language).WithMany().HasForeignKey(x => x.LanguageId);
 

@@ -1,0 +1,19 @@
+-- Sample shop data for the host stand-in: sqlite3 stubs/Smartstore.Web/App_Data/Smartstore.db < stubs/Smartstore.Web/sample-data.sql
+INSERT INTO Category (Id, Name, Description, ParentId, Published, Deleted, DisplayOrder) VALUES
+  (1, 'Computers', '<p>All <b>computers</b></p>', 0, 1, 0, 1),
+  (2, 'Notebooks', 'Light and fast notebooks', 1, 1, 0, 2);
+INSERT INTO Manufacturer (Id, Name, Description, MetaTitle, Published, Deleted, DisplayOrder) VALUES
+  (1, 'Contoso', 'Contoso makes computers', 'Contoso computers', 1, 0, 1);
+INSERT INTO Product (Id, Name, ShortDescription, FullDescription, Sku, Price, Published, Deleted, DisplayOrder, CreatedOnUtc, UpdatedOnUtc) VALUES
+  (1, 'Wireless keyboard', 'A quiet keyboard', '<p>Quiet <i>wireless</i> keyboard</p>', 'KB-1', 49.90, 1, 0, 1, '2026-01-01 00:00:00', '2026-01-01 00:00:00'),
+  (2, 'Gaming notebook', 'Fast notebook', '<p>16 GB RAM</p>', 'NB-1', 1299.00, 1, 0, 2, '2026-01-01 00:00:00', '2026-01-01 00:00:00');
+INSERT INTO ProductCategory (Id, ProductId, CategoryId, DisplayOrder) VALUES (1, 1, 1, 1), (2, 2, 2, 1);
+INSERT INTO Topic (Id, SystemName, Title, Body, IsPublished) VALUES (1, 'AboutUs', 'About us', '<p>We sell computers.</p>', 1);
+INSERT INTO ProductAttribute (Id, Name, Description, DisplayOrder) VALUES (1, 'Color', 'The color', 1);
+INSERT INTO ProductAttributeOptionsSet (Id, Name, ProductAttributeId) VALUES (1, 'Basic colors', 1);
+INSERT INTO ProductAttributeOption (Id, ProductAttributeOptionsSetId, Name, DisplayOrder) VALUES (1, 1, 'Red', 1), (2, 1, 'Blue', 2);
+INSERT INTO LocaleStringResource (LanguageId, ResourceName, ResourceValue, IsFromPlugin, IsTouched) VALUES
+  (1, 'Common.Save', 'Save', 0, 0), (1, 'Common.Cancel', 'Cancel', 0, 0);
+-- Point the modules at the outside-server stand-ins (dotnet run --project stubs/Servers -- --urls http://127.0.0.1:5100)
+UPDATE Setting SET Value = 'http://127.0.0.1:5100/deepl' WHERE Name = 'TranslationSettings.DeepLServerUrl';
+UPDATE Setting SET Value = 'http://127.0.0.1:5100/license' WHERE Name = 'TranslationSettings.LicenseServerUrlOverride';
