@@ -13,6 +13,8 @@ internal static class DeepLStub
     public const long CharacterLimit = 500000;
     private static long _characterCount;
 
+    private static readonly HashSet<string> InstructionLanguages = new() { "DE", "EN", "ES", "FR", "IT", "JA", "KO", "ZH" };
+
     public static void Map(WebApplication app)
     {
         app.MapPost("/deepl/v2/translate", TranslateAsync);
@@ -40,6 +42,7 @@ internal static class DeepLStub
         // form keys, JSON arrays, or comma-separated strings (ignore_tags).
         var texts = new List<string>();
         string targetLang = null, sourceLang = null;
+        var instructions = false;
         var ignoreTags = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         void AddTags(string csv)
@@ -55,6 +58,7 @@ internal static class DeepLStub
             targetLang = form["target_lang"].FirstOrDefault();
             sourceLang = form["source_lang"].FirstOrDefault();
             foreach (var v in form["ignore_tags"]) AddTags(v);
+            instructions = form.ContainsKey("custom_instructions");
         }
         else
         {
@@ -69,6 +73,7 @@ internal static class DeepLStub
                     case JsonNode n when Json.Scalar(n) != null: texts.Add(Json.Scalar(n)); break;
                 }
                 targetLang = Json.Scalar(o["target_lang"]);
+                instructions = o["custom_instructions"] != null;
                 sourceLang = Json.Scalar(o["source_lang"]);
                 switch (o["ignore_tags"])
                 {
@@ -84,6 +89,9 @@ internal static class DeepLStub
             return Json.Send(new { message = "Parameter 'target_lang' not specified." }, 400);
 
         var target = targetLang.Trim().ToUpperInvariant();
+        // As DeepL: custom instructions only for some target languages
+        if (instructions && !InstructionLanguages.Contains(target.Split('-')[0]))
+            return Json.Send(new { message = "Bad request. Reason: Value for 'custom_instructions': target language " + target + " doesn't support custom_instructions." }, 400);
         var detected = string.IsNullOrWhiteSpace(sourceLang) ? "EN" : sourceLang.Trim().ToUpperInvariant();
         var translations = texts.Select(t =>
         {

@@ -1,6 +1,11 @@
 using Microsoft.Extensions.DependencyInjection;
+using QUALARA.Licensing.Storage;
+using QUALARA.TranslationService;
+using QUALARA.TranslationService.Service;
 using QUALARA.TranslationService.Settings;
+using QUALARA.TranslationServiceApiClient.Models;
 using Smartstore.Core.Configuration;
+using Smartstore.Core.Data;
 using Xunit;
 
 namespace QUALARA.Tests
@@ -29,6 +34,88 @@ namespace QUALARA.Tests
             Assert.Equal("key-1", saved.DeepLAuthenticationKey);
             Assert.Equal("de", saved.LimitToLanguageCodes);
             Assert.Equal("<br><br>;<br><br><br>", saved.HtmlContentIgnoreTags);
+        }
+    
+        private static FormUrlEncodedContent Form(params (string, string)[] fields)
+            => new(fields.Select(x => new KeyValuePair<string, string>(x.Item1, x.Item2)));
+
+        [Fact]
+        public async Task Licence_actions_get_the_servers_refusal_and_the_check_stays_in_force()
+        {
+            await using var servers = await StubServers.StartAsync();
+            using var shop = new ShopFactory();
+            var client = shop.Client();
+            await client.PostAsync("/Admin/Translation/Configure", Form(("LicenseServerUrlOverride", servers.Url + "/license"), ("DeepLAuthenticationKey", "k")));
+
+            var activate = await (await client.PostAsync("/Admin/Translation/ActivateLicense", Form(("licenseKey", "ABC-123")))).Content.ReadAsStringAsync();
+            Assert.Contains("\"success\":false", activate);
+            Assert.Contains("request refused", activate);
+            var fetch = await (await client.PostAsync("/Admin/Translation/FetchPublicKey", null)).Content.ReadAsStringAsync();
+            Assert.Contains("HTTP 403", fetch);
+
+            Assert.Contains("true", await (await client.PostAsync("/Admin/Translation/RemoveLicense", null)).Content.ReadAsStringAsync());
+            Assert.True(shop.Run(sp => sp.GetRequiredService<ILicenseStateStore>().ReadAutoActivationSuppressedAsync()));
+            Assert.Contains("true", await (await client.PostAsync("/Admin/Translation/AllowAutoActivation", null)).Content.ReadAsStringAsync());
+            Assert.False(shop.Run(sp => sp.GetRequiredService<ILicenseStateStore>().ReadAutoActivationSuppressedAsync()));
+
+            var page = await client.GetStringAsync("/Admin/Translation/Configure");
+            Assert.Contains(">TrialExpired<", page);
+            Assert.Contains("request refused", page);
+
+            Assert.False(shop.Run(sp => sp.GetRequiredService<ITranslationService>().TranslateAsync(false, true, true, default)));
+        }
+
+        [Fact]
+        public async Task Uninstall_removes_settings_resources_and_tasks()
+        {
+            using var shop = new ShopFactory();
+            var client = shop.Client();
+            await client.GetAsync("/");
+
+            await client.PostAsync("/Admin/Module/Uninstall?systemName=QUALARA.TranslationService", null);
+
+            shop.Run(sp =>
+            {
+                var db = sp.GetRequiredService<SmartDbContext>();
+                Assert.False(db.Settings.Any(x => x.Name.StartsWith("TranslationSettings.")));
+                Assert.False(db.LocaleStringResources.Any(x => x.ResourceName.StartsWith("Plugins.QUALARA.TranslationService.")));
+                Assert.False(db.TaskDescriptors.Any(x => x.Type.StartsWith("QUALARA.TranslationService.")));
+                return Task.FromResult(0);
+            });
+        }
+
+        private class CountingTranslator : ICRSTranslationService
+        {
+            public int Calls;
+            public bool Translate(string text, out string translation, string sourceLanguageCode, string targetLanguageCode, out string status, out int charsUsed, out int charsLimit, bool autoDetectSourceLanguage, bool sandboxMode, string glossaryId)
+            {
+                Calls++;
+                translation = targetLanguageCode + ":" + text;
+                status = "ok";
+                charsUsed = charsLimit = 0;
+                return text != "fail";
+            }
+            public bool CheckLicense(string moduleName = "smartstore5.translation") => false;
+            public ServiceUsage GetUsageLiveAsync() => null;
+        }
+
+        [Fact]
+        public void Duplicate_text_cache_answers_a_repeated_pair_and_not_a_failure()
+        {
+            var inner = new CountingTranslator();
+            var cache = new CachingTranslationService(inner);
+            string t;
+
+            Assert.True(cache.Translate("Save", out t, "en", "de", out _, out _, out _, false, false, null));
+            Assert.True(cache.Translate("Save", out t, "en", "de", out _, out _, out _, false, false, null));
+            Assert.Equal("de:Save", t);
+            Assert.Equal(1, inner.Calls);
+
+            cache.Translate("Save", out t, "en", "fr", out _, out _, out _, false, false, null);
+            Assert.Equal("fr:Save", t);
+            cache.Translate("fail", out _, "en", "de", out _, out _, out _, false, false, null);
+            cache.Translate("fail", out _, "en", "de", out _, out _, out _, false, false, null);
+            Assert.Equal(4, inner.Calls);
         }
     }
 }

@@ -227,6 +227,7 @@ namespace Smartstore.Core.Data
             modelBuilder.Entity<MenuEntity>().ToTable("MenuRecord");
             modelBuilder.Entity<MenuItemEntity>().ToTable("MenuItemRecord");
             modelBuilder.Entity<LocalizedProperty>().HasOne(x => x.Language).WithMany().HasForeignKey(x => x.LanguageId);
+            modelBuilder.Entity<LocalizedProperty>().Navigation(x => x.Language).AutoInclude();
             modelBuilder.Entity<LocaleStringResource>().HasOne(x => x.Language).WithMany().HasForeignKey(x => x.LanguageId);
 
             var ext = Database.IsRelational() && IncludeModuleModels
