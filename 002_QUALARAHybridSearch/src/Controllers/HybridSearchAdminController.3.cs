@@ -18,7 +18,6 @@ using Smartstore.Web.Controllers;
 
 namespace QUALARA.HybridSearch.Controllers
 {
-    [Route("[area]/hybridsearch/{action=index}/{id?}")]
     public partial class HybridSearchAdminController : AdminController
     {
         // ─── License PEM auto-fetch ──────────────────────────────────────────
@@ -288,37 +287,6 @@ namespace QUALARA.HybridSearch.Controllers
             {
                 return Json(new { success = false, message = ex.Message });
             }
-        }
-
-        /// <summary>
-        /// Re-applies the tuned defaults to HybridSearchSettings, choosing the
-        /// local BGE-M3 embedding stack when its model files are present.
-        /// The endpoint runs unconditionally when invoked.
-        /// </summary>
-        [HttpPost]
-        public async Task<IActionResult> ResetToDefaults(
-            [FromServices] IApplicationContext appContext,
-            [FromServices] ISettingFactory settingFactory)
-        {
-            // Auto-detect BGE-M3 model files so the tuned preset uses the
-            // local embedding stack when available.
-            var contentRoot = appContext?.ContentRoot?.Root;
-            var hasBgeModel = Module.HasBgeM3ModelOnDisk(contentRoot);
-
-            var preset = Module.BuildTunedDefaults(hasBgeModel);
-
-            MiniMapper.Map<HybridSearchSettings, HybridSearchSettings>(preset, settings);
-
-            await settingFactory.SaveSettingsAsync(settings);
-
-            HybridSearchLoggingGate.Refresh(settings.EnableDebugLogging);
-
-            // Let the view render the success pill on the next GET.
-            TempData["HybridSearch_JustSaved"] = "1";
-
-            NotifySuccess(T("Plugins.QUALARA.HybridSearch.Setup.ResetDefaults.Success"));
-
-            return RedirectToAction(nameof(Configure), new { tab = 1 });
         }
     }
 }

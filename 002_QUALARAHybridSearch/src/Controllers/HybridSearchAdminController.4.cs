@@ -13,7 +13,7 @@ namespace QUALARA.HybridSearch.Controllers
         /// <summary>
         /// Fuehrt eine inkrementelle Vektor-Indizierung manuell aus.
         /// </summary>
-        public async Task<IActionResult> InkrementelleVektorsuche(VectorEmbeddingTask task)
+        public async Task<IActionResult> InkrementelleVektorsuche([FromServices] VectorEmbeddingTask task)
         {
             try
             {
@@ -35,7 +35,7 @@ namespace QUALARA.HybridSearch.Controllers
         /// <summary>
         /// Gibt den aktuellen Vektor-Suche-Status zurueck.
         /// </summary>
-        public async Task<IActionResult> VektorStatus(IEmbeddingService embeddingService, IVectorStore vectorStore)
+        public async Task<IActionResult> VektorStatus([FromServices] IEmbeddingService embeddingService, [FromServices] IVectorStore vectorStore)
         {
             long pointCount = 0;
             bool collectionExists = false;

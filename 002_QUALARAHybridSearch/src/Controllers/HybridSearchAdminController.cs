@@ -1,19 +1,12 @@
 using System.Net.Http.Headers;
 using System.Text.Json;
-using QUALARA.HybridSearch.Attributes;
 using QUALARA.HybridSearch.Configuration;
 using QUALARA.HybridSearch.Domain.HybridMenu;
-using QUALARA.HybridSearch.Domain.Vector;
-using QUALARA.HybridSearch.Localization;
 using QUALARA.HybridSearch.Models;
 using QUALARA.HybridSearch.Models.HybridMenu;
 using QUALARA.HybridSearch.Services;
 using QUALARA.HybridSearch.Services.Embedding;
 using QUALARA.HybridSearch.Services.HybridMenu;
-using QUALARA.HybridSearch.Services.Index;
-using QUALARA.HybridSearch.Services.License;
-using QUALARA.HybridSearch.Services.Search.Corrections;
-using QUALARA.HybridSearch.Services.Telemetry;
 using QUALARA.HybridSearch.Services.Vector;
 using QUALARA.Licensing;
 using Lucene.Net.Search.Spell;
@@ -278,35 +271,10 @@ namespace QUALARA.HybridSearch.Controllers
             {
                 settings = new
                 {
-                    kiTeaserModelPath = settings.Vector.KiTeaserModelPath,
-                    kiMenuTeaserMinCosine = settings.HybridMenu.KiMenuTeaserMinCosine,
-                    enableKiMenuTeaser = settings.HybridMenu.EnableKiMenuTeaser,
-                    trackSearchClicks = settings.Ranking.TrackSearchClicks,
-                    embeddingModelPath = settings.Vector.ModelPath,
-                    vectorRecordCountLowWatermark = settings.Vector.VectorRecordCountLowWatermark,
+                    embeddingModelPath = settings.OnnxModelPath,
                 },
-                recommendedValues = new
-                {
-                    kiTeaserModelPath = "Embeddings/multiple-negatives-rank_fbv4-90MB.onnx",
-                    kiMenuTeaserMinCosine = 0.40,
-                    enableKiMenuTeaser = true,
-                    trackSearchClicks = true,
-                },
-                modelExists = File.Exists(FileSystemHelper.ResolvePath(settings.Vector.KiTeaserModelPath)),
-                modelPath = FileSystemHelper.ResolvePath(settings.Vector.KiTeaserModelPath),
-                modelFileInfo = File.Exists(FileSystemHelper.ResolvePath(settings.Vector.KiTeaserModelPath))
-                    ? new
-                    {
-                        sizeBytes = new FileInfo(FileSystemHelper.ResolvePath(settings.Vector.KiTeaserModelPath)).Length,
-                        sizeMB = Math.Round(new FileInfo(FileSystemHelper.ResolvePath(settings.Vector.KiTeaserModelPath)).Length / 1048576.0, 2),
-                        lastWrite = File.GetLastWriteTimeUtc(FileSystemHelper.ResolvePath(settings.Vector.KiTeaserModelPath)),
-                    }
-                    : null,
                 cooccurrenceTableStatus = "check via SQL: SELECT COUNT(*) FROM <prefix>Qualara_ClickCooccurrence",
                 inferenceTestCategoryId = testCategoryId,
-                verdict = File.Exists(FileSystemHelper.ResolvePath(settings.Vector.KiTeaserModelPath))
-                    ? "Model file exists at configured path"
-                    : $"Model file NOT found at {FileSystemHelper.ResolvePath(settings.Vector.KiTeaserModelPath)}",
             };
 
             return Json(diag);
@@ -325,9 +293,9 @@ namespace QUALARA.HybridSearch.Controllers
                     success = true,
                     languagesProcessed = result.LanguagesProcessed,
                     categoriesProcessed = result.CategoriesProcessed,
-                    centroidsWritten = result.CentroidsWritten,
-                    similarityRowsWritten = result.SimilarityRowsWritten,
-                    duration = result.Duration.TotalSeconds.ToString("F1") + "s",
+                    centroidsWritten = result.CentroidsCreated,
+                    similarityRowsWritten = result.SimilaritiesCreated,
+                    duration = result.Elapsed.TotalSeconds.ToString("F1") + "s",
                 });
             }
             catch (Exception ex)

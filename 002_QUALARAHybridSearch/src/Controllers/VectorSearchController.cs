@@ -22,6 +22,7 @@ namespace QUALARA.HybridSearch.Controllers
     /// </summary>
     public partial class VectorSearchController : PublicController
     {
+        private readonly HybridSearchSettings _settings;
         private readonly IEmbeddingService _embeddingService;
         private readonly IVectorStore _vectorStore;
         private readonly SmartDbContext _db;
@@ -88,7 +89,7 @@ namespace QUALARA.HybridSearch.Controllers
 
                 var topN = Math.Min(_settings.VectorSearchTopN, _settings.InstantSearchMaxKiHits > 0 ? _settings.InstantSearchMaxKiHits : 8);
                 var results = await _vectorStore.SearchAsync(
-                    queryVector, topN, _settings.CosineSimilarityThreshold, excludeProductIds: excludeIds, storeId, default);
+                    queryVector, topN, _settings.CosineSimilarityThreshold, excludeIds: excludeIds, storeId, default);
                 var searchMs = sw.ElapsedMilliseconds - embedMs;
 
                 // Fetch product info + primary picture:
@@ -207,7 +208,7 @@ namespace QUALARA.HybridSearch.Controllers
                 // Batch price calculation: compute final prices for the loaded products
                 var displayPrices = new Dictionary<int, string>(productData.Count);
                 var priceOptions = _priceCalculation.CreateDefaultOptions(
-                    checkDiscount: true, customer: null, currency: null, batchContext: null);
+                    includeDiscounts: true, customer: null, currency: null, batchContext: null);
 
                 foreach (var product in productData.Values)
                 {

@@ -12,6 +12,7 @@ namespace QUALARA.HybridSearch.Filters;
 
 public partial class GlobalAssetsFilter : IResultFilter
 {
+    private readonly HybridSearchSettings _settings;
     private static string _cssVersion;
     private static string _jsVersion;
     private static bool _isDevelopment;

@@ -15,6 +15,7 @@ namespace QUALARA.HybridSearch.Filters
 {
     public partial class TopEntitiesFilter : IResultFilter
     {
+        private readonly HybridSearchSettings _settings;
         private readonly IIndexManager _indexManager;
         private readonly ILogger<TopEntitiesFilter> _logger;
         private readonly ILocalizationService _localizationService;

@@ -27,7 +27,7 @@ internal sealed class ProductChangeHook : AsyncDbSaveHook<SmartDbContext, Produc
 
     protected override Task<HookResult> OnInsertedAsync(Product entity, IHookedEntity entry, CancellationToken cancelToken)
     {
-        AddBacklog(entity.Id, IndexOperationType.Store);
+        AddBacklog(entity.Id, IndexOperationType.Index);
         return Task.FromResult(HookResult.Ok);
     }
 
@@ -35,18 +35,18 @@ internal sealed class ProductChangeHook : AsyncDbSaveHook<SmartDbContext, Produc
     {
         if (entity.Deleted)
         {
-            AddBacklog(entity.Id, IndexOperationType.Remove);
+            AddBacklog(entity.Id, IndexOperationType.Delete);
         }
         else
         {
-            AddBacklog(entity.Id, IndexOperationType.Store);
+            AddBacklog(entity.Id, IndexOperationType.Index);
         }
         return Task.FromResult(HookResult.Ok);
     }
 
     protected override Task<HookResult> OnDeletedAsync(Product entity, IHookedEntity entry, CancellationToken cancelToken)
     {
-        AddBacklog(entity.Id, IndexOperationType.Remove);
+        AddBacklog(entity.Id, IndexOperationType.Delete);
         return Task.FromResult(HookResult.Ok);
     }
 

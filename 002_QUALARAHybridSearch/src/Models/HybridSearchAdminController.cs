@@ -16,7 +16,8 @@ using Smartstore.Caching;
 
 namespace QUALARA.HybridSearch.Controllers
 {
-    [Route("[area]/hybridsearch/{action=index}/{id?}")]
+    [Area("Admin")]
+    [Route("[area]/hybridsearch/[action]/{id?}")]
     public partial class HybridSearchAdminController : AdminController
     {
         private readonly IIndexingService _indexingService;
@@ -24,6 +25,7 @@ namespace QUALARA.HybridSearch.Controllers
         private readonly ICatalogSearchService _catalogSearchService;
         private readonly IIndexManager _indexManager;
         private readonly SmartDbContext _db;
+        private readonly HybridSearchSettings _hybridSettings;
         private readonly QUALARA.HybridSearch.Services.TrialService _trialService;
         private readonly QUALARA.Licensing.IQualaraLicenseService _licenseService;
 

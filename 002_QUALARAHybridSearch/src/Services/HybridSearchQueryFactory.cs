@@ -22,6 +22,10 @@ namespace QUALARA.HybridSearch.Services
   /// </summary>
   public partial class HybridSearchQueryFactory : CatalogSearchQueryFactory
   {
+    private readonly HybridSearchSettings _hybridSettings;
+    private readonly ICatalogSearchQueryAliasMapper _aliasMapper;
+    private readonly ILogger _logger;
+
     public HybridSearchQueryFactory(
       IHttpContextAccessor httpContextAccessor,
       ICommonServices services,

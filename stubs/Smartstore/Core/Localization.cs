@@ -28,6 +28,7 @@ namespace Smartstore.Core.Localization
     {
         int GetMasterLanguageId(int storeId = 0);
         List<Language> GetAllLanguages(bool includeHidden = false, int storeId = 0);
+        Task<List<Language>> GetAllLanguagesAsync(bool includeHidden = false, int storeId = 0);
     }
 
     public class LanguageService(SmartDbContext db) : ILanguageService
@@ -41,6 +42,9 @@ namespace Smartstore.Core.Localization
 
         public List<Language> GetAllLanguages(bool includeHidden = false, int storeId = 0)
             => db.Languages.AsNoTracking().Where(x => includeHidden || x.Published).OrderBy(x => x.DisplayOrder).ToList();
+
+        public Task<List<Language>> GetAllLanguagesAsync(bool includeHidden = false, int storeId = 0)
+            => db.Languages.AsNoTracking().Where(x => includeHidden || x.Published).OrderBy(x => x.DisplayOrder).ToListAsync();
     }
 
     public interface ILocalizationService
@@ -93,6 +97,7 @@ namespace Smartstore.Core.Localization
     {
         string GetLocalizedValue(int languageId, int entityId, string localeKeyGroup, string localeKey);
         Task ApplyLocalizedValueAsync<T>(T entity, System.Linq.Expressions.Expression<Func<T, string>> keySelector, string value, int languageId) where T : BaseEntity;
+        Task<LocalizedPropertyCollection> GetLocalizedPropertyCollectionAsync(string keyGroup, int[] entityIds = null);
     }
 
     public class LocalizedEntityService(SmartDbContext db) : ILocalizedEntityService
@@ -112,6 +117,13 @@ namespace Smartstore.Core.Localization
             else
                 prop.LocaleValue = value;
             await db.SaveChangesAsync();
+        }
+
+        public async Task<LocalizedPropertyCollection> GetLocalizedPropertyCollectionAsync(string keyGroup, int[] entityIds = null)
+        {
+            var q = db.LocalizedProperties.AsNoTracking().Where(x => x.LocaleKeyGroup == keyGroup);
+            if (entityIds != null) q = q.Where(x => entityIds.Contains(x.EntityId));
+            return new LocalizedPropertyCollection(keyGroup, await q.ToListAsync());
         }
     }
 

@@ -18,6 +18,7 @@ namespace Smartstore.Core
     {
         Customer CurrentCustomer { get; }
         Language WorkingLanguage { get; }
+        Smartstore.Core.Common.Currency WorkingCurrency { get; }
         Task<Language> GetWorkingLanguageAsync();
     }
 
@@ -26,6 +27,8 @@ namespace Smartstore.Core
         private Language _language;
         public Customer CurrentCustomer => db.Customers.AsNoTracking().OrderBy(x => x.Id).FirstOrDefault();
         public Language WorkingLanguage => _language ??= db.Languages.AsNoTracking().FirstOrDefault(x => x.Id == languageService.GetMasterLanguageId());
+        public Smartstore.Core.Common.Currency WorkingCurrency => _currency ??= db.Currencies.AsNoTracking().OrderBy(x => x.DisplayOrder).FirstOrDefault(x => x.Published);
+        private Smartstore.Core.Common.Currency _currency;
         public Task<Language> GetWorkingLanguageAsync() => Task.FromResult(WorkingLanguage);
     }
 
@@ -38,6 +41,8 @@ namespace Smartstore.Core
         IWorkContext WorkContext { get; }
         IStoreContext StoreContext { get; }
         ILocalizationService Localization { get; }
+        Smartstore.Core.Security.IPermissionService Permissions { get; }
+        Smartstore.Core.Content.Media.IMediaService MediaService { get; }
     }
 
     public class CommonServices(IServiceProvider container) : ICommonServices
@@ -50,6 +55,8 @@ namespace Smartstore.Core
         public IWorkContext WorkContext => Get<IWorkContext>();
         public IStoreContext StoreContext => Get<IStoreContext>();
         public ILocalizationService Localization => Get<ILocalizationService>();
+        public Smartstore.Core.Security.IPermissionService Permissions => Get<Smartstore.Core.Security.IPermissionService>();
+        public Smartstore.Core.Content.Media.IMediaService MediaService => Get<Smartstore.Core.Content.Media.IMediaService>();
     }
 }
 
@@ -149,16 +156,6 @@ namespace Smartstore.Core.Seo
 
 namespace Smartstore.Core.Catalog.Search
 {
-    public class CatalogSearchQuery
-    {
-        public CatalogSearchQuery() { }
-        public CatalogSearchQuery(string[] fields, string term) { Fields = fields; Term = term; }
-        public string[] Fields { get; set; }
-        public string Term { get; set; }
-        public int Skip { get; set; }
-        public int Take { get; set; } = int.MaxValue;
-    }
-
     public class CatalogSearchResult
     {
         private readonly Func<Task<IList<Product>>> _hitsFactory;
@@ -170,6 +167,12 @@ namespace Smartstore.Core.Catalog.Search
         }
         public CatalogSearchQuery Query { get; }
         public int TotalHitsCount { get; }
+
+        /// <summary>The search engine that produced the result (null for the database search).</summary>
+        public Smartstore.Core.Search.ISearchEngine Engine { get; init; }
+
+        /// <summary>The ids of the products on the page, in hit order.</summary>
+        public int[] HitsEntityIds { get; init; } = [];
         public Task<IList<Product>> GetHitsAsync() => _hitsFactory();
     }
 

@@ -141,6 +141,23 @@ namespace Smartstore.Data
         }
 
         public Task<IList<T>> ReadNextPageAsync(CancellationToken cancelToken = default) => ReadNextPageAsync<T>(cancelToken);
+
+        /// <summary>Reads the next page shaped by <paramref name="shaper"/>; <paramref name="idSelector"/> gives a shaped row's id.</summary>
+        public async Task<IList<TShape>> ReadNextPageAsync<TShape>(System.Linq.Expressions.Expression<Func<T, TShape>> shaper, Func<TShape, int> idSelector, CancellationToken cancelToken = default)
+        {
+            var q = _query;
+            if (_maxId.HasValue)
+            {
+                var max = _maxId.Value;
+                q = q.Where(x => x.Id > max);
+            }
+            var page = await q.OrderBy(x => x.Id).Take(_pageSize).Select(shaper).ToListAsync(cancelToken);
+            if (page.Count == 0)
+                return null;
+            _maxId = idSelector(page[^1]);
+            CurrentPage++;
+            return page;
+        }
     }
 }
 

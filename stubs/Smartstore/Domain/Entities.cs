@@ -106,7 +106,7 @@ namespace Smartstore.Core.Catalog.Products
 {
     using Smartstore.Domain;
 
-    public class Product : BaseEntity, ISlugSupported
+    public partial class Product : BaseEntity, ISlugSupported
     {
         public string Name { get; set; }
         public string ShortDescription { get; set; }
@@ -128,7 +128,7 @@ namespace Smartstore.Core.Catalog.Categories
 {
     using Smartstore.Domain;
 
-    public class Category : BaseEntity, ISlugSupported
+    public partial class Category : BaseEntity, ISlugSupported
     {
         public string Name { get; set; }
         public string FullName { get; set; }
@@ -137,13 +137,13 @@ namespace Smartstore.Core.Catalog.Categories
         public string MetaKeywords { get; set; }
         public string MetaDescription { get; set; }
         public string MetaTitle { get; set; }
-        public int ParentId { get; set; }
+        public int? ParentId { get; set; }
         public bool Published { get; set; } = true;
         public bool Deleted { get; set; }
         public int DisplayOrder { get; set; }
     }
 
-    public class ProductCategory : BaseEntity
+    public partial class ProductCategory : BaseEntity
     {
         public int ProductId { get; set; }
         public int CategoryId { get; set; }
@@ -155,7 +155,7 @@ namespace Smartstore.Core.Catalog.Brands
 {
     using Smartstore.Domain;
 
-    public class Manufacturer : BaseEntity, ISlugSupported
+    public partial class Manufacturer : BaseEntity, ISlugSupported
     {
         public string Name { get; set; }
         public string Description { get; set; }
@@ -173,7 +173,7 @@ namespace Smartstore.Core.Catalog.Attributes
 {
     using Smartstore.Domain;
 
-    public class ProductAttribute : BaseEntity
+    public partial class ProductAttribute : BaseEntity
     {
         public string Name { get; set; }
         public string Description { get; set; }
@@ -195,7 +195,7 @@ namespace Smartstore.Core.Catalog.Attributes
         public int DisplayOrder { get; set; }
     }
 
-    public class ProductVariantAttribute : BaseEntity
+    public partial class ProductVariantAttribute : BaseEntity
     {
         public int ProductId { get; set; }
         public int ProductAttributeId { get; set; }
@@ -204,7 +204,7 @@ namespace Smartstore.Core.Catalog.Attributes
         public int DisplayOrder { get; set; }
     }
 
-    public class ProductVariantAttributeValue : BaseEntity
+    public partial class ProductVariantAttributeValue : BaseEntity
     {
         public int ProductVariantAttributeId { get; set; }
         public string Name { get; set; }
@@ -212,14 +212,14 @@ namespace Smartstore.Core.Catalog.Attributes
         public int DisplayOrder { get; set; }
     }
 
-    public class SpecificationAttribute : BaseEntity
+    public partial class SpecificationAttribute : BaseEntity
     {
         public string Name { get; set; }
         public string Alias { get; set; }
         public int DisplayOrder { get; set; }
     }
 
-    public class SpecificationAttributeOption : BaseEntity
+    public partial class SpecificationAttributeOption : BaseEntity
     {
         public int SpecificationAttributeId { get; set; }
         public string Name { get; set; }
@@ -227,7 +227,7 @@ namespace Smartstore.Core.Catalog.Attributes
         public int DisplayOrder { get; set; }
     }
 
-    public class ProductSpecificationAttribute : BaseEntity
+    public partial class ProductSpecificationAttribute : BaseEntity
     {
         public int ProductId { get; set; }
         public int SpecificationAttributeOptionId { get; set; }
@@ -391,7 +391,7 @@ namespace Smartstore.Core.Common
         public int StoreId { get; set; }
     }
 
-    public class Address : BaseEntity
+    public partial class Address : BaseEntity
     {
         public string FirstName { get; set; }
         public string LastName { get; set; }
@@ -405,7 +405,7 @@ namespace Smartstore.Core.Common
 
 namespace Smartstore.Core.Identity
 {
-    public class Customer : Smartstore.Domain.BaseEntity
+    public partial class Customer : Smartstore.Domain.BaseEntity
     {
         public Guid CustomerGuid { get; set; }
         public string Username { get; set; }
@@ -416,7 +416,7 @@ namespace Smartstore.Core.Identity
         public bool Deleted { get; set; }
     }
 
-    public class CustomerRole : Smartstore.Domain.BaseEntity
+    public partial class CustomerRole : Smartstore.Domain.BaseEntity
     {
         public string Name { get; set; }
         public string SystemName { get; set; }

@@ -18,7 +18,8 @@ namespace Smartstore.Engine
     public interface IApplicationContext
     {
         bool IsInstalled { get; }
-        string ContentRoot { get; }
+        Smartstore.IO.IFileSystem ContentRoot { get; }
+        Smartstore.IO.IFileSystem TenantRoot { get; }
         string AppDataDirectory { get; }
         string TenantDirectory { get; }
         IConfiguration Configuration { get; }
@@ -30,13 +31,15 @@ namespace Smartstore.Engine
     public class ApplicationContext : IApplicationContext
     {
         public bool IsInstalled { get; set; }
-        public string ContentRoot { get; init; }
+        public Smartstore.IO.LocalFileSystem ContentRoot { get; init; }
+        Smartstore.IO.IFileSystem IApplicationContext.ContentRoot => ContentRoot;
+        public Smartstore.IO.IFileSystem TenantRoot => new Smartstore.IO.LocalFileSystem(TenantDirectory);
         public string AppDataDirectory { get; init; }
         public string TenantDirectory => Path.Combine(AppDataDirectory, "Tenants", "Default");
         public IConfiguration Configuration { get; init; }
         public IWebHostEnvironment HostEnvironment { get; init; }
         public IServiceProvider Services { get; set; }
-        public IFileProvider ContentRootProvider => new PhysicalFileProvider(ContentRoot);
+        public IFileProvider ContentRootProvider => new PhysicalFileProvider(ContentRoot.Root);
     }
 }
 
@@ -199,6 +202,16 @@ namespace Smartstore.Scheduling
         public IServiceProvider Services { get; }
         public IDictionary<string, string> Parameters { get; } = new Dictionary<string, string>();
         public Task SetProgressAsync(int? progress, string message, bool immediately = false) => Task.CompletedTask;
+
+        /// <summary>Progress of the run: <paramref name="value"/> of <paramref name="maximum"/>, with a message.</summary>
+        public void SetProgress(int value, int maximum, string message)
+        {
+            ProgressPercent = maximum > 0 ? Math.Clamp((int)(value * 100L / maximum), 0, 100) : null;
+            ProgressMessage = message;
+        }
+
+        public int? ProgressPercent { get; private set; }
+        public string ProgressMessage { get; private set; }
     }
 
     public interface ITask

@@ -102,7 +102,11 @@ namespace Smartstore.Core.Security
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true)]
     public class PermissionAttribute(string systemName) : Attribute
     {
+        public PermissionAttribute(string systemName, bool showUnauthorizedMessage) : this(systemName)
+            => ShowUnauthorizedMessage = showUnauthorizedMessage;
+
         public string SystemName { get; } = systemName;
+        public bool ShowUnauthorizedMessage { get; }
     }
 }
 

@@ -24,6 +24,7 @@ namespace QUALARA.HybridSearch.Filters
     /// </summary>
     public partial class OutputCacheFilter : IAsyncResultFilter
     {
+        private readonly HybridSearchSettings _settings;
         private readonly MemoryOutputCacheProvider _cacheProvider;
         private readonly IDisplayControl _displayControl;
         private readonly IWorkContext _workContext;

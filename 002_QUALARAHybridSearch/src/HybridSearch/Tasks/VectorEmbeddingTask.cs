@@ -21,6 +21,7 @@ namespace QUALARA.HybridSearch.Tasks
     /// </summary>
     public partial class VectorEmbeddingTask : ITask
     {
+        private readonly HybridSearchSettings _settings;
         private const int MaxEmbeddingTextLength = 1500;
         private const int MaxFullDescriptionLength = 600;
 

@@ -30,8 +30,6 @@ using Smartstore.Web.Rendering.Events;
 using Microsoft.AspNetCore.Mvc.ViewComponents;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Smartstore.Web.Models.Cms;
-using Smartstore.Web.Rendering.Menus;
-using Smartstore.Web.Theming;
 
 namespace QUALARA.HybridSearch
 {
@@ -44,6 +42,7 @@ namespace QUALARA.HybridSearch
     /// </summary>
     public partial class HybridMenuEvents : IConsumer
     {
+        private readonly HybridSearchSettings _settings;
         private readonly SmartDbContext _db;
         private readonly ICommonServices _services;
         private readonly ILocalizedEntityService _localizedEntityService;
@@ -290,7 +289,7 @@ namespace QUALARA.HybridSearch
             brandNode.AppendRange(menuItems);
 
             // Placement: first or last among the root entries.
-            if (_settings.HybridMenuBrandLinkPlacement == default(Domain.HybridMenu.BrandLinkPlacement))
+            if (_settings.HybridMenuBrandLinkPlacement == default(Domain.HybridMenu.BrandPlacement))
             {
                 message.Root.Prepend(brandNode);
             }

@@ -25,7 +25,6 @@ using Smartstore.Core.Search.Indexing;
 using Smartstore.Core.Security;
 using Smartstore.Core.Stores;
 using Smartstore.Data;
-using Smartstore.Data.Providers;
 using Smartstore.Engine;
 using Smartstore.Engine.Builders;
 using Smartstore.Web.Controllers;

@@ -4,7 +4,6 @@ using QUALARA.HybridSearch.Models;
 using QUALARA.HybridSearch.Services;
 using QUALARA.HybridSearch.Services.Embedding;
 using QUALARA.HybridSearch.Services.Indexing;
-using QUALARA.HybridSearch.Services.Search;
 using QUALARA.HybridSearch.Services.Vector;
 using QUALARA.HybridSearch.Tasks;
 using Microsoft.AspNetCore.Mvc;
@@ -12,6 +11,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Smartstore;
 using Smartstore.Core;
 using Smartstore.Core.Configuration;
+using Smartstore.Core.Security;
 using Smartstore.Web.Controllers;
 
 namespace QUALARA.HybridSearch.Controllers;
@@ -23,7 +23,7 @@ namespace QUALARA.HybridSearch.Controllers;
 public partial class HybridSearchAdminController : AdminController
 {
     [HttpPost]
-    [CheckPermission("permission.hybridsearch.manage")]
+    [Permission("permission.hybridsearch.manage")]
     public async Task<IActionResult> BenchmarkEmbedding([FromServices] ISettingFactory settingFactory, [FromServices] OnnxEmbeddingService embeddingService)
     {
         var modelPath = FindOnnxModelPath();
@@ -124,8 +124,57 @@ public partial class HybridSearchAdminController : AdminController
         });
     }
 
+    /// <summary>
+    /// Times the ONNX model under the given session options: one warmup run, then three
+    /// timed runs of a 7-token input. AvgMs is null when the session cannot be created or run.
+    /// </summary>
+    private static (long? AvgMs, string Message) RunBenchmark(Microsoft.ML.OnnxRuntime.SessionOptions sessionOptions, string label, string modelPath)
+    {
+        try
+        {
+            using (sessionOptions)
+            using (var session = new Microsoft.ML.OnnxRuntime.InferenceSession(modelPath, sessionOptions))
+            {
+                var inputIds = new long[] { 0, 100, 200, 300, 400, 500, 2 };
+                var attentionMask = inputIds.Select(_ => 1L).ToArray();
+                var inputTensor = new Microsoft.ML.OnnxRuntime.Tensors.DenseTensor<long>(inputIds, new[] { 1, inputIds.Length });
+                var maskTensor = new Microsoft.ML.OnnxRuntime.Tensors.DenseTensor<long>(attentionMask, new[] { 1, attentionMask.Length });
+                var inputs = new List<Microsoft.ML.OnnxRuntime.NamedOnnxValue>
+                {
+                    Microsoft.ML.OnnxRuntime.NamedOnnxValue.CreateFromTensor("input_ids", inputTensor),
+                    Microsoft.ML.OnnxRuntime.NamedOnnxValue.CreateFromTensor("attention_mask", maskTensor)
+                };
+
+                // Models that also expect token_type_ids get zeros.
+                if (session.InputMetadata.ContainsKey("token_type_ids"))
+                {
+                    inputs.Add(Microsoft.ML.OnnxRuntime.NamedOnnxValue.CreateFromTensor("token_type_ids",
+                        new Microsoft.ML.OnnxRuntime.Tensors.DenseTensor<long>(new long[inputIds.Length], new[] { 1, inputIds.Length })));
+                }
+
+                using (session.Run(inputs)) { /* discard warmup */ }
+
+                var times = new long[3];
+                for (var run = 0; run < times.Length; run++)
+                {
+                    var sw = System.Diagnostics.Stopwatch.StartNew();
+                    using var results = session.Run(inputs);
+                    sw.Stop();
+                    times[run] = sw.ElapsedMilliseconds;
+                }
+
+                var avgMs = (long)times.Average();
+                return (avgMs, $"{label}: {avgMs} ms");
+            }
+        }
+        catch (Exception ex)
+        {
+            return (null, $"{label}: {ex.Message}");
+        }
+    }
+
     [HttpPost]
-    [CheckPermission("permission.hybridsearch.manage")]
+    [Permission("permission.hybridsearch.manage")]
     public async Task<IActionResult> EmbeddingDiagnostic([FromServices] IEmbeddingService embeddingService, [FromServices] IWorkContext workContext, [FromServices] IVectorStore vectorStore, [FromServices] QdrantVectorStore qdrantForDiagnostic, string text, int? languageId, int topN = 5)
     {
         if (!embeddingService.IsAvailable)
@@ -155,7 +204,7 @@ public partial class HybridSearchAdminController : AdminController
                 if (vectorCount > 0)
                 {
                     var searchSw = System.Diagnostics.Stopwatch.StartNew();
-                    var results = await vectorStore.SearchAsync(embedding, topN, _hybridSettings.CosineSimilarityThreshold, categoryId: null, languageId: effectiveLanguageId);
+                    var results = await vectorStore.SearchAsync(embedding, topN, _hybridSettings.CosineSimilarityThreshold, excludeIds: null, languageId: effectiveLanguageId);
                     searchSw.Stop();
                     searchElapsedMs = searchSw.ElapsedMilliseconds;
 
@@ -240,56 +289,8 @@ public partial class HybridSearchAdminController : AdminController
         });
     }
 
-    private async Task<bool> TrySyncPublicKeyFromServer(HybridSearchSettings settings)
-    {
-        // Resolve license server URL: Admin Settings override -> Module.LicenseOptions
-        var base_url = (settings?.LicenseServerUrlOverride ?? Module.LicenseOptions.LicenseServerUrl ?? string.Empty).Trim().TrimEnd('/');
-        if (string.IsNullOrWhiteSpace(base_url))
-        {
-            return false;
-        }
-
-        try
-        {
-            using var client = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(5) };
-            using var response = await client.GetAsync($"{base_url}/crslicense/publickey");
-
-            if (!response.IsSuccessStatusCode)
-            {
-                return false;
-            }
-
-            var json = await response.Content.ReadAsStringAsync();
-            using var doc = JsonDocument.Parse(json);
-
-            if (!doc.RootElement.TryGetProperty("publicKey", out JsonElement keyElement))
-            {
-                return false;
-            }
-
-            var key = keyElement.GetString();
-            if (string.IsNullOrWhiteSpace(key))
-            {
-                return false;
-            }
-
-            // Use request-scoped service to safely save the scoped configuration
-            var settingFactory = HttpContext.RequestServices.GetRequiredService<ISettingFactory>();
-            var fresh = await settingFactory.LoadSettingsAsync<HybridSearchSettings>();
-            fresh.LicensePublicKeyOverride = key;
-            await settingFactory.SaveSettingsAsync(fresh);
-
-            _licenseService.InvalidateCache();
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
     [HttpPost]
-    [CheckPermission("permission.hybridsearch.manage")]
+    [Permission("permission.hybridsearch.manage")]
     public async Task<IActionResult> UpdateIndex()
     {
         try

@@ -20,6 +20,7 @@ namespace QUALARA.HybridSearch.Services;
 /// </summary>
 public partial class GigaSearchService
 {
+    private readonly HybridSearchSettings _settings;
     private readonly SmartDbContext _db;
     private readonly ICacheManager _cache;
     private readonly ILogger<GigaSearchService> _logger;

@@ -11,6 +11,7 @@ namespace QUALARA.HybridSearch.Tasks
     /// </summary>
     public partial class IndexingTask : ITask
     {
+        private readonly HybridSearchSettings _settings;
         private readonly IIndexingService _indexingService;
 
         public IndexingTask(IIndexingService indexingService, HybridSearchSettings settings)

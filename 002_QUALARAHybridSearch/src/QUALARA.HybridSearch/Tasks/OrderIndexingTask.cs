@@ -11,6 +11,7 @@ namespace QUALARA.HybridSearch.Tasks
     /// </summary>
     public partial class OrderIndexingTask : ITask
     {
+        private readonly HybridSearchSettings _settings;
         private readonly IIndexingService _indexingService;
 
         public OrderIndexingTask(IIndexingService indexingService, HybridSearchSettings settings)

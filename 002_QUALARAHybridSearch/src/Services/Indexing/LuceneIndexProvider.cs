@@ -14,6 +14,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
 {
     public partial class LuceneIndexProvider : IndexProviderBase
     {
+        private readonly Configuration.HybridSearchSettings _settings;
         private readonly IApplicationContext _appContext;
         private readonly ILogger<LuceneIndexProvider> _logger;
         private readonly LuceneIndexStoreManager _storeManager;

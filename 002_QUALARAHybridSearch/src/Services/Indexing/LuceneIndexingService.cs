@@ -8,6 +8,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
 {
     public partial class LuceneIndexingService : IIndexingService
     {
+        private readonly Configuration.HybridSearchSettings _settings;
         private readonly IIndexScopeManager _scopeManager;
         private readonly IIndexProvider _indexProvider;
         private readonly IIndexBacklogService _backlogService;

@@ -10,6 +10,7 @@ namespace QUALARA.HybridSearch.Services.OutputCache
 {
     internal sealed partial class CacheableRoutes : ICacheableRouteProvider
     {
+        private readonly HybridSearchSettings _settings;
         public CacheableRoutes(HybridSearchSettings settings)
         {
             _settings = settings;

@@ -13,6 +13,7 @@ namespace QUALARA.HybridSearch.Services.OutputCache
     // ============================================================
     public partial class MemoryOutputCacheProvider : IOutputCacheProvider
     {
+        private readonly HybridSearchSettings _settings;
         private readonly ConcurrentDictionary<string, OutputCacheItem> _cache = new(StringComparer.OrdinalIgnoreCase);
         private readonly ConcurrentDictionary<string, HashSet<string>> _tagIndex = new(StringComparer.OrdinalIgnoreCase);
         private readonly ConcurrentDictionary<string, HashSet<string>> _routeIndex = new(StringComparer.OrdinalIgnoreCase);

@@ -25,6 +25,7 @@ namespace QUALARA.HybridSearch.Services.Scope
     /// </summary>
     public partial class OrderIndexCollector : IIndexCollector
     {
+        private readonly HybridSearchSettings _settings;
         private readonly SmartDbContext _db;
         private readonly ILogger<OrderIndexCollector> _logger;
 

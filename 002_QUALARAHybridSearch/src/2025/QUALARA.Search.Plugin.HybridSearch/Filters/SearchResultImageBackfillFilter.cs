@@ -8,6 +8,7 @@ namespace QUALARA.HybridSearch.Filters
 {
     public partial class SearchResultImageBackfillFilter : IAsyncResultFilter
     {
+        private readonly HybridSearchSettings _settings;
         private readonly ProductImageBackfillService _backfill;
         private readonly TrialService _trialService;
 

@@ -23,6 +23,7 @@ namespace QUALARA.HybridSearch.Filters;
 /// </summary>
 public partial class InstantSearchLayoutFilter : IAsyncResultFilter
 {
+    private readonly HybridSearchSettings _settings;
     private readonly SmartDbContext _db;
     private readonly TrialService _trialService;
     private readonly IMediaService _mediaService;

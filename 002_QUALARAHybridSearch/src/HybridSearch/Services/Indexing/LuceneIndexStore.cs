@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using QUALARA.HybridSearch.Configuration;
-using QUALARA.HybridSearch.Search;
 using QUALARA.HybridSearch.Services.Analysis;
 using Lucene.Net.Analysis.Miscellaneous;
 using Lucene.Net.Documents;
@@ -25,6 +24,7 @@ namespace QUALARA.HybridSearch.Services.Indexing;
 /// </summary>
 public partial class LuceneIndexStore : IIndexStore
 {
+    private readonly HybridSearchSettings _settings;
     private const LuceneVersion LUCENE_VERSION = LuceneVersion.LUCENE_48;
     private readonly string _indexPath;
     private readonly string _scope;

@@ -7,7 +7,6 @@ using Smartstore.Web.Controllers;
 
 namespace QUALARA.HybridSearch.Controllers;
 
-[Route("[area]/hybridsearch/{action=index}/{id?}")]
 public partial class HybridSearchAdminController : AdminController
 {
     [HttpGet]
@@ -55,10 +54,10 @@ public partial class HybridSearchAdminController : AdminController
             languages = languages.Select(l => new { id = l.Id, languageCulture = l.LanguageCulture, name = l.Name }).ToArray(),
             settings = new
             {
-                enableVectorSearch = settings.EnableVectorSearch,
-                hybridMenuEnabled = settings.HybridMenuEnabled,
-                hybridMenuShowRelated = settings.HybridMenuShowRelated,
-                hybridMenuRelatedTopN = settings.HybridMenuRelatedTopN,
+                enableVectorSearch = _hybridSettings.EnableVectorSearch,
+                hybridMenuEnabled = _hybridSettings.HybridMenuEnabled,
+                hybridMenuShowRelated = _hybridSettings.HybridMenuShowRelated,
+                hybridMenuRelatedTopN = _hybridSettings.HybridMenuRelatedTopN,
             },
             categoryCentroids = categoryCounts,
             categorySimilarity = similarityCounts,

@@ -79,7 +79,7 @@ namespace QUALARA.HybridSearch.Controllers
             var status = await _licenseService.GetStatusAsync();
             ViewBag.LicenseStatusVm = new LicenseStatusVm
             {
-                StateName = GetLicenseStateName(status.State),
+                StateName = GetLicenseStateLabel(status.State),
                 IsLicensed = status.State == QUALARA.Licensing.LicenseState.Licensed,
                 IsLicensedInGrace = status.State == QUALARA.Licensing.LicenseState.LicensedInGrace,
                 IsLicensedExpired = status.State == QUALARA.Licensing.LicenseState.LicensedExpired,
@@ -105,7 +105,7 @@ namespace QUALARA.HybridSearch.Controllers
                     AutoActivated = heartbeat.AutoActivated,
                     AutoActivationLicenseKey = heartbeat.AutoActivationLicenseKey ?? string.Empty,
                     Error = heartbeat.Error ?? string.Empty,
-                    StateAtCall = GetLicenseStateName(heartbeat.StateAtCall),
+                    StateAtCall = GetLicenseStateLabel(heartbeat.StateAtCall),
                 },
             };
 
@@ -114,6 +114,7 @@ namespace QUALARA.HybridSearch.Controllers
 
         [HttpPost]
         [ValidateAntiForgeryToken]
+        [LoadSetting]
         [Permission(Permissions.Configuration.Setting.Update)]
         public async Task<IActionResult> Configure(
             ConfigurationModel model,

@@ -65,7 +65,7 @@ namespace QUALARA.HybridSearch.Services.HybridMenu
             [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancelToken = default)
         {
             var pager = new FastPager<QualaraHybridMenuRecord>(
-                _db.QualaraHybridMenuRecords.AsNoTracking().Where(x => x.BgPictureId != 0), 1000);
+                _db.QualaraHybridMenuRecords().AsNoTracking().Where(x => x.BgPictureId != 0), 1000);
 
             while ((await pager.ReadNextPageAsync(x => new { x.Id, x.BgPictureId }, x => x.Id, cancelToken)).Out(out var page))
             {

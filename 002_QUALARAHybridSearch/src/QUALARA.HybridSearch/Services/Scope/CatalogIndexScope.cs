@@ -1,6 +1,4 @@
 using QUALARA.HybridSearch.Configuration;
-using QUALARA.HybridSearch.Providers.Search;
-using QUALARA.HybridSearch.Services.Collector;
 using QUALARA.HybridSearch.Tasks;
 using Microsoft.Extensions.Logging;
 using Smartstore.Core.Search;
@@ -11,6 +9,7 @@ namespace QUALARA.HybridSearch.Services.Scope
 {
     public partial class CatalogIndexScope : IIndexScope
     {
+        private readonly HybridSearchSettings _settings;
         private readonly Lazy<CatalogIndexCollector> _collector;
         private readonly GigaSearchService _gigaSearch;
         private readonly ILogger<CatalogSearchProvider> _logger;

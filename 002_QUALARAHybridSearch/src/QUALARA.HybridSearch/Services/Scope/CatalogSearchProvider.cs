@@ -10,6 +10,7 @@ namespace QUALARA.HybridSearch.Services.Scope;
 
 public partial class CatalogSearchProvider : SearchProviderBase
 {
+    private readonly HybridSearchSettings _settings;
     private readonly GigaSearchService _gigaSearch;
     private readonly ILogger<CatalogSearchProvider>? _logger;
     private HashSet<int>? _fullResultProductIds;

@@ -5,7 +5,6 @@ using Smartstore;
 using Smartstore.Core.Data;
 using Smartstore.Core.Search.Indexing;
 using Smartstore.Core.Widgets;
-using Smartstore.Diagnostics;
 
 namespace QUALARA.HybridSearch.Services.Scope
 {
@@ -14,6 +13,7 @@ namespace QUALARA.HybridSearch.Services.Scope
     // ============================================================
     public partial class OrderIndexScope : IIndexScope
     {
+        private readonly HybridSearchSettings _settings;
         private readonly Lazy<OrderIndexCollector> _collector;
         private readonly ILogger<OrderIndexScope> _logger;
 

@@ -10,6 +10,7 @@ namespace QUALARA.HybridSearch.Services.Scope
     // ============================================================
     public partial class OrderSearchProvider : SearchProviderBase
     {
+        private readonly HybridSearchSettings _settings;
         private readonly ILogger _logger;
 
         public OrderSearchProvider(

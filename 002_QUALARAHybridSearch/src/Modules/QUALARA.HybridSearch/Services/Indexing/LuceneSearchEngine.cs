@@ -30,6 +30,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
     /// </summary>
     public partial class LuceneSearchEngine : ISearchEngine
     {
+        private readonly HybridSearchSettings _settings;
         private const LuceneVersion LUCENE_VERSION = LuceneVersion.LUCENE_48;
         private readonly LuceneIndexStore _store;
         private readonly ISearchProvider _searchProvider;

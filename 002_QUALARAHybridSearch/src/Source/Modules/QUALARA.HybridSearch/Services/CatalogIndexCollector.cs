@@ -28,6 +28,7 @@ namespace QUALARA.HybridSearch.Services.Scope
     /// </summary>
     public partial class CatalogIndexCollector : IIndexCollector
     {
+        private readonly HybridSearchSettings _settings;
         private readonly SmartDbContext _db;
         private readonly ICommonServices _services;
         private readonly IGenericAttributeService _genericAttributeService;

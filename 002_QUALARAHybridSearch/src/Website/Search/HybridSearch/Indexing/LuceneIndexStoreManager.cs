@@ -3,10 +3,10 @@ namespace QUALARA.HybridSearch.Services.Indexing;
 using System.Collections.Concurrent;
 using QUALARA.HybridSearch.Configuration;
 using Microsoft.Extensions.Logging;
-using Smartstore.Core.IO;
 
 public partial class LuceneIndexStoreManager
 {
+    private readonly HybridSearchSettings _settings;
     private readonly ConcurrentDictionary<string, LuceneIndexStore> _stores = new();
     private readonly ILogger<LuceneIndexStoreManager> _logger;
 

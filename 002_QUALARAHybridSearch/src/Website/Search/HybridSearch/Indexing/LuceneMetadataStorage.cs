@@ -15,6 +15,7 @@ using Smartstore.Core.Search.Facets;
 /// </summary>
 public partial class LuceneMetadataStorage : IFacetMetadataStorage
 {
+    private readonly HybridSearchSettings _settings;
     private const string CacheKeyPrefix = "hybridsearch:facet:metadata-";
     private readonly LuceneIndexStoreManager _storeManager;
     private readonly ICacheManager _cache;

@@ -20,6 +20,7 @@ namespace QUALARA.HybridSearch.Services.HybridMenu
     /// </summary>
     public sealed partial class QualaraHybridMenuService : IQualaraHybridMenuService
     {
+        private readonly HybridSearchSettings _settings;
         private const string CACHE_PREFIX = "qualara:hybridmenu:";
         private const string CACHE_RECORD = CACHE_PREFIX + "record:{0}:{1}";   // type:id
         private const string CACHE_BATCH = CACHE_PREFIX + "batch:{0}:{1}";     // type:hash(ids)
@@ -64,7 +65,7 @@ namespace QUALARA.HybridSearch.Services.HybridMenu
             return await _cache.GetAsync(key, async o =>
             {
                 o.ExpiresIn(TimeSpan.FromMinutes(30));
-                var row = await _db.QualaraHybridMenuRecords.AsNoTracking()
+                var row = await _db.QualaraHybridMenuRecords().AsNoTracking()
                     .FirstOrDefaultAsync(x => x.EntityId == entityId && x.EntityType == entityType, ct);
                 return row ?? Default(entityId, entityType);
             });
@@ -83,7 +84,7 @@ namespace QUALARA.HybridSearch.Services.HybridMenu
             return await _cache.GetAsync(cacheKey, async o =>
             {
                 o.ExpiresIn(TimeSpan.FromMinutes(30));
-                var rows = (await _db.QualaraHybridMenuRecords.AsNoTracking()
+                var rows = (await _db.QualaraHybridMenuRecords().AsNoTracking()
                     .Where(x => x.EntityType == entityType && distinct.Contains(x.EntityId))
                     .ToListAsync(ct))
                     .ToDictionary(r => r.EntityId);
