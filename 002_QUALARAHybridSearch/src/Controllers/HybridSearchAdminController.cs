@@ -12,6 +12,7 @@ using QUALARA.Licensing;
 using Lucene.Net.Search.Spell;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using Smartstore.Core.Identity;
@@ -20,6 +21,7 @@ using Smartstore.Core.Search;
 using Smartstore.Core.Security;
 using Smartstore.Core.Stores;
 using Smartstore.Data;
+using Smartstore.Web.Controllers;
 using SystemEnv = System.Environment;
 
 namespace QUALARA.HybridSearch.Controllers
