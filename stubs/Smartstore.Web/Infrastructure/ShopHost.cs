@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text.Json;
 using Autofac;
 using Microsoft.AspNetCore.Mvc.ApplicationParts;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Microsoft.AspNetCore.Mvc.ModelBinding.Metadata;
 using Microsoft.AspNetCore.Mvc.Routing;
@@ -12,6 +13,7 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.FileProviders;
 using Smartstore.Core;
 using Smartstore.Core.Catalog.Brands;
+using Smartstore.Core.Catalog.Products;
 using Smartstore.Core.Catalog.Search;
 using Smartstore.Core.Checkout.Orders;
 using Smartstore.Core.Checkout.Shipping;
@@ -55,6 +57,8 @@ namespace Smartstore.Web.Infrastructure
                 IsInstalled = true
             };
             Modules = DiscoverModules();
+            _appContext.ModuleCatalog = new ModuleCatalog(Modules.Select(m => m.SystemName));
+            EngineContext.Current = _appContext;
             _starters = Modules
                 .SelectMany(m => m.Assembly.GetTypes())
                 .Where(t => typeof(StarterBase).IsAssignableFrom(t) && !t.IsAbstract)
@@ -65,6 +69,10 @@ namespace Smartstore.Web.Infrastructure
         }
 
         public IReadOnlyList<ModuleDescriptor> Modules { get; }
+
+        private IEnumerable<Type> ModuleTypes => Modules.SelectMany(m => m.Assembly.GetTypes()).Where(t => t.IsClass && !t.IsAbstract);
+        public List<Type> ConsumerTypes => ModuleTypes.Where(t => typeof(Smartstore.Events.IConsumer).IsAssignableFrom(t)).ToList();
+        public List<Type> HookTypes => ModuleTypes.Where(t => typeof(Smartstore.Data.Hooks.IDbSaveHook).IsAssignableFrom(t)).ToList();
 
         public string ConnectionString => $"Data Source={Path.Combine(_appContext.AppDataDirectory, "Smartstore.db")}";
 
@@ -108,6 +116,7 @@ namespace Smartstore.Web.Infrastructure
             {
                 b.UseSqlite(ConnectionString);
                 b.ReplaceService<IModelCacheKeyFactory, SmartModelCacheKeyFactory>();
+                b.AddInterceptors(new HookInterceptor(sp, this));
                 foreach (var source in sp.GetServices<IDbContextConfigurationSource<SmartDbContext>>())
                     source.Configure(sp, b);
             });
@@ -140,6 +149,20 @@ namespace Smartstore.Web.Infrastructure
             services.AddScoped<IWidgetService, WidgetService>();
             services.AddScoped<ITaskStore, DbTaskStore>();
             services.AddScoped<TaskRunner>();
+            services.AddScoped<Smartstore.Events.IEventPublisher, EventPublisher>();
+            services.AddSingleton<Smartstore.Caching.ICacheManager, Smartstore.Caching.MemoryCacheManager>();
+            services.AddScoped<Smartstore.Core.Search.Indexing.IIndexManager, Smartstore.Core.Search.Indexing.IndexManager>();
+            services.AddScoped<Smartstore.Core.Search.Indexing.IIndexScopeManager, Smartstore.Core.Search.Indexing.IndexScopeManager>();
+            services.AddScoped<Smartstore.Core.OutputCache.IDisplayControl, Smartstore.Core.OutputCache.DisplayControl>();
+            services.AddScoped<IWidgetProvider, DefaultWidgetProvider>();
+            services.AddScoped<Smartstore.Core.Content.Media.IMediaService, Smartstore.Core.Content.Media.MediaService>();
+            services.AddScoped<Smartstore.Core.Catalog.Categories.ICategoryService, Smartstore.Core.Catalog.Categories.CategoryService>();
+            services.AddScoped<Smartstore.Core.Catalog.Search.Modelling.ICatalogSearchQueryAliasMapper, Smartstore.Core.Catalog.Search.Modelling.CatalogSearchQueryAliasMapper>();
+            services.AddScoped<Smartstore.Core.Catalog.Search.Modelling.ICatalogSearchQueryFactory, Smartstore.Core.Catalog.Search.Modelling.CatalogSearchQueryFactory>();
+            services.AddScoped<Smartstore.Core.Catalog.Pricing.IPriceCalculationService, Smartstore.Core.Catalog.Pricing.PriceCalculationService>();
+            services.AddScoped<Smartstore.Core.Common.Services.IGenericAttributeService, Smartstore.Core.Common.Services.GenericAttributeService>();
+            services.AddScoped<IPermissionService, PermissionService>();
+            services.AddScoped<IProductCloner, ProductCloner>();
             services.AddScoped(sp => sp.GetRequiredService<IUrlHelperFactory>().GetUrlHelper(sp.GetRequiredService<IActionContextAccessor>().ActionContext));
 
             // Every settings class resolves to its values for the current store
@@ -165,12 +188,39 @@ namespace Smartstore.Web.Infrastructure
                 }
             }
 
+            // Both modules register the licensing services (same types, own options); each module gets its own.
+            var licensing = new Dictionary<Type, Dictionary<string, ServiceDescriptor>>();
             foreach (var starter in _starters)
             {
+                var before = services.Count;
                 starter.ConfigureServices(services, _appContext);
                 starter.ConfigureMvc(mvc, services, _appContext);
+                var module = Modules.First(m => m.Assembly == starter.GetType().Assembly).SystemName;
+                foreach (var d in services.Skip(before).Where(d => d.ServiceType.Assembly == typeof(QUALARA.Licensing.QualaraLicenseOptions).Assembly && d.ImplementationFactory != null))
+                    (licensing.TryGetValue(d.ServiceType, out var byModule) ? byModule : licensing[d.ServiceType] = new())[module] = d;
+            }
+            foreach (var (type, byModule) in licensing.Where(x => x.Value.Count > 1))
+            {
+                var fallback = services.Last(d => d.ServiceType == type);
+                services.RemoveAll(type);
+                services.AddScoped(type, sp => (byModule.GetValueOrDefault(sp.GetRequiredService<ModuleContext>().SystemName ?? "") ?? fallback).ImplementationFactory(sp));
+            }
+            services.AddScoped<ModuleContext>();
+        }
+
+        /// <summary>The module that the current request (its controller) or task belongs to.</summary>
+        public class ModuleContext(ShopHost host, IHttpContextAccessor http)
+        {
+            private string _systemName;
+
+            public string SystemName
+            {
+                get => _systemName ??= host.ModuleOf(http.HttpContext?.GetEndpoint()?.Metadata.GetMetadata<Microsoft.AspNetCore.Mvc.Controllers.ControllerActionDescriptor>()?.ControllerTypeInfo);
+                set => _systemName = value;
             }
         }
+
+        public string ModuleOf(Type type) => type == null ? null : Modules.FirstOrDefault(m => m.Assembly == type.Assembly)?.SystemName;
 
         public void ConfigureContainer(ContainerBuilder builder)
         {

@@ -13,6 +13,7 @@ namespace Smartstore.Web.Infrastructure
             {
                 var type = Type.GetType(task.Type, throwOnError: true);
                 await using var scope = services.CreateAsyncScope();
+                scope.ServiceProvider.GetRequiredService<ShopHost.ModuleContext>().SystemName = scope.ServiceProvider.GetRequiredService<ShopHost>().ModuleOf(type);
                 var instance = (ITask)scope.ServiceProvider.GetRequiredService(type);
                 await instance.Run(new TaskExecutionContext(taskStore, task, scope.ServiceProvider), cancelToken);
                 task.LastSuccess = true;

@@ -33,12 +33,15 @@ namespace Smartstore.Core.Catalog.Search
         public CatalogSearchQuery(string field, string term, SearchMode mode = SearchMode.Contains, bool escape = false, bool isFuzzySearch = false)
             : base(field.HasValue() ? [field] : null, term, mode, escape, isFuzzySearch) { }
 
-        public CatalogSearchQuery(string[] fields, string term, SearchMode mode = SearchMode.Contains, bool escape = false, bool isFuzzySearch = false)
+        public CatalogSearchQuery(string[] fields, string term, SearchMode mode = SearchMode.Contains, bool escape = false, bool isFuzzySearch = false, bool searchInStoreNames = false, bool searchInUrls = false)
             : base(fields, term, mode, escape, isFuzzySearch) { }
 
         /// <summary>Only products not deleted.</summary>
         public CatalogSearchQuery VisibleOnly()
             => WithFilter(SearchFilter.ByField("deleted", false).Mandatory().ExactMatch().NotAnalyzed());
+
+        /// <summary>Only visible products for the customer roles (the stand-in has no ACL: roles do not narrow it).</summary>
+        public CatalogSearchQuery VisibleOnly(int[] allowedCustomerRoleIds) => VisibleOnly();
 
         /// <summary>Only products whose visibility is <paramref name="visibility"/> or more visible.</summary>
         public CatalogSearchQuery WithVisibility(Smartstore.Core.Catalog.Products.ProductVisibility visibility)

@@ -110,3 +110,19 @@ namespace Smartstore.Threading
         public bool Remove<T>(string name = null) => _states.TryRemove(Key<T>(name), out _);
     }
 }
+
+namespace Smartstore.Utilities
+{
+    public static class Prettifier
+    {
+        /// <summary>Bytes as "12.3 MB".</summary>
+        public static string HumanizeBytes(long bytes)
+        {
+            string[] units = ["B", "KB", "MB", "GB", "TB"];
+            double value = bytes;
+            var i = 0;
+            for (; value >= 1024 && i < units.Length - 1; i++) value /= 1024;
+            return value.ToString(i == 0 ? "0" : "0.#", System.Globalization.CultureInfo.InvariantCulture) + " " + units[i];
+        }
+    }
+}

@@ -35,3 +35,20 @@ namespace Smartstore.Core.Common.Services
         }
     }
 }
+
+namespace Smartstore.Core.Common
+{
+    using Microsoft.Extensions.DependencyInjection;
+
+    /// <summary>The generic attributes of one entity, read from the database on demand.</summary>
+    public class GenericAttributeCollection(int entityId, string keyGroup)
+    {
+        public T Get<T>(string key, int storeId = 0)
+        {
+            using var scope = Smartstore.Engine.EngineContext.Current.Services.CreateScope();
+            var value = scope.ServiceProvider.GetRequiredService<Smartstore.Core.Common.Services.IGenericAttributeService>()
+                .GetAttributeAsync(keyGroup, entityId, key, storeId).GetAwaiter().GetResult();
+            return value == null ? default : value.Convert<T>();
+        }
+    }
+}

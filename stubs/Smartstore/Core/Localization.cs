@@ -96,12 +96,16 @@ namespace Smartstore.Core.Localization
     public interface ILocalizedEntityService
     {
         string GetLocalizedValue(int languageId, int entityId, string localeKeyGroup, string localeKey);
+        Task<string> GetLocalizedValueAsync(int languageId, int entityId, string localeKeyGroup, string localeKey);
         Task ApplyLocalizedValueAsync<T>(T entity, System.Linq.Expressions.Expression<Func<T, string>> keySelector, string value, int languageId) where T : BaseEntity;
         Task<LocalizedPropertyCollection> GetLocalizedPropertyCollectionAsync(string keyGroup, int[] entityIds = null);
     }
 
     public class LocalizedEntityService(SmartDbContext db) : ILocalizedEntityService
     {
+        public Task<string> GetLocalizedValueAsync(int languageId, int entityId, string localeKeyGroup, string localeKey)
+            => Task.FromResult(GetLocalizedValue(languageId, entityId, localeKeyGroup, localeKey));
+
         public string GetLocalizedValue(int languageId, int entityId, string localeKeyGroup, string localeKey)
             => db.LocalizedProperties.AsNoTracking()
                 .Where(x => x.LanguageId == languageId && x.EntityId == entityId && x.LocaleKeyGroup == localeKeyGroup && x.LocaleKey == localeKey)

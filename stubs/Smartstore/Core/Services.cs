@@ -171,6 +171,9 @@ namespace Smartstore.Core.Catalog.Search
         /// <summary>The search engine that produced the result (null for the database search).</summary>
         public Smartstore.Core.Search.ISearchEngine Engine { get; init; }
 
+        /// <summary>The facet groups of the result by key.</summary>
+        public IDictionary<string, Smartstore.Core.Search.Facets.FacetGroup> Facets { get; init; } = new Dictionary<string, Smartstore.Core.Search.Facets.FacetGroup>();
+
         /// <summary>The ids of the products on the page, in hit order.</summary>
         public int[] HitsEntityIds { get; init; } = [];
         public Task<IList<Product>> GetHitsAsync() => _hitsFactory();

@@ -25,6 +25,9 @@ namespace Smartstore.Core.Catalog.Products
 
     public partial class Product
     {
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public Smartstore.Core.Common.GenericAttributeCollection GenericAttributes => new(Id, nameof(Product));
+
         public string Gtin { get; set; }
         public string ManufacturerPartNumber { get; set; }
         public ProductType ProductType { get; set; } = ProductType.SimpleProduct;

@@ -26,6 +26,13 @@ namespace Smartstore.Engine
         IWebHostEnvironment HostEnvironment { get; }
         IServiceProvider Services { get; }
         IFileProvider ContentRootProvider { get; }
+        Smartstore.Engine.Modularity.IModuleCatalog ModuleCatalog { get; }
+    }
+
+    /// <summary>The running application, for code that has no container at hand (entities).</summary>
+    public static class EngineContext
+    {
+        public static IApplicationContext Current { get; set; }
     }
 
     public class ApplicationContext : IApplicationContext
@@ -40,6 +47,7 @@ namespace Smartstore.Engine
         public IWebHostEnvironment HostEnvironment { get; init; }
         public IServiceProvider Services { get; set; }
         public IFileProvider ContentRootProvider => new PhysicalFileProvider(ContentRoot.Root);
+        public Smartstore.Engine.Modularity.IModuleCatalog ModuleCatalog { get; set; }
     }
 }
 
@@ -78,6 +86,16 @@ namespace Smartstore.Engine.Modularity
 {
     using Smartstore.Engine;
     using Smartstore.Http;
+
+    public interface IModuleCatalog
+    {
+        bool HasModule(string systemName);
+    }
+
+    public class ModuleCatalog(IEnumerable<string> systemNames) : IModuleCatalog
+    {
+        public bool HasModule(string systemName) => systemNames.Contains(systemName, StringComparer.OrdinalIgnoreCase);
+    }
 
     public interface IConfigurable
     {

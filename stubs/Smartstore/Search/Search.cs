@@ -273,7 +273,7 @@ namespace Smartstore.Core.Search
             return this as TQuery;
         }
 
-        public TQuery BuildHits(bool build) { ResultFlags = build ? ResultFlags | SearchResultFlags.WithHits : ResultFlags & ~SearchResultFlags.WithHits; return this as TQuery; }
+        public TQuery BuildHits(bool build = true) { ResultFlags = build ? ResultFlags | SearchResultFlags.WithHits : ResultFlags & ~SearchResultFlags.WithHits; return this as TQuery; }
         public TQuery BuildFacetMap(bool build) { ResultFlags = build ? ResultFlags | SearchResultFlags.WithFacets : ResultFlags & ~SearchResultFlags.WithFacets; return this as TQuery; }
         public TQuery OriginatesFrom(string origin) { Origin = origin; return this as TQuery; }
 

@@ -118,6 +118,8 @@ namespace Smartstore.Web.Controllers
 
         public ICommonServices Services => HttpContext.RequestServices.GetRequiredService<ICommonServices>();
 
+        public Microsoft.Extensions.Logging.ILogger Logger { get; set; } = Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
+
         public Localizer T
         {
             get => _t ??= (key, args) =>
@@ -145,6 +147,7 @@ namespace Smartstore.Web.Controllers
 
     public abstract class PublicController : SmartController { }
     public abstract class ManageController : SmartController { }
+    [Microsoft.AspNetCore.Mvc.Area("Admin")]
     public abstract class AdminController : SmartController { }
     public abstract class ModuleController : SmartController { }
 }

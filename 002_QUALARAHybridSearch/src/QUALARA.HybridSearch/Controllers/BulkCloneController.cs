@@ -17,7 +17,7 @@ using Smartstore.Web.Controllers;
 
 namespace QUALARA.HybridSearch.Controllers;
 
-[Route("[area]/hybridsearch/{action}/{id?}")]
+[Route("[area]/hybridsearch/[action]/{id?}")]
 public class BulkCloneController : AdminController
 {
     private static readonly string[] _suffixWords =

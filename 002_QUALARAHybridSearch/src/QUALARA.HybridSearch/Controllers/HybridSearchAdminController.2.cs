@@ -8,6 +8,7 @@ using QUALARA.HybridSearch.Services.Vector;
 using QUALARA.HybridSearch.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Smartstore;
 using Smartstore.Core;
 using Smartstore.Core.Configuration;
