@@ -15,8 +15,10 @@ namespace QUALARA.Tests
         [Fact]
         public async Task Configure_shows_settings_and_licence_state_and_saves_the_form()
         {
+            await using var servers = await StubServers.StartAsync();
             using var shop = new ShopFactory();
             var client = shop.Client();
+            PointAtLicenceServer(shop, servers);
 
             var page = await client.GetStringAsync("/Admin/Translation/Configure");
             Assert.Contains("id=\"license-state\">TrialExpired<", page);
@@ -26,6 +28,7 @@ namespace QUALARA.Tests
             {
                 ["DeepLAuthenticationKey"] = "key-1",
                 ["LimitToLanguageCodes"] = "de",
+                ["LicenseServerUrlOverride"] = servers.Url + "/license",
                 ["HtmlContentIgnoreTags"] = ""
             }));
             Assert.Equal(System.Net.HttpStatusCode.Redirect, post.StatusCode);
@@ -36,6 +39,14 @@ namespace QUALARA.Tests
             Assert.Equal("<br><br>;<br><br><br>", saved.HtmlContentIgnoreTags);
         }
     
+        private static void PointAtLicenceServer(ShopFactory shop, StubServers servers) => shop.Run(async sp =>
+        {
+            var settings = await sp.GetRequiredService<ISettingFactory>().LoadSettingsAsync<TranslationSettings>();
+            settings.LicenseServerUrlOverride = servers.Url + "/license";
+            settings.DeepLAuthenticationKey = "k";
+            return await sp.GetRequiredService<ISettingFactory>().SaveSettingsAsync(settings);
+        });
+
         private static FormUrlEncodedContent Form(params (string, string)[] fields)
             => new(fields.Select(x => new KeyValuePair<string, string>(x.Item1, x.Item2)));
 
@@ -45,7 +56,7 @@ namespace QUALARA.Tests
             await using var servers = await StubServers.StartAsync();
             using var shop = new ShopFactory();
             var client = shop.Client();
-            await client.PostAsync("/Admin/Translation/Configure", Form(("LicenseServerUrlOverride", servers.Url + "/license"), ("DeepLAuthenticationKey", "k")));
+            PointAtLicenceServer(shop, servers);
 
             var activate = await (await client.PostAsync("/Admin/Translation/ActivateLicense", Form(("licenseKey", "ABC-123")))).Content.ReadAsStringAsync();
             Assert.Contains("\"success\":false", activate);
@@ -68,9 +79,10 @@ namespace QUALARA.Tests
         [Fact]
         public async Task Uninstall_removes_settings_resources_and_tasks()
         {
+            await using var servers = await StubServers.StartAsync();
             using var shop = new ShopFactory();
             var client = shop.Client();
-            await client.GetAsync("/");
+            PointAtLicenceServer(shop, servers);
 
             await client.PostAsync("/Admin/Module/Uninstall?systemName=QUALARA.TranslationService", null);
 
