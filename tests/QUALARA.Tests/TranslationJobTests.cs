@@ -36,6 +36,7 @@ namespace QUALARA.Tests
                 db.Products.Add(new Product { Name = "Wireless keyboard", FullDescription = "<p>Quiet <b>keys</b></p>", ShortDescription = "<p><br></p>" });
                 var attribute = new ProductAttribute { Name = "Color" };
                 db.ProductAttributes.Add(attribute);
+                db.Menus.Add(new Smartstore.Core.Content.Menus.MenuEntity { SystemName = "Main", Title = "Main menu" });
                 await db.SaveChangesAsync();
                 var set = new ProductAttributeOptionsSet { Name = "Colors", ProductAttributeId = attribute.Id };
                 db.ProductAttributeOptionsSets.Add(set);
@@ -81,6 +82,7 @@ namespace QUALARA.Tests
 
             Assert.Equal("[DE] Wireless keyboard", German("Product", "Name"));
             Assert.Equal("<p>[DE] Quiet <b>[DE] keys</b></p>", German("Product", "FullDescription"));
+            Assert.Equal("[DE] Main menu", German("MenuRecord", "Title"));
             Assert.Null(GermanResource("Common.Save"));
 
             var usage = await PostAsync("GetDeepLAccountInfo");

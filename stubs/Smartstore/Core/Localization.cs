@@ -163,10 +163,26 @@ namespace Smartstore.Core.Localization
             [typeof(Catalog.Attributes.SpecificationAttributeOption)] = ["Name"],
             [typeof(Checkout.Attributes.CheckoutAttribute)] = ["Name", "TextPrompt"],
             [typeof(Checkout.Attributes.CheckoutAttributeValue)] = ["Name"],
+            [typeof(Catalog.Attributes.ProductVariantAttributeValue)] = ["Name", "Alias"],
+            [typeof(Content.Menus.MenuEntity)] = ["Title"],
             [typeof(Content.Menus.MenuItemEntity)] = ["Title", "ShortDescription"],
+            [typeof(Content.Media.MediaFile)] = ["Alt", "Title"],
+            [typeof(Messaging.MessageTemplate)] = ["Subject", "Body", "BccEmailAddresses"],
             [typeof(Common.Country)] = ["Name"],
+            [typeof(Common.StateProvince)] = ["Name"],
+            [typeof(Common.Currency)] = ["Name"],
             [typeof(Common.DeliveryTime)] = ["Name"],
             [typeof(Common.QuantityUnit)] = ["Name", "NamePlural", "Description"],
+            [typeof(Common.MeasureWeight)] = ["Name"],
+            [typeof(Common.MeasureDimension)] = ["Name"],
+            [typeof(Checkout.Shipping.ShippingMethod)] = ["Name", "Description"],
+        };
+
+        // Smartstore names the menu key groups after their tables
+        private static readonly Dictionary<Type, string> _keyGroups = new()
+        {
+            [typeof(Content.Menus.MenuEntity)] = "MenuRecord",
+            [typeof(Content.Menus.MenuItemEntity)] = "MenuItemRecord",
         };
 
         private readonly Dictionary<Type, LocalizedEntityDescriptor> _descriptors = _map.ToDictionary(
@@ -174,7 +190,7 @@ namespace Smartstore.Core.Localization
             x => new LocalizedEntityDescriptor
             {
                 EntityType = x.Key,
-                KeyGroup = x.Key.Name,
+                KeyGroup = _keyGroups.GetValueOrDefault(x.Key, x.Key.Name),
                 Properties = x.Value.Select(p => x.Key.GetProperty(p)).ToList()
             });
 
