@@ -4,16 +4,27 @@ INSERT INTO Category (Id, Name, Description, ParentId, Published, Deleted, Displ
   (2, 'Notebooks', 'Light and fast notebooks', 1, 1, 0, 2);
 INSERT INTO Manufacturer (Id, Name, Description, MetaTitle, Published, Deleted, DisplayOrder) VALUES
   (1, 'Contoso', 'Contoso makes computers', 'Contoso computers', 1, 0, 1);
-INSERT INTO Product (Id, Name, ShortDescription, FullDescription, Sku, Price, Published, Deleted, DisplayOrder, CreatedOnUtc, UpdatedOnUtc) VALUES
-  (1, 'Wireless keyboard', 'A quiet keyboard', '<p>Quiet <i>wireless</i> keyboard</p>', 'KB-1', 49.90, 1, 0, 1, '2026-01-01 00:00:00', '2026-01-01 00:00:00'),
-  (2, 'Gaming notebook', 'Fast notebook', '<p>16 GB RAM</p>', 'NB-1', 1299.00, 1, 0, 2, '2026-01-01 00:00:00', '2026-01-01 00:00:00');
-INSERT INTO ProductCategory (Id, ProductId, CategoryId, DisplayOrder) VALUES (1, 1, 1, 1), (2, 2, 2, 1);
+INSERT INTO Product (Id, Name, ShortDescription, FullDescription, Sku, Price, Published, Deleted, DisplayOrder, CreatedOnUtc, UpdatedOnUtc,
+    ProductType, ParentGroupedProductId, Visibility, Condition, StockQuantity, ManageInventoryMethod, ShowOnHomePage, ApprovedRatingSum,
+    ApprovedTotalReviews, IsShippingEnabled, IsFreeShipping, IsTaxExempt, IsEsd, HasDiscountsApplied, IsDownload, IsRecurring, LimitedToStores, SubjectToAcl) VALUES
+  (1, 'Wireless keyboard', 'A quiet keyboard', '<p>Quiet <i>wireless</i> keyboard</p>', 'KB-1', 49.90, 1, 0, 1, '2026-01-01 00:00:00', '2026-01-01 00:00:00', 5, 0, 0, 0, 10, 0, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0),
+  (2, 'Gaming notebook', 'Fast notebook', '<p>16 GB RAM</p>', 'NB-1', 1299.00, 1, 0, 2, '2026-01-01 00:00:00', '2026-01-01 00:00:00', 5, 0, 0, 0, 3, 0, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0);
+INSERT INTO ProductCategory (Id, ProductId, CategoryId, DisplayOrder, IsFeaturedProduct) VALUES (1, 1, 1, 1, 0), (2, 2, 2, 1, 0);
 INSERT INTO Topic (Id, SystemName, Title, Body, IsPublished) VALUES (1, 'AboutUs', 'About us', '<p>We sell computers.</p>', 1);
-INSERT INTO ProductAttribute (Id, Name, Description, DisplayOrder) VALUES (1, 'Color', 'The color', 1);
+INSERT INTO ProductAttribute (Id, Name, Description, DisplayOrder, AllowFiltering, FacetSorting, FacetTemplateHint) VALUES (1, 'Color', 'The color', 1, 1, 0, 0);
 INSERT INTO ProductAttributeOptionsSet (Id, Name, ProductAttributeId) VALUES (1, 'Basic colors', 1);
 INSERT INTO ProductAttributeOption (Id, ProductAttributeOptionsSetId, Name, DisplayOrder) VALUES (1, 1, 'Red', 1), (2, 1, 'Blue', 2);
 INSERT INTO LocaleStringResource (LanguageId, ResourceName, ResourceValue, IsFromPlugin, IsTouched) VALUES
   (1, 'Common.Save', 'Save', 0, 0), (1, 'Common.Cancel', 'Cancel', 0, 0);
+INSERT INTO Address (Id, FirstName, LastName, Email, City, ZipPostalCode, Address1, CreatedOnUtc) VALUES
+  (1, 'Erika', 'Mustermann', 'erika@example.com', 'Berlin', '10115', 'Hauptstr. 1', '2026-02-01 10:00:00');
+INSERT INTO "Order" (Id, OrderNumber, OrderGuid, StoreId, CustomerId, BillingAddressId, OrderStatusId, PaymentStatusId, ShippingStatusId, CustomerCurrencyCode, OrderTotal, Deleted, CreatedOnUtc, UpdatedOnUtc) VALUES
+  (1, '1001', '6f1c7a52-0000-4000-8000-000000000001', 1, 1, 1, 10, 10, 20, 'EUR', 49.90, 0, '2026-02-01 10:00:00', '2026-02-01 10:00:00');
+INSERT INTO OrderItem (Id, OrderItemGuid, OrderId, ProductId, Sku, Quantity, UnitPriceInclTax, PriceInclTax) VALUES
+  (1, '6f1c7a52-0000-4000-8000-000000000101', 1, 1, 'KB-1', 1, 49.90, 49.90);
 -- Point the modules at the outside-server stand-ins (dotnet run --project stubs/Servers -- --urls http://127.0.0.1:5100)
 UPDATE Setting SET Value = 'http://127.0.0.1:5100/deepl' WHERE Name = 'TranslationSettings.DeepLServerUrl';
 UPDATE Setting SET Value = 'http://127.0.0.1:5100/license' WHERE Name = 'TranslationSettings.LicenseServerUrlOverride';
+UPDATE Setting SET Value = 'http://127.0.0.1:5100/license' WHERE Name = 'HybridSearchSettings.LicenseServerUrlOverride';
+UPDATE Setting SET Value = 'http://127.0.0.1:5100/qdrant' WHERE Name = 'HybridSearchSettings.QdrantUrl';
+UPDATE Setting SET Value = 'http://127.0.0.1:5100/embed' WHERE Name = 'HybridSearchSettings.RemoteEmbeddingEndpoint';
