@@ -57,7 +57,7 @@ namespace QUALARA.Tests
             {
                 var db = sp.GetRequiredService<SmartDbContext>();
                 return Task.FromResult((
-                    db.DataProvider.HasTable("HybridSearch_IndexBacklog") && db.DataProvider.HasTable("QualaraHybridMenu"),
+                    db.DataProvider.HasColumn("HybridSearch_IndexBacklog", "Id") && db.DataProvider.HasColumn("QualaraHybridMenu", "Id"),
                     db.LocaleStringResources.Count(x => x.ResourceName.StartsWith("Plugins.QUALARA.HybridSearch.")),
                     db.TaskDescriptors.Count(x => x.Type.StartsWith("QUALARA.HybridSearch.Tasks."))));
             });

@@ -21,9 +21,6 @@ namespace Smartstore
         public static string FormatInvariant(this string format, params object[] args)
             => args == null || args.Length == 0 ? format : string.Format(CultureInfo.InvariantCulture, format, args);
         public static string NullEmpty(this string value) => string.IsNullOrEmpty(value) ? null : value;
-        public static string EmptyNull(this string value) => (value ?? string.Empty).Trim();
-        public static string Truncate(this string value, int maxLength, string end = "")
-            => value == null || value.Length <= maxLength ? value : value[..Math.Max(0, maxLength - end.Length)] + end;
         public static bool EqualsNoCase(this string value, string other) => string.Equals(value, other, StringComparison.OrdinalIgnoreCase);
     }
 
@@ -79,7 +76,6 @@ namespace Microsoft.Extensions.Logging
     /// <summary>Smartstore's logging shortcuts.</summary>
     public static class SmartstoreLoggingExtensions
     {
-        public static void Debug(this ILogger l, string msg, params object[] args) => l.LogDebug(msg, args);
         public static void Info(this ILogger l, string msg, params object[] args) => l.LogInformation(msg, args);
         public static void Warn(this ILogger l, string msg, params object[] args) => l.LogWarning(msg, args);
         public static void Warn(this ILogger l, Exception ex, string msg, params object[] args) => l.LogWarning(ex, msg, args);
@@ -95,7 +91,6 @@ namespace Smartstore.Threading
     {
         T Get<T>(string name = null);
         void Create<T>(T state, string name = null, bool neverExpires = false, CancellationTokenSource cancelTokenSource = default);
-        bool Remove<T>(string name = null);
     }
 
     /// <summary>Process-wide state of long running tasks (progress), keyed by type and name.</summary>
@@ -107,7 +102,6 @@ namespace Smartstore.Threading
         public T Get<T>(string name = null) => _states.TryGetValue(Key<T>(name), out var v) ? (T)v : default;
         public void Create<T>(T state, string name = null, bool neverExpires = false, CancellationTokenSource cancelTokenSource = default)
             => _states[Key<T>(name)] = state;
-        public bool Remove<T>(string name = null) => _states.TryRemove(Key<T>(name), out _);
     }
 }
 

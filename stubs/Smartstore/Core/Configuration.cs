@@ -23,7 +23,6 @@ namespace Smartstore.Core.Configuration
 
     public interface ISettingService
     {
-        Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0, bool doFallback = false);
         Task ApplySettingAsync<T>(string key, T value, int storeId = 0);
         Task<bool> SettingExistsAsync(string key, int storeId = 0);
         Task<int> RemoveSettingsAsync(string keyPrefix);
@@ -58,15 +57,6 @@ namespace Smartstore.Core.Configuration
 
     public class SettingService(SmartDbContext db) : ISettingService
     {
-        public async Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0, bool doFallback = false)
-        {
-            var k = key.ToLowerInvariant();
-            var row = await db.Settings.AsNoTracking().FirstOrDefaultAsync(x => x.Name.ToLower() == k && x.StoreId == storeId);
-            if (row == null && doFallback && storeId > 0)
-                row = await db.Settings.AsNoTracking().FirstOrDefaultAsync(x => x.Name.ToLower() == k && x.StoreId == 0);
-            return row == null ? defaultValue : (T)SettingConvert.FromStorage(row.Value, typeof(T));
-        }
-
         public async Task ApplySettingAsync<T>(string key, T value, int storeId = 0)
         {
             var k = key.ToLowerInvariant();

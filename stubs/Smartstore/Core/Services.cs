@@ -19,7 +19,6 @@ namespace Smartstore.Core
         Customer CurrentCustomer { get; }
         Language WorkingLanguage { get; }
         Smartstore.Core.Common.Currency WorkingCurrency { get; }
-        Task<Language> GetWorkingLanguageAsync();
     }
 
     public class WorkContext(SmartDbContext db, ILanguageService languageService) : IWorkContext
@@ -29,7 +28,6 @@ namespace Smartstore.Core
         public Language WorkingLanguage => _language ??= db.Languages.AsNoTracking().FirstOrDefault(x => x.Id == languageService.GetMasterLanguageId());
         public Smartstore.Core.Common.Currency WorkingCurrency => _currency ??= db.Currencies.AsNoTracking().OrderBy(x => x.DisplayOrder).FirstOrDefault(x => x.Published);
         private Smartstore.Core.Common.Currency _currency;
-        public Task<Language> GetWorkingLanguageAsync() => Task.FromResult(WorkingLanguage);
     }
 
     public interface ICommonServices

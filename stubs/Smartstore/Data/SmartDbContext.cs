@@ -30,15 +30,6 @@ namespace Smartstore.Data
         private readonly DbContext _context;
         public DataProvider(DbContext context) => _context = context;
 
-        public bool HasTable(string tableName)
-        {
-            using var cmd = _context.Database.GetDbConnection().CreateCommand();
-            cmd.CommandText = "SELECT count(*) FROM sqlite_master WHERE type='table' AND name=$t";
-            var p = cmd.CreateParameter(); p.ParameterName = "$t"; p.Value = tableName; cmd.Parameters.Add(p);
-            if (cmd.Connection.State != System.Data.ConnectionState.Open) cmd.Connection.Open();
-            return Convert.ToInt64(cmd.ExecuteScalar()) > 0;
-        }
-
         public bool HasColumn(string tableName, string columnName)
         {
             using var cmd = _context.Database.GetDbConnection().CreateCommand();

@@ -134,8 +134,6 @@ namespace Smartstore.Web.Controllers
 
         protected virtual void NotifySuccess(string message, bool durable = true) => Notify("success", message);
         protected virtual void NotifyError(string message, bool durable = true) => Notify("error", message);
-        protected virtual void NotifyWarning(string message, bool durable = true) => Notify("warning", message);
-        protected virtual void NotifyInfo(string message, bool durable = true) => Notify("info", message);
 
         private void Notify(string type, string message)
         {
@@ -146,7 +144,6 @@ namespace Smartstore.Web.Controllers
     }
 
     public abstract class PublicController : SmartController { }
-    public abstract class ManageController : SmartController { }
     [Microsoft.AspNetCore.Mvc.Area("Admin")]
     public abstract class AdminController : SmartController { }
     public abstract class ModuleController : SmartController { }
