@@ -84,6 +84,9 @@ namespace QUALARA.Tests
             Assert.Equal("<p>[DE] Quiet <b>[DE] keys</b></p>", German("Product", "FullDescription"));
             Assert.Equal("[DE] Main menu", German("MenuRecord", "Title"));
             Assert.Null(GermanResource("Common.Save"));
+            var progress = await PostAsync("Progress");
+            Assert.Contains("\"progressMessage\":\"Translation started.\"", progress);
+            Assert.Matches("\\d+ of \\d+ content values processed", progress);
 
             var usage = await PostAsync("GetDeepLAccountInfo");
             Assert.Contains("\"success\":true", usage);

@@ -17,7 +17,7 @@ namespace Smartstore.Web.Infrastructure
                 foreach (var method in type.GetMethods(BindingFlags.Public | BindingFlags.Instance)
                     .Where(m => (m.Name == "HandleEventAsync" || m.Name == "HandleEvent") && m.GetParameters().FirstOrDefault()?.ParameterType.IsAssignableFrom(typeof(T)) == true))
                 {
-                    var consumer = ActivatorUtilities.CreateInstance(services, type);
+                    var consumer = host.InjectProperties(ActivatorUtilities.CreateInstance(services, type));
                     var args = method.GetParameters().Select((p, i) => i == 0 ? message
                         : p.ParameterType == typeof(CancellationToken) ? cancelToken
                         : services.GetService(p.ParameterType)).ToArray();
@@ -61,7 +61,7 @@ namespace Smartstore.Web.Infrastructure
                 {
                     var matching = entries.Where(e => HookedType(hookType).IsAssignableFrom(e.EntityType)).ToList();
                     if (matching.Count == 0) continue;
-                    var hook = (IDbSaveHook)ActivatorUtilities.CreateInstance(scope.ServiceProvider, hookType);
+                    var hook = host.InjectProperties((IDbSaveHook)ActivatorUtilities.CreateInstance(scope.ServiceProvider, hookType));
                     foreach (var e in matching) await hook.OnBeforeSaveAsync(e, cancellationToken);
                     await hook.OnBeforeSaveCompletedAsync(matching, cancellationToken);
                     pending.Add((hook, matching));

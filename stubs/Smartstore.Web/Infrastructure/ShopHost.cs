@@ -206,6 +206,7 @@ namespace Smartstore.Web.Infrastructure
                 services.AddScoped(type, sp => (byModule.GetValueOrDefault(sp.GetRequiredService<ModuleContext>().SystemName ?? "") ?? fallback).ImplementationFactory(sp));
             }
             services.AddScoped<ModuleContext>();
+            mvc.AddControllersAsServices();
         }
 
         /// <summary>The module that the current request (its controller) or task belongs to.</summary>
@@ -224,8 +225,31 @@ namespace Smartstore.Web.Infrastructure
 
         public void ConfigureContainer(ContainerBuilder builder)
         {
+            // As Smartstore does: components with a public Localizer T / ILogger Logger get them on activation.
+            builder.ComponentRegistryBuilder.Registered += (_, e) =>
+            {
+                if (InjectableProperties(e.ComponentRegistration.Activator.LimitType).Length > 0)
+                    e.ComponentRegistration.PipelineBuilding += (_, pipeline) => pipeline.Use(Autofac.Core.Resolving.Pipeline.PipelinePhase.Activation,
+                        Autofac.Core.Resolving.Pipeline.MiddlewareInsertionMode.EndOfPhase, (ctx, next) => { next(ctx); if (ctx.NewInstanceActivated) InjectProperties(ctx.Instance); });
+            };
             foreach (var starter in _starters)
                 starter.ConfigureContainer(builder, _appContext);
+        }
+
+        private static PropertyInfo[] InjectableProperties(Type type) => type.GetProperties()
+            .Where(p => p.CanWrite && (p.Name == "T" && p.PropertyType == typeof(Localizer) || p.Name == "Logger" && p.PropertyType == typeof(ILogger))).ToArray();
+
+        public T InjectProperties<T>(T instance)
+        {
+            foreach (var p in InjectableProperties(instance.GetType()))
+                p.SetValue(instance, p.Name == "Logger" ? _appContext.Services.GetRequiredService<ILoggerFactory>().CreateLogger(instance.GetType()) : (Localizer)((key, args) =>
+                {
+                    using var scope = _appContext.Services.CreateScope();
+                    var sp = scope.ServiceProvider;
+                    var value = sp.GetRequiredService<ILocalizationService>().GetResource(key, sp.GetRequiredService<IWorkContext>().WorkingLanguage.Id);
+                    return new LocalizedString(key, args?.Length > 0 ? string.Format(value, args) : value);
+                }));
+            return instance;
         }
 
         public Task InstallAsync(IServiceProvider services)

@@ -61,7 +61,7 @@ namespace Smartstore.Web.Infrastructure
 
         public static IModule CreateModule(IServiceProvider services, ModuleDescriptor module)
         {
-            var instance = (IModule)ActivatorUtilities.CreateInstance(services, module.ModuleType);
+            var instance = services.GetRequiredService<ShopHost>().InjectProperties((IModule)ActivatorUtilities.CreateInstance(services, module.ModuleType));
             instance.Descriptor = module;
             if (instance is ModuleBase mb) mb.Services = services;
             return instance;
