@@ -28,3 +28,9 @@ UPDATE Setting SET Value = 'http://127.0.0.1:5100/license' WHERE Name = 'Transla
 UPDATE Setting SET Value = 'http://127.0.0.1:5100/license' WHERE Name = 'HybridSearchSettings.LicenseServerUrlOverride';
 UPDATE Setting SET Value = 'http://127.0.0.1:5100/qdrant' WHERE Name = 'HybridSearchSettings.QdrantUrl';
 UPDATE Setting SET Value = 'http://127.0.0.1:5100/embed' WHERE Name = 'HybridSearchSettings.RemoteEmbeddingEndpoint';
+-- hybrid menu: the storefront's Main menu (the category tree and a link), a subcategory and a second manufacturer
+INSERT INTO MenuRecord (Id, SystemName, Title, Published) VALUES (100, 'Main', 'Main menu', 1);
+INSERT INTO MenuItemRecord (Id, MenuId, ParentItemId, ProviderName, Model, Title, Published, DisplayOrder) VALUES
+  (100, 100, 0, 'catalog', NULL, 'Catalog', 1, 1), (101, 100, 0, 'url', '/Home/Index', 'Start', 1, 2);
+INSERT INTO Category (Id, Name, Description, ParentId, Published, Deleted, DisplayOrder) VALUES (100, 'Gaming notebooks', 'For games', 2, 1, 0, 1);
+INSERT INTO Manufacturer (Id, Name, Description, MetaTitle, Published, Deleted, DisplayOrder) VALUES (100, 'Adatum', 'Adatum notebooks', 'Adatum', 1, 0, 2);

@@ -267,8 +267,16 @@ namespace QUALARA.HybridSearch.Controllers
         public async Task<IActionResult> DiagnoseKiMenu(
             [FromServices] HybridSearchSettings settings,
             [FromServices] ILanguageService languageService,
+            [FromServices] IQualaraHybridMenuService hybridMenuService,
+            [FromServices] Smartstore.Core.IWorkContext workContext,
+            [FromServices] IStoreContext storeContext,
             int? testCategoryId = null)
         {
+            // What the menu service picks for the test category (its record and rotator products).
+            var record = testCategoryId > 0 ? await hybridMenuService.ResolveAsync(testCategoryId.Value, "Category") : null;
+            var picked = record == null ? Array.Empty<Smartstore.Core.Catalog.Products.Product>()
+                : await hybridMenuService.GetRotatorProductsAsync(record, testCategoryId.Value, storeContext.CurrentStore.Id, workContext.WorkingLanguage.Id);
+
             var diag = new
             {
                 settings = new
@@ -277,6 +285,9 @@ namespace QUALARA.HybridSearch.Controllers
                 },
                 cooccurrenceTableStatus = "check via SQL: SELECT COUNT(*) FROM <prefix>Qualara_ClickCooccurrence",
                 inferenceTestCategoryId = testCategoryId,
+                teaserType = record?.TeaserType.ToString(),
+                teaserRotatorItemSelectType = record?.TeaserRotatorItemSelectType.ToString(),
+                pickedProductIds = picked.Select(p => p.Id).ToArray(),
             };
 
             return Json(diag);

@@ -39,7 +39,8 @@ namespace Smartstore.Web.Infrastructure
     /// <summary>Runs the hooks whose entity type matches each saved entry.</summary>
     public class HookInterceptor(IServiceProvider root, ShopHost host) : SaveChangesInterceptor
     {
-        private readonly AsyncLocal<List<(IDbSaveHook, List<IHookedEntity>)>> _pending = new();
+        // Per context: an AsyncLocal set inside SavingChangesAsync would not flow back to SavedChangesAsync.
+        private readonly System.Runtime.CompilerServices.ConditionalWeakTable<DbContext, List<(IDbSaveHook, List<IHookedEntity>)>> _pending = new();
 
         private static Type HookedType(Type hook)
         {
@@ -67,15 +68,15 @@ namespace Smartstore.Web.Infrastructure
                     pending.Add((hook, matching));
                 }
             }
-            _pending.Value = pending;
+            _pending.AddOrUpdate(eventData.Context, pending);
             return result;
         }
 
         public override async ValueTask<int> SavedChangesAsync(SaveChangesCompletedEventData eventData, int result, CancellationToken cancellationToken = default)
         {
-            var pending = _pending.Value ?? new();
-            _pending.Value = null;
-            foreach (var (hook, entries) in pending)
+            _pending.TryGetValue(eventData.Context, out var pending);
+            _pending.Remove(eventData.Context);
+            foreach (var (hook, entries) in pending ?? new())
             {
                 foreach (var e in entries) await hook.OnAfterSaveAsync(e, cancellationToken);
                 await hook.OnAfterSaveCompletedAsync(entries, cancellationToken);

@@ -187,6 +187,7 @@ namespace Smartstore.Web.Infrastructure
                         mvc.PartManager.ApplicationParts.Add(part);
                 }
             }
+            mvc.AddModuleParts(Modules);
 
             // Both modules register the licensing services (same types, own options); each module gets its own.
             var licensing = new Dictionary<Type, Dictionary<string, ServiceDescriptor>>();

@@ -193,6 +193,16 @@ namespace Smartstore.Core.Catalog.Search
                 var term = searchQuery.Term.ToLower();
                 q = q.Where(x => x.Name.ToLower().Contains(term) || (x.Sku != null && x.Sku.ToLower().Contains(term)));
             }
+            // Category filters (WithCategoryIds): products mapped to one of the categories, featured there or not (or either)
+            foreach (var filter in searchQuery.Filters)
+            {
+                var parts = filter is Smartstore.Core.Search.CombinedSearchFilter combined ? combined.Filters.OfType<Smartstore.Core.Search.SearchFilter>().ToList() : [filter as Smartstore.Core.Search.SearchFilter];
+                var name = parts.FirstOrDefault()?.FieldName;
+                if (name is not ("categoryid" or "featuredcategoryid" or "notfeaturedcategoryid")) continue;
+                var ids = parts.Select(x => Convert.ToInt32(x.Term)).ToList();
+                bool? featured = name == "categoryid" ? null : name == "featuredcategoryid";
+                q = q.Where(x => db.ProductCategories.Any(pc => pc.ProductId == x.Id && ids.Contains(pc.CategoryId) && (featured == null || pc.IsFeaturedProduct == featured)));
+            }
             var count = await q.CountAsync();
             var page = q.OrderBy(x => x.DisplayOrder).ThenBy(x => x.Id).Skip(searchQuery.Skip).Take(searchQuery.Take);
             return new CatalogSearchResult(searchQuery, count, async () => await page.ToListAsync());

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Html;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.AspNetCore.Mvc.ViewComponents;
+using Microsoft.EntityFrameworkCore;
 using Smartstore.Collections;
 using Smartstore.Core.Catalog.Search;
 using Smartstore.Core.Common;
@@ -127,14 +128,44 @@ namespace Smartstore.Web.Components
 {
     using Smartstore.Web.Models.Cms;
 
-    /// <summary>Renders a menu (by system name) with a template ("Main", "Dropdown" …).</summary>
-    public class MenuViewComponent(IMenuStorage menuStorage) : ViewComponent
+    /// <summary>
+    /// Renders a menu (by system name) with a template ("Main", "Dropdown" …): the menu's published items, a "catalog"
+    /// item expanded to the category tree. Publishes <see cref="MenuBuiltEvent"/> after building and
+    /// <see cref="Rendering.Events.ViewComponentResultExecutingEvent"/> before its view result runs.
+    /// </summary>
+    public class MenuViewComponent(Smartstore.Core.Data.SmartDbContext db, Smartstore.Events.IEventPublisher eventPublisher) : ViewComponent
     {
-        public Task<IViewComponentResult> InvokeAsync(string name, string template = null)
+        public async Task<IViewComponentResult> InvokeAsync(string name, string template = null)
         {
             var root = new TreeNode<MenuItem>(new MenuItem { Id = name, Text = name });
+            var menu = await db.Menus.AsNoTracking().FirstOrDefaultAsync(x => x.SystemName == name && x.Published);
+            var items = menu == null ? new() : await db.MenuItems.AsNoTracking().Where(x => x.MenuId == menu.Id && x.Published).OrderBy(x => x.DisplayOrder).ToListAsync();
+            var categories = await db.Categories.AsNoTracking().Where(x => x.Published && !x.Deleted).OrderBy(x => x.DisplayOrder).ToListAsync();
+
+            void AddCategories(TreeNode<MenuItem> node, int parentId)
+            {
+                foreach (var c in categories.Where(x => (x.ParentId ?? 0) == parentId && x.Id != parentId))
+                    AddCategories(node.Append(new MenuItem { Id = "category-" + c.Id, EntityId = c.Id, EntityName = "Category", Text = c.Name, ControllerName = "Catalog", ActionName = "Category", RouteValues = new() { ["categoryId"] = c.Id } }), c.Id);
+            }
+
+            void AddItems(TreeNode<MenuItem> node, int parentItemId)
+            {
+                foreach (var item in items.Where(x => x.ParentItemId == parentItemId))
+                {
+                    if (item.ProviderName == "catalog")
+                        AddCategories(node, 0);
+                    else
+                        AddItems(node.Append(new MenuItem { Id = "menuitem-" + item.Id, EntityId = item.Id, EntityName = "MenuItem", Text = item.Title, Url = item.Model }), item.Id);
+                }
+            }
+
+            AddItems(root, 0);
+            await eventPublisher.PublishAsync(new MenuBuiltEvent(name, root));
+
             var model = new MenuModel { Name = name, Template = template ?? name, Root = root };
-            return Task.FromResult<IViewComponentResult>(View(template ?? name, model));
+            var executing = new Rendering.Events.ViewComponentResultExecutingEvent(ViewComponentContext, View(template ?? name, model));
+            await eventPublisher.PublishAsync(executing);
+            return executing.Result;
         }
     }
 }
