@@ -274,4 +274,36 @@ namespace QUALARA.Tests
             Assert.DoesNotContain("tastatur", await f.Client.GetStringAsync(Admin + "ProductEditTab?productId=" + f.P[1]));
         }
     }
+
+    /// <summary>Without a licence (TrialExpired) the storefront keeps the default Main menu, without the brand entry.</summary>
+    public class HybridMenuLicenceTests
+    {
+        [Fact]
+        public async Task Without_a_licence_the_default_main_menu_stays()
+        {
+            await using var servers = await StubServers.StartAsync();
+            using var shop = new ShopFactory();
+            shop.Run(async sp =>
+            {
+                var factory = sp.GetRequiredService<ISettingFactory>();
+                var settings = await factory.LoadSettingsAsync<HybridSearchSettings>();
+                (settings.LicenseServerUrlOverride, settings.HybridMenuEnabled, settings.HybridMenuDisplayBrandMenu) = (servers.Url + "/license", true, true);
+                await factory.SaveSettingsAsync(settings);
+                var db = sp.GetRequiredService<SmartDbContext>();
+                var menu = new MenuEntity { SystemName = "Main", Title = "Main menu" };
+                db.Menus.Add(menu);
+                db.Manufacturers.Add(new Manufacturer { Name = "Zeta" });
+                db.Categories.Add(new Category { Name = "Computers" });
+                await db.SaveChangesAsync();
+                db.MenuItems.Add(new MenuItemEntity { MenuId = menu.Id, ProviderName = "catalog" });
+                return await db.SaveChangesAsync();
+            });
+
+            var home = await shop.Client().GetStringAsync("/");
+            Assert.Contains("id=\"main-menu\"", home);
+            Assert.Contains(">Computers</a>", home);
+            Assert.DoesNotContain("hybridmenu", home);
+            Assert.DoesNotContain("Zeta", home);
+        }
+    }
 }
