@@ -28,3 +28,16 @@ UPDATE Setting SET Value = 'http://127.0.0.1:5100/license' WHERE Name = 'Transla
 UPDATE Setting SET Value = 'http://127.0.0.1:5100/license' WHERE Name = 'HybridSearchSettings.LicenseServerUrlOverride';
 UPDATE Setting SET Value = 'http://127.0.0.1:5100/qdrant' WHERE Name = 'HybridSearchSettings.QdrantUrl';
 UPDATE Setting SET Value = 'http://127.0.0.1:5100/embed' WHERE Name = 'HybridSearchSettings.RemoteEmbeddingEndpoint';
+-- Vector search and category similarity: categories outside the Computers branch, a third product, the keyboard's
+-- German name (a vector in German), slug and picture (the instant results' url and pic)
+INSERT INTO Category (Id, Name, Description, ParentId, Published, Deleted, DisplayOrder) VALUES
+  (100, 'Keyboards', 'Keyboards and keypads', 0, 1, 0, 3), (101, 'Office furniture', 'Chairs and desks', 0, 1, 0, 4);
+INSERT INTO Product (Id, Name, ShortDescription, FullDescription, Sku, Price, Published, Deleted, DisplayOrder, CreatedOnUtc, UpdatedOnUtc,
+    ProductType, ParentGroupedProductId, Visibility, Condition, StockQuantity, ManageInventoryMethod, ShowOnHomePage, ApprovedRatingSum,
+    ApprovedTotalReviews, IsShippingEnabled, IsFreeShipping, IsTaxExempt, IsEsd, HasDiscountsApplied, IsDownload, IsRecurring, LimitedToStores, SubjectToAcl) VALUES
+  (100, 'Office chair', 'Ergonomic chair for the desk', '<p>Adjustable height</p>', 'CH-1', 199.00, 1, 0, 3, '2026-01-01 00:00:00', '2026-01-01 00:00:00', 5, 0, 0, 0, 5, 0, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0);
+INSERT INTO ProductCategory (Id, ProductId, CategoryId, DisplayOrder, IsFeaturedProduct) VALUES (100, 1, 100, 2, 0), (101, 100, 101, 1, 0);
+INSERT INTO LocalizedProperty (EntityId, LanguageId, LocaleKeyGroup, LocaleKey, LocaleValue) VALUES (1, 2, 'Product', 'Name', 'Kabellose Tastatur');
+INSERT INTO UrlRecord (Id, EntityId, EntityName, Slug, IsActive, LanguageId) VALUES (100, 1, 'Product', 'wireless-keyboard', 1, 0);
+INSERT INTO MediaFile (Id, Name, MimeType) VALUES (100, 'keyboard.jpg', 'image/jpeg');
+UPDATE Product SET MainPictureId = 100 WHERE Id = 1;

@@ -89,7 +89,7 @@ namespace QUALARA.HybridSearch.Controllers
 
                 var topN = Math.Min(_settings.VectorSearchTopN, _settings.InstantSearchMaxKiHits > 0 ? _settings.InstantSearchMaxKiHits : 8);
                 var results = await _vectorStore.SearchAsync(
-                    queryVector, topN, _settings.CosineSimilarityThreshold, excludeIds: excludeIds, storeId, default);
+                    queryVector, topN, _settings.CosineSimilarityThreshold, excludeIds: excludeIds, _workContext.WorkingLanguage.Id, default);
                 var searchMs = sw.ElapsedMilliseconds - embedMs;
 
                 // Fetch product info + primary picture:

@@ -272,6 +272,9 @@ namespace QUALARA.HybridSearch.Controllers
                     Microsoft.ML.OnnxRuntime.NamedOnnxValue.CreateFromTensor("input_ids", inputTensor),
                     Microsoft.ML.OnnxRuntime.NamedOnnxValue.CreateFromTensor("attention_mask", maskTensor)
                 };
+                if (session.InputMetadata.ContainsKey("token_type_ids"))
+                    inputs.Add(Microsoft.ML.OnnxRuntime.NamedOnnxValue.CreateFromTensor("token_type_ids",
+                        new Microsoft.ML.OnnxRuntime.Tensors.DenseTensor<long>(new long[inputIds.Length], new[] { 1, inputIds.Length })));
 
                 using (session.Run(inputs)) { /* discard warmup */ }
 

@@ -1725,7 +1725,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
 
                 sw.Stop();
 
-                _vectorProductScores = vectorResults.ToDictionary(r => r.ProductId, r => (double)r.Score);
+                _vectorProductScores = vectorResults.GroupBy(r => r.ProductId).ToDictionary(g => g.Key, g => g.Max(r => (double)r.Score));
                 _vectorProductIds = new HashSet<int>(_vectorProductScores.Keys);
 
                 if (_settings.EnableDebugLogging || _settings.LogPerformance)
