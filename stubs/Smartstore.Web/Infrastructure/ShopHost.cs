@@ -137,7 +137,8 @@ namespace Smartstore.Web.Infrastructure
             services.AddScoped<IWorkContext, WorkContext>();
             services.AddScoped<IStoreContext, StoreContext>();
             services.AddScoped<IUrlService, UrlService>();
-            services.AddScoped<ICatalogSearchService, LinqCatalogSearchService>();
+            services.AddScoped<LinqCatalogSearchService>();
+            services.AddScoped<ICatalogSearchService, CatalogSearchService>();
             services.AddScoped<ICookieConsentManager, CookieConsentManager>();
             services.AddScoped<IDeliveryTimeService, DeliveryTimeService>();
             services.AddScoped<IMeasureService, MeasureService>();
@@ -246,6 +247,8 @@ namespace Smartstore.Web.Infrastructure
                 });
             }
             app.UseRouting();
+            app.MapControllerRoute("Search", "search", new { controller = "Search", action = "Search" });
+            app.MapControllerRoute("InstantSearch", "instantsearch", new { controller = "Search", action = "InstantSearch" });
             app.MapControllerRoute("areas", "{area:exists}/{controller=Home}/{action=Index}/{id?}");
             app.MapControllerRoute("default", "{controller=Home}/{action=Index}/{id?}");
         }

@@ -159,6 +159,8 @@ namespace Smartstore.Core.Catalog.Search.Modelling
                 .WithLanguage(_services.WorkContext.WorkingLanguage)
                 .WithCurrency(_services.WorkContext.WorkingCurrency)
                 .BuildFacetMap(origin != "Search/InstantSearch");
+            if (origin != "Search/InstantSearch")
+                query.CheckSpelling(_searchSettings.SpellCheckerMaxSuggestions, _searchSettings.SpellCheckerMinQueryLength, _searchSettings.SpellCheckerMaxHitCount);
 
             var pageSize = int.TryParse(q["s"], out var s) && s > 0 ? s : (origin == "Search/InstantSearch" ? _searchSettings.InstantSearchNumberOfProducts : _catalogSettings.DefaultProductListPageSize);
             var pageIndex = int.TryParse(q["i"], out var i) && i > 1 ? i - 1 : 0;

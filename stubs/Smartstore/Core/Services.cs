@@ -174,12 +174,53 @@ namespace Smartstore.Core.Catalog.Search
 
         /// <summary>The ids of the products on the page, in hit order.</summary>
         public int[] HitsEntityIds { get; init; } = [];
+
+        /// <summary>Spelling suggestions of the search engine for the term.</summary>
+        public string[] SpellCheckerSuggestions { get; init; } = [];
         public Task<IList<Product>> GetHitsAsync() => _hitsFactory();
     }
 
     public interface ICatalogSearchService
     {
         Task<CatalogSearchResult> SearchAsync(CatalogSearchQuery searchQuery, bool direct = false);
+    }
+
+    /// <summary>
+    /// The shop's catalog search: the engine of the active index provider of the "Catalog" scope when its index exists,
+    /// else the database search.
+    /// </summary>
+    public class CatalogSearchService(Smartstore.Core.Search.Indexing.IIndexManager indexManager, LinqCatalogSearchService linqSearch, SmartDbContext db) : ICatalogSearchService
+    {
+        public async Task<CatalogSearchResult> SearchAsync(CatalogSearchQuery searchQuery, bool direct = false)
+        {
+            var provider = direct ? null : indexManager.GetIndexProvider("Catalog");
+            var store = provider?.GetIndexStore("Catalog");
+            if (store == null || !store.Exists)
+                return await linqSearch.SearchAsync(searchQuery);
+
+            var engine = provider.GetSearchEngine(store, searchQuery);
+            var flags = searchQuery.ResultFlags;
+            var count = 0;
+            int[] ids = [];
+            if (flags.HasFlag(Smartstore.Core.Search.SearchResultFlags.WithHits) && searchQuery.Take > 0)
+            {
+                count = await engine.CountAsync();
+                ids = (await engine.SearchAsync()).Select(x => x.EntityId).ToArray();
+            }
+
+            return new CatalogSearchResult(searchQuery, count, async () =>
+            {
+                var products = await db.Products.AsNoTracking().Where(x => ids.Contains(x.Id)).ToDictionaryAsync(x => x.Id);
+                return ids.Where(products.ContainsKey).Select(x => products[x]).ToList();
+            })
+            {
+                Engine = engine,
+                HitsEntityIds = ids,
+                Facets = flags.HasFlag(Smartstore.Core.Search.SearchResultFlags.WithFacets) && searchQuery.FacetDescriptors.Count > 0
+                    ? await engine.GetFacetMapAsync() : new Dictionary<string, Smartstore.Core.Search.Facets.FacetGroup>(),
+                SpellCheckerSuggestions = flags.HasFlag(Smartstore.Core.Search.SearchResultFlags.WithSuggestions) ? await engine.CheckSpellingAsync() ?? [] : []
+            };
+        }
     }
 
     /// <summary>Database search (LINQ): published products whose name or SKU contains the term.</summary>

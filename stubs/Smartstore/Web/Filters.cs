@@ -21,8 +21,14 @@ namespace Smartstore.Web.Controllers
             return View(model);
         }
 
+        [AcceptVerbs("GET", "POST")]
         public async Task<IActionResult> InstantSearch()
         {
+            var settings = HttpContext.RequestServices.GetRequiredService<Smartstore.Core.Search.SearchSettings>();
+            var term = Request.Query["q"].ToString().Trim();
+            if (!settings.InstantSearchEnabled || term.Length < settings.InstantSearchTermMinLength)
+                return Content(string.Empty);
+
             var model = await CreateModelAsync();
             return PartialView(model);
         }
