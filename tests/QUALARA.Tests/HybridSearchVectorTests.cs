@@ -1,17 +1,22 @@
 using System.Net;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using QUALARA.HybridSearch.Configuration;
 using QUALARA.HybridSearch.Services.Embedding;
 using QUALARA.HybridSearch.Services.HybridMenu;
+using QUALARA.HybridSearch.Services.Indexing;
 using QUALARA.HybridSearch.Services.Vector;
 using QUALARA.Licensing;
 using Smartstore.Core.Catalog.Categories;
 using Smartstore.Core.Catalog.Products;
+using Smartstore.Core.Catalog.Search;
 using Smartstore.Core.Configuration;
 using Smartstore.Core.Content.Media;
 using Smartstore.Core.Data;
 using Smartstore.Core.Localization;
+using Smartstore.Core.Search.Facets;
+using Smartstore.Core.Search.Indexing;
 using Smartstore.Core.Seo;
 using Xunit;
 
@@ -150,6 +155,53 @@ namespace QUALARA.Tests
         }
 
         [Fact]
+        public async Task Catalog_search_ors_the_vector_hits_into_the_lucene_results()
+        {
+            await fx.RunEmbeddingTaskAsync();
+            Assert.Contains("\"success\":true", await fx.Client.GetStringAsync(Admin + "RebuildIndex"));
+            // No product has these words; the office chair is the one close enough in meaning (threshold 0.5).
+            var page = await fx.Client.GetStringAsync("/search?q=seat+for+typing+work");
+            Assert.Contains("1 products found", page);
+            Assert.Contains("data-id=\"3\"", page);
+
+            var factory = fx.Service<ISettingFactory>();
+            var settings = factory.LoadSettings<HybridSearchSettings>();
+            settings.EnableVectorSearch = false;
+            await factory.SaveSettingsAsync(settings);
+            Assert.Contains("0 products found", await fx.Client.GetStringAsync("/search?q=seat+for+typing+work"));
+            settings.EnableVectorSearch = true;
+            await factory.SaveSettingsAsync(settings);
+
+            // A store that answers one product twice (two languages) still adds it.
+            var ids = fx.Shop.Run(async sp =>
+            {
+                var store = (LuceneIndexStore)sp.GetRequiredService<IIndexManager>().GetIndexProvider("Catalog").GetIndexStore("Catalog");
+                var query = new CatalogSearchQuery(["name", "shortdescription", "sku"], "seat for typing work").WithCurrency("EUR").Slice(0, 20);
+                var engine = new LuceneSearchEngine(store, query, sp.GetRequiredService<HybridSearchSettings>(),
+                    sp.GetRequiredService<IIndexScopeManager>().GetIndexScope("Catalog").GetSearchProvider(), sp.GetRequiredService<IFacetMetadataStorage>(),
+                    NullLogger.Instance, null, sp.GetRequiredService<IEmbeddingService>(), new TwoLanguageStore());
+                return (await engine.SearchAsync()).Select(x => x.EntityId).ToArray();
+            });
+            Assert.Equal([3], ids);
+        }
+
+        private sealed class TwoLanguageStore : IVectorStore
+        {
+            public string ProviderName => "two languages";
+            public Task<IList<VectorSearchResult>> SearchAsync(float[] q, int topN, double threshold, HashSet<int> exclude, int? languageId = null, CancellationToken ct = default)
+                => Task.FromResult<IList<VectorSearchResult>>([new(3, 0.6, "Office chair", 199), new(3, 0.7, "Buerostuhl", 199)]);
+            public Task<bool> IsAvailableAsync(CancellationToken ct = default) => Task.FromResult(true);
+            public Task EnsureCollectionAsync(CancellationToken ct = default) => Task.CompletedTask;
+            public Task UpsertBatchAsync(IList<VectorPoint> points, CancellationToken ct = default) => Task.CompletedTask;
+            public Task DeleteByProductIdsAsync(IList<int> productIds, CancellationToken ct = default) => Task.CompletedTask;
+            public Task<IDictionary<int, float[]>> GetVectorsAsync(IReadOnlyCollection<int> ids, int languageId, CancellationToken ct = default)
+                => Task.FromResult<IDictionary<int, float[]>>(new Dictionary<int, float[]>());
+            public Task<long> GetPointCountAsync(CancellationToken ct = default) => Task.FromResult(2L);
+            public Task DeleteCollectionAsync(CancellationToken ct = default) => Task.CompletedTask;
+            public Task FlushAsync(CancellationToken ct = default) => Task.CompletedTask;
+        }
+
+        [Fact]
         public async Task Admin_vector_actions_delete_rebuild_update_and_report()
         {
             Assert.True((await fx.JsonAsync("POST " + Admin + "DeleteVectorCollection")).GetProperty("success").GetBoolean());
@@ -210,6 +262,7 @@ namespace QUALARA.Tests
         {
             var texts = Enumerable.Range(0, 40).Select(i => $"wireless keyboard number {i}").ToList();   // more than one model batch (32)
             var onnx = fx.Service<OnnxEmbeddingService>();
+            Assert.Same(onnx, fx.Service<IEmbeddingService>());   // EmbeddingProvider "onnx", the default
             var batch = await onnx.GenerateBatchEmbeddingsAsync(texts);
             Assert.Equal(40, batch.Length);
             foreach (var i in new[] { 0, 39 })
