@@ -143,7 +143,7 @@ namespace QUALARA.Tests
             var products = (await fx.JsonAsync("POST vectorsearch/instantresults", ("q", "quiet keyboard"))).GetProperty("products");
             var first = products[0];
             Assert.Equal(1, first.GetProperty("id").GetInt32());
-            Assert.True(first.GetProperty("score").GetDouble() > 0.5);
+            Assert.InRange(first.GetProperty("score").GetDouble(), 0.5, 1);
             Assert.Contains("49.90", first.GetProperty("displayPrice").GetString());
             Assert.Equal("/wireless-keyboard", first.GetProperty("url").GetString());
             Assert.StartsWith("/media/1/keyboard.jpg", first.GetProperty("pic").GetString());
@@ -172,7 +172,7 @@ namespace QUALARA.Tests
             settings.EnableVectorSearch = true;
             await factory.SaveSettingsAsync(settings);
 
-            // A store that answers one product twice (two languages) still adds it.
+            // A store that answers a product twice still adds it.
             var ids = fx.Shop.Run(async sp =>
             {
                 var store = (LuceneIndexStore)sp.GetRequiredService<IIndexManager>().GetIndexProvider("Catalog").GetIndexStore("Catalog");
@@ -185,20 +185,11 @@ namespace QUALARA.Tests
             Assert.Equal([3], ids);
         }
 
-        private sealed class TwoLanguageStore : IVectorStore
+        /// <summary>Answers one product twice, in two languages; the rest is the Qdrant store's (not called here).</summary>
+        private sealed class TwoLanguageStore() : QdrantVectorStore(null, NullLogger<QdrantVectorStore>.Instance, null), IVectorStore
         {
-            public string ProviderName => "two languages";
-            public Task<IList<VectorSearchResult>> SearchAsync(float[] q, int topN, double threshold, HashSet<int> exclude, int? languageId = null, CancellationToken ct = default)
+            public new Task<IList<VectorSearchResult>> SearchAsync(float[] q, int topN, double threshold, HashSet<int> exclude, int? languageId = null, CancellationToken ct = default)
                 => Task.FromResult<IList<VectorSearchResult>>([new(3, 0.6, "Office chair", 199), new(3, 0.7, "Buerostuhl", 199)]);
-            public Task<bool> IsAvailableAsync(CancellationToken ct = default) => Task.FromResult(true);
-            public Task EnsureCollectionAsync(CancellationToken ct = default) => Task.CompletedTask;
-            public Task UpsertBatchAsync(IList<VectorPoint> points, CancellationToken ct = default) => Task.CompletedTask;
-            public Task DeleteByProductIdsAsync(IList<int> productIds, CancellationToken ct = default) => Task.CompletedTask;
-            public Task<IDictionary<int, float[]>> GetVectorsAsync(IReadOnlyCollection<int> ids, int languageId, CancellationToken ct = default)
-                => Task.FromResult<IDictionary<int, float[]>>(new Dictionary<int, float[]>());
-            public Task<long> GetPointCountAsync(CancellationToken ct = default) => Task.FromResult(2L);
-            public Task DeleteCollectionAsync(CancellationToken ct = default) => Task.CompletedTask;
-            public Task FlushAsync(CancellationToken ct = default) => Task.CompletedTask;
         }
 
         [Fact]
