@@ -34,3 +34,16 @@ INSERT INTO MenuItemRecord (Id, MenuId, ParentItemId, ProviderName, Model, Title
   (100, 100, 0, 'catalog', NULL, 'Catalog', 1, 1), (101, 100, 0, 'url', '/Home/Index', 'Start', 1, 2);
 INSERT INTO Category (Id, Name, Description, ParentId, Published, Deleted, DisplayOrder) VALUES (100, 'Gaming notebooks', 'For games', 2, 1, 0, 1);
 INSERT INTO Manufacturer (Id, Name, Description, MetaTitle, Published, Deleted, DisplayOrder) VALUES (100, 'Adatum', 'Adatum notebooks', 'Adatum', 1, 0, 2);
+-- Vector search and category similarity: categories outside the Computers branch, a third product, the keyboard's
+-- German name (a vector in German), slug and picture (the instant results' url and pic)
+INSERT INTO Category (Id, Name, Description, ParentId, Published, Deleted, DisplayOrder) VALUES
+  (110, 'Keyboards', 'Keyboards and keypads', 0, 1, 0, 3), (111, 'Office furniture', 'Chairs and desks', 0, 1, 0, 4);
+INSERT INTO Product (Id, Name, ShortDescription, FullDescription, Sku, Price, Published, Deleted, DisplayOrder, CreatedOnUtc, UpdatedOnUtc,
+    ProductType, ParentGroupedProductId, Visibility, Condition, StockQuantity, ManageInventoryMethod, ShowOnHomePage, ApprovedRatingSum,
+    ApprovedTotalReviews, IsShippingEnabled, IsFreeShipping, IsTaxExempt, IsEsd, HasDiscountsApplied, IsDownload, IsRecurring, LimitedToStores, SubjectToAcl) VALUES
+  (100, 'Office chair', 'Ergonomic chair for the desk', '<p>Adjustable height</p>', 'CH-1', 199.00, 1, 0, 3, '2026-01-01 00:00:00', '2026-01-01 00:00:00', 5, 0, 0, 0, 5, 0, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0);
+INSERT INTO ProductCategory (Id, ProductId, CategoryId, DisplayOrder, IsFeaturedProduct) VALUES (110, 1, 110, 2, 0), (111, 100, 111, 1, 0);
+INSERT INTO LocalizedProperty (EntityId, LanguageId, LocaleKeyGroup, LocaleKey, LocaleValue) VALUES (1, 2, 'Product', 'Name', 'Kabellose Tastatur');
+INSERT INTO UrlRecord (Id, EntityId, EntityName, Slug, IsActive, LanguageId) VALUES (100, 1, 'Product', 'wireless-keyboard', 1, 0);
+INSERT INTO MediaFile (Id, Name, MimeType) VALUES (100, 'keyboard.jpg', 'image/jpeg');
+UPDATE Product SET MainPictureId = 100 WHERE Id = 1;
