@@ -28,3 +28,24 @@ UPDATE Setting SET Value = 'http://127.0.0.1:5100/license' WHERE Name = 'Transla
 UPDATE Setting SET Value = 'http://127.0.0.1:5100/license' WHERE Name = 'HybridSearchSettings.LicenseServerUrlOverride';
 UPDATE Setting SET Value = 'http://127.0.0.1:5100/qdrant' WHERE Name = 'HybridSearchSettings.QdrantUrl';
 UPDATE Setting SET Value = 'http://127.0.0.1:5100/embed' WHERE Name = 'HybridSearchSettings.RemoteEmbeddingEndpoint';
+-- Orders, customers and addresses (HybridSearch order index and admin order search)
+INSERT INTO Country (Id, Name, TwoLetterIsoCode, Published, DisplayOrder) VALUES (100, 'Germany', 'DE', 1, 1), (101, 'Austria', 'AT', 1, 2);
+INSERT INTO Customer (Id, CustomerGuid, Username, Email, FirstName, LastName, Active, Deleted, CustomerNumber, Company, IsSystemAccount, CreatedOnUtc) VALUES
+  (100, '6f1c7a52-0000-4000-8000-000000000200', 'mbecker', 'max.becker@example.com', 'Max', 'Becker', 1, 0, 'C-100', 'Becker GmbH', 0, '2026-03-01 09:00:00'),
+  (101, '6f1c7a52-0000-4000-8000-000000000201', 'aschmidt', 'anna.schmidt@example.net', 'Anna', 'Schmidt', 1, 0, 'C-101', NULL, 0, '2026-03-02 09:00:00');
+INSERT INTO Address (Id, FirstName, LastName, Email, Company, City, ZipPostalCode, Address1, PhoneNumber, CountryId, CustomerId, CreatedOnUtc) VALUES
+  (100, 'Max', 'Becker', 'max.becker@example.com', 'Becker GmbH', 'München', '80331', 'Lindenweg 5', '+49 89 123456', 100, 100, '2026-03-01 09:00:00'),
+  (101, 'Max', 'Becker', 'max.becker@example.com', NULL, 'Hamburg', '20095', 'Hafenstr. 9', NULL, 100, 100, '2026-03-01 09:05:00'),
+  (102, 'Anna', 'Schmidt', 'anna.schmidt@example.net', NULL, 'Wien', '1010', 'Ringstr. 12', '+43 1 987654', 101, 101, '2026-03-02 09:00:00');
+UPDATE Customer SET BillingAddressId = 100 WHERE Id = 100;
+UPDATE Customer SET BillingAddressId = 102 WHERE Id = 101;
+INSERT INTO "Order" (Id, OrderNumber, OrderGuid, StoreId, CustomerId, BillingAddressId, ShippingAddressId, OrderStatusId, PaymentStatusId, ShippingStatusId,
+    PaymentMethodSystemName, PurchaseOrderNumber, CustomerCurrencyCode, OrderTotal, Deleted, CreatedOnUtc, UpdatedOnUtc) VALUES
+  (100, '2001', '6f1c7a52-0000-4000-8000-000000000300', 1, 100, 100, 101, 20, 30, 30, 'Payments.Invoice', 'PO-7781', 'EUR', 1398.80, 0, '2026-03-03 10:00:00', '2026-03-03 10:00:00'),
+  (101, '2002', '6f1c7a52-0000-4000-8000-000000000301', 1, 101, 102, NULL, 10, 10, 20, 'Payments.PayPal', NULL, 'EUR', 49.90, 0, '2026-03-04 11:00:00', '2026-03-04 11:00:00'),
+  (102, '2003', '6f1c7a52-0000-4000-8000-000000000302', 1, 100, 100, NULL, 30, 30, 40, 'Payments.Invoice', NULL, 'EUR', 1299.00, 0, '2026-03-05 12:00:00', '2026-03-05 12:00:00');
+INSERT INTO OrderItem (Id, OrderItemGuid, OrderId, ProductId, Sku, Quantity, UnitPriceInclTax, PriceInclTax) VALUES
+  (100, '6f1c7a52-0000-4000-8000-000000000400', 100, 2, 'NB-1', 1, 1299.00, 1299.00),
+  (101, '6f1c7a52-0000-4000-8000-000000000401', 100, 1, 'KB-1', 2, 49.90, 99.80),
+  (102, '6f1c7a52-0000-4000-8000-000000000402', 101, 1, 'KB-1', 1, 49.90, 49.90),
+  (103, '6f1c7a52-0000-4000-8000-000000000403', 102, 2, 'NB-1', 1, 1299.00, 1299.00);

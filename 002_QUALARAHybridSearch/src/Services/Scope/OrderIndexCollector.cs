@@ -129,7 +129,7 @@ namespace QUALARA.HybridSearch.Services.Scope
 
             if (!string.IsNullOrWhiteSpace(order.PaymentMethodSystemName))
             {
-                doc.Add(new IndexField("paymentmethod", order.PaymentMethodSystemName).Analyze());
+                doc.Add(new IndexField("paymentmethod", order.PaymentMethodSystemName).Analyze().Store());
             }
 
             // ---- Customer fields (denormalized for fast keyword search) ----
@@ -201,9 +201,9 @@ namespace QUALARA.HybridSearch.Services.Scope
                     .Select(oi => oi.Sku));
 
                 if (!string.IsNullOrWhiteSpace(productNames))
-                    doc.Add(new IndexField("productnames", productNames).Analyze());
+                    doc.Add(new IndexField("productnames", productNames).Analyze().Store());
                 if (!string.IsNullOrWhiteSpace(skus))
-                    doc.Add(new IndexField("productskus", skus).Analyze());
+                    doc.Add(new IndexField("productskus", skus).Analyze().Store());
 
                 // Serialize order items as delimited text for keyword display
                 var itemsJson = string.Join(";;", order.OrderItems
@@ -216,7 +216,7 @@ namespace QUALARA.HybridSearch.Services.Scope
             // ---- Custom order attribute / PO number ----
             if (!string.IsNullOrWhiteSpace(order.PurchaseOrderNumber))
             {
-                doc.Add(new IndexField("ponumber", order.PurchaseOrderNumber).Analyze());
+                doc.Add(new IndexField("ponumber", order.PurchaseOrderNumber).Analyze().Store());
             }
 
             return doc;
@@ -287,7 +287,7 @@ namespace QUALARA.HybridSearch.Services.Scope
 
             var customerAddrs = await _db.Customers.AsNoTracking()
                 .Where(c => !c.Deleted && !c.IsSystemAccount)
-                .SelectMany(c => c.Addresses.Select(a => new { CustomerId = c.Id, AddressId = a.Id }))
+                .SelectMany(c => c.Addresses, (c, a) => new { CustomerId = c.Id, AddressId = a.Id })
                 .ToListAsync(cancelToken);
             foreach (var ca in customerAddrs)
                 addressCustomerMap.TryAdd(ca.AddressId, ("customer", ca.CustomerId));

@@ -1076,6 +1076,17 @@ namespace QUALARA.HybridSearch.Services.Indexing
                 }
             }
 
+            // Scopes other than Catalog (e.g. Order) search the query's own fields for its term
+            var termScope = _store.IndexInfo?.Scope;
+            if (termScope != null && termScope != "Catalog" && Query.Fields?.Length > 0 && !string.IsNullOrWhiteSpace(Query.Term))
+            {
+                var fieldFilters = Query.Fields.Select(f => SearchFilter.ByField(f, Query.Term.Trim(), Query.Mode)).ToList();
+                var fieldsQuery = BuildTextQueryFromCombined(SearchFilter.Combined(
+                    fieldFilters.Select(f => (ISearchFilter)f.Weighted(_searchProvider?.GetBoost(f) ?? f.Boost)).ToArray()));
+                if (fieldsQuery != null)
+                    textQueries.Insert(0, fieldsQuery);
+            }
+
             Lucene.Net.Search.Query queryObj = null;
             var hasTextQuery = textQueries.Count > 0;
 
