@@ -82,7 +82,7 @@ namespace QUALARA.HybridSearch.Services
             }
             else
             {
-              query.WithFilter(SearchFilter.Combined($"attr_group_{grp.Key}", filters));
+              query.WithFilter(SearchFilter.Combined($"attr_group_{grp.Key}", filters).Mandatory());
             }
           }
         }
@@ -135,7 +135,7 @@ namespace QUALARA.HybridSearch.Services
             }
             else
             {
-              query.WithFilter(SearchFilter.Combined($"vari_group_{grp.Key}", filters));
+              query.WithFilter(SearchFilter.Combined($"vari_group_{grp.Key}", filters).Mandatory());
             }
           }
         }

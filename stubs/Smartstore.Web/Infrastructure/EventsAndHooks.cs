@@ -39,7 +39,8 @@ namespace Smartstore.Web.Infrastructure
     /// <summary>Runs the hooks whose entity type matches each saved entry.</summary>
     public class HookInterceptor(IServiceProvider root, ShopHost host) : SaveChangesInterceptor
     {
-        private readonly AsyncLocal<List<(IDbSaveHook, List<IHookedEntity>)>> _pending = new();
+        // Per context: an AsyncLocal set in SavingChangesAsync would not flow back to the caller and reach SavedChangesAsync.
+        private readonly System.Runtime.CompilerServices.ConditionalWeakTable<DbContext, List<(IDbSaveHook, List<IHookedEntity>)>> _pending = new();
 
         private static Type HookedType(Type hook)
         {
@@ -67,14 +68,14 @@ namespace Smartstore.Web.Infrastructure
                     pending.Add((hook, matching));
                 }
             }
-            _pending.Value = pending;
+            _pending.AddOrUpdate(eventData.Context, pending);
             return result;
         }
 
         public override async ValueTask<int> SavedChangesAsync(SaveChangesCompletedEventData eventData, int result, CancellationToken cancellationToken = default)
         {
-            var pending = _pending.Value ?? new();
-            _pending.Value = null;
+            var pending = _pending.TryGetValue(eventData.Context, out var p) ? p : new();
+            _pending.Remove(eventData.Context);
             foreach (var (hook, entries) in pending)
             {
                 foreach (var e in entries) await hook.OnAfterSaveAsync(e, cancellationToken);

@@ -13,6 +13,8 @@ namespace QUALARA.HybridSearch.Services.Indexing
         private readonly IIndexProvider _indexProvider;
         private readonly IIndexBacklogService _backlogService;
         private readonly ILogger<LuceneIndexingService> _logger;
+        private readonly Smartstore.Core.Search.Facets.IFacetMetadataStorage _metadataStorage;
+        private readonly GigaSearchService _gigaSearch;
         private static int _progressPercent;
         private static string _progressMessage;
         private static bool _isRunning;
@@ -25,8 +27,12 @@ namespace QUALARA.HybridSearch.Services.Indexing
             IIndexProvider indexProvider,
             IIndexBacklogService backlogService,
             Configuration.HybridSearchSettings settings,
-            ILogger<LuceneIndexingService> logger)
+            ILogger<LuceneIndexingService> logger,
+            Smartstore.Core.Search.Facets.IFacetMetadataStorage metadataStorage,
+            GigaSearchService gigaSearch)
         {
+            _metadataStorage = metadataStorage;
+            _gigaSearch = gigaSearch;
             _scopeManager = scopeManager;
             _indexProvider = indexProvider;
             _backlogService = backlogService;
@@ -43,7 +49,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
                 return;
             }
 
-            var info = scopeInstance.GetIndexInfo();
+            var info = await GetIndexInfoAsync(scope);
             var indexStore = _indexProvider.GetIndexStore(scope);
             var collector = scopeInstance.GetCollector();
             var forceClear = command == "rebuild";
@@ -88,6 +94,16 @@ namespace QUALARA.HybridSearch.Services.Indexing
                 using (indexStore.AcquireWriter(writerContext))
                 {
                     await ProcessSegmenterAsync(indexStore, collectorResult.Segmenter, cancelToken);
+
+                    // Entities deleted since the last run are in the backlog only (the collector skips them).
+                    var deleted = (await _backlogService.GetBacklogAsync(scope, cancelToken: cancelToken))
+                        .Where(x => x.OperationType == IndexOperationType.Delete)
+                        .Select(x => (IIndexDocument)new IndexDocument(x.EntityId, info.DocumentType))
+                        .ToList();
+                    if (deleted.Count > 0)
+                    {
+                        indexStore.DeleteDocuments(deleted);
+                    }
 
                     // Process extra index units
                     _logger.LogWarning("HybridSearch INDEX: Processing {Count} extra units.", collectorResult.ExtraIndexUnits.Count);
@@ -134,6 +150,11 @@ namespace QUALARA.HybridSearch.Services.Indexing
                 info.Fields = indexStore.GetAllFields();
                 info.Status = IndexingStatus.Idle;
                 info.Error = null;
+                await SaveIndexInfoAsync(info);
+
+                // Cached facet metadata and lookups belong to the old index.
+                (_metadataStorage as LuceneMetadataStorage)?.ClearCache(scope);
+                _gigaSearch.ClearCache();
 
                 _logger.LogInformation(
                     "HybridSearch: Index {Mode} completed for '{Scope}'. Docs: {Count}, Duration: {Duration}ms.",
@@ -210,15 +231,20 @@ namespace QUALARA.HybridSearch.Services.Indexing
 
         // ─────────────────────────────── INFO ────────────────────────────────
 
-        public Task<IndexInfo> GetIndexInfoAsync(string scope, bool force = false)
+        public async Task<IndexInfo> GetIndexInfoAsync(string scope, bool force = false)
         {
             var scopeInstance = _scopeManager.GetIndexScope(scope);
             if (scopeInstance == null)
             {
-                return Task.FromResult<IndexInfo>(null);
+                return null;
             }
 
             var info = scopeInstance.GetIndexInfo();
+            var infoPath = GetIndexInfoPath(scope);
+            if (infoPath != null && File.Exists(infoPath))
+            {
+                Newtonsoft.Json.JsonConvert.PopulateObject(await File.ReadAllTextAsync(infoPath), info);
+            }
 
             if (force)
             {
@@ -237,13 +263,23 @@ namespace QUALARA.HybridSearch.Services.Indexing
                 }
             }
 
-            return Task.FromResult(info);
+            return info;
         }
 
-        public Task SaveIndexInfoAsync(IndexInfo info)
+        public async Task SaveIndexInfoAsync(IndexInfo info)
         {
+            // Kept beside the index, so it goes with a deleted index.
+            var infoPath = GetIndexInfoPath(info.Scope);
+            if (infoPath != null)
+            {
+                var json = Newtonsoft.Json.JsonConvert.SerializeObject(new { info.LastIndexedUtc, info.LastAddedDocumentId, info.LastIndexingDuration, info.DocumentCount, info.IndexSize, info.Error });
+                Directory.CreateDirectory(Path.GetDirectoryName(infoPath));
+                await File.WriteAllTextAsync(infoPath, json);
+            }
             info.IsModified = false;
-            return Task.CompletedTask;
         }
+
+        private string GetIndexInfoPath(string scope)
+            => _indexProvider.GetIndexStore(scope) is LuceneIndexStore store ? Path.Combine(store.IndexPath, "indexinfo.json") : null;
     }
 }

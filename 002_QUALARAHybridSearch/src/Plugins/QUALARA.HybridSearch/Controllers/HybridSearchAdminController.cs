@@ -190,8 +190,8 @@ namespace QUALARA.HybridSearch.Controllers
         [Permission(Permissions.Configuration.Setting.Read)]
         public IActionResult IndexProgress()
         {
-            var (processed, total, isRunning) = LuceneIndexingService.GetProgress();
-            return Json(new { processed, total, isRunning });
+            var (percent, message, isRunning) = LuceneIndexingService.GetProgress();
+            return Json(new { percent, message, isRunning });
         }
 
         [Permission(Permissions.Catalog.Product.Read)]
@@ -326,7 +326,7 @@ namespace QUALARA.HybridSearch.Controllers
                         model.IndexSizeBytes = indexSize;
                         model.IndexSizeFormatted = Smartstore.Utilities.Prettifier.HumanizeBytes(indexSize);
                     }
-                    model.LastIndexedDate = store.IndexInfo?.LastIndexedUtc;
+                    model.LastIndexedDate = (await _indexingService.GetIndexInfoAsync("Catalog"))?.LastIndexedUtc;
                     model.Status = "Active";
                 }
                 else

@@ -33,7 +33,7 @@ namespace QUALARA.HybridSearch.Controllers
         {
             var task = await _db.TaskDescriptors
                 .AsNoTracking()
-                .FirstOrDefaultAsync(x => x.Type.Contains("IndexingTask") && x.Type.Contains("QUALARA.HybridSearch"));
+                .FirstOrDefaultAsync(x => x.Type.StartsWith("QUALARA.HybridSearch.Tasks.IndexingTask"));
 
             if (task != null)
             {

@@ -188,7 +188,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
             {
                 // Build query with id filter
                 var query = new BooleanQuery();
-                query.Add(new TermQuery(new Term("id", id.ToString())), Occur.MUST);
+                query.Add(new TermQuery(new Term("id", ToPrefixCoded(id))), Occur.MUST);
                 
                 // Check if doctype is product (from Catalog scope)
                 var scope = _store.IndexInfo?.Scope; 
@@ -883,7 +883,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
                 }
 
                 var collector = new FacetsCollector();
-                FacetsCollector.Search(searcher, scanQuery, 0, collector);
+                FacetsCollector.Search(searcher, scanQuery, 1, collector);
 
                 var counter = new SortedSetDocValuesFacetCounts(state, collector);
 
@@ -893,7 +893,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
                 {
                     try
                     {
-                        var facetResult = counter.GetTopChildren(int.MaxValue, dim);
+                        var facetResult = counter.GetTopChildren(Math.Max(1, state.Count), dim);
                         if (facetResult == null || facetResult.LabelValues.Length == 0) continue;
 
                         var dict = new Dictionary<string, int>(facetResult.LabelValues.Length);
