@@ -28,3 +28,19 @@ UPDATE Setting SET Value = 'http://127.0.0.1:5100/license' WHERE Name = 'Transla
 UPDATE Setting SET Value = 'http://127.0.0.1:5100/license' WHERE Name = 'HybridSearchSettings.LicenseServerUrlOverride';
 UPDATE Setting SET Value = 'http://127.0.0.1:5100/qdrant' WHERE Name = 'HybridSearchSettings.QdrantUrl';
 UPDATE Setting SET Value = 'http://127.0.0.1:5100/embed' WHERE Name = 'HybridSearchSettings.RemoteEmbeddingEndpoint';
+-- Catalog search (HybridSearch index): delivery time, a second manufacturer, mice, a specification attribute, variant values
+INSERT INTO DeliveryTime (Id, Name, DisplayOrder) VALUES (100, 'Ready to ship', 1);
+INSERT INTO Manufacturer (Id, Name, Published, Deleted, DisplayOrder) VALUES (100, 'Fabrikam', 1, 0, 2);
+INSERT INTO Product (Id, Name, ShortDescription, Sku, Price, DeliveryTimeId, ApprovedRatingSum, ApprovedTotalReviews, Published, Deleted, DisplayOrder, CreatedOnUtc, UpdatedOnUtc,
+    ProductType, ParentGroupedProductId, Visibility, Condition, StockQuantity, ManageInventoryMethod, ShowOnHomePage,
+    IsShippingEnabled, IsFreeShipping, IsTaxExempt, IsEsd, HasDiscountsApplied, IsDownload, IsRecurring, LimitedToStores, SubjectToAcl) VALUES
+  (100, 'Wireless mouse', 'An ergonomic mouse for gaming', 'MS-1', 19.90, 100, 5, 1, 1, 0, 3, '2026-01-01 00:00:00', '2026-01-01 00:00:00', 5, 0, 0, 0, 5, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0),
+  (101, 'Gaming mouse', 'Precise sensor', 'MS-2', 59.00, NULL, 0, 0, 1, 0, 4, '2026-01-01 00:00:00', '2026-01-01 00:00:00', 5, 0, 0, 0, 5, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0);
+UPDATE Product SET DeliveryTimeId = 100 WHERE Id = 1;
+INSERT INTO ProductCategory (Id, ProductId, CategoryId, DisplayOrder, IsFeaturedProduct) VALUES (100, 100, 1, 3, 0), (101, 101, 1, 4, 0);
+INSERT INTO ProductManufacturer (Id, ProductId, ManufacturerId, IsFeaturedProduct, DisplayOrder) VALUES (100, 1, 1, 0, 1), (101, 2, 1, 0, 1), (102, 100, 100, 0, 1), (103, 101, 100, 0, 1);
+INSERT INTO SpecificationAttribute (Id, Name, Alias, DisplayOrder, FacetSorting, FacetTemplateHint, AllowFiltering) VALUES (100, 'Connection', 'connection', 1, 0, 0, 1);
+INSERT INTO SpecificationAttributeOption (Id, SpecificationAttributeId, Name, Alias, DisplayOrder) VALUES (100, 100, 'Wireless', 'wireless', 1), (101, 100, 'Cable', 'cable', 2);
+INSERT INTO ProductSpecificationAttribute (Id, ProductId, SpecificationAttributeOptionId, AllowFiltering, DisplayOrder) VALUES (100, 1, 100, 1, 1), (101, 100, 100, 1, 1), (102, 101, 101, 1, 1);
+INSERT INTO ProductVariantAttribute (Id, ProductId, ProductAttributeId, DisplayOrder, AttributeControlTypeId) VALUES (100, 100, 1, 1, 1), (101, 101, 1, 1, 1);
+INSERT INTO ProductVariantAttributeValue (Id, ProductVariantAttributeId, Name, Alias, DisplayOrder) VALUES (100, 100, 'Red', 'red', 1), (101, 100, 'Blue', 'blue', 2), (102, 101, 'Red', 'red', 1);

@@ -177,6 +177,24 @@ namespace Smartstore.Core.Catalog.Search.Modelling
             if (int.TryParse(q["m"], out var manufacturerId) && manufacturerId > 0)
                 query.WithFilter(SearchFilter.ByField("manufacturerid", manufacturerId).Mandatory().ExactMatch().NotAnalyzed());
 
+            // The search page's category and manufacturer facets (the selected one marked)
+            if (origin == "Search/Search")
+            {
+                foreach (var (key, label, selected, order) in new[] { ("categoryid", "Categories", categoryId, 1), ("manufacturerid", "Manufacturers", manufacturerId, 2) })
+                {
+                    var descriptor = new Smartstore.Core.Search.Facets.FacetDescriptor(key)
+                    {
+                        Label = label,
+                        DisplayOrder = order,
+                        MinHitCount = _searchSettings.FilterMinHitCount,
+                        MaxChoicesCount = _searchSettings.FilterMaxChoicesCount
+                    };
+                    if (selected > 0)
+                        descriptor.AddValue(new Smartstore.Core.Search.Facets.FacetValue(selected, IndexTypeCode.Int32) { IsSelected = true });
+                    query.WithFacet(descriptor);
+                }
+            }
+
             switch (q["o"].ToString())
             {
                 case "5": query.SortBy(SearchSort.ByStringField("name")); break;

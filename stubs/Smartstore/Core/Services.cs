@@ -236,7 +236,7 @@ namespace Smartstore.Core.Catalog.Search
             }
             var count = await q.CountAsync();
             var page = q.OrderBy(x => x.DisplayOrder).ThenBy(x => x.Id).Skip(searchQuery.Skip).Take(searchQuery.Take);
-            return new CatalogSearchResult(searchQuery, count, async () => await page.ToListAsync());
+            return new CatalogSearchResult(searchQuery, count, async () => await page.ToListAsync()) { HitsEntityIds = await page.Select(x => x.Id).ToArrayAsync() };
         }
     }
 }
