@@ -75,6 +75,9 @@ namespace QUALARA.HybridSearch.Services.Indexing
             _httpContextAccessor = httpContextAccessor;
             _embeddingService = embeddingService;
             _vectorStore = vectorStore;
+
+            // The search starts here: the search time display measures from the request's first engine on
+            _httpContextAccessor?.HttpContext?.Items.TryAdd("HybridSearch_StartTicks", System.Diagnostics.Stopwatch.GetTimestamp());
         }
 
         public ISearchQuery Query { get; }
