@@ -28,3 +28,13 @@ UPDATE Setting SET Value = 'http://127.0.0.1:5100/license' WHERE Name = 'Transla
 UPDATE Setting SET Value = 'http://127.0.0.1:5100/license' WHERE Name = 'HybridSearchSettings.LicenseServerUrlOverride';
 UPDATE Setting SET Value = 'http://127.0.0.1:5100/qdrant' WHERE Name = 'HybridSearchSettings.QdrantUrl';
 UPDATE Setting SET Value = 'http://127.0.0.1:5100/embed' WHERE Name = 'HybridSearchSettings.RemoteEmbeddingEndpoint';
+-- HybridSearch storefront: labels of the admin search settings page (/Admin/Search/SearchSettings)
+INSERT INTO LocaleStringResource (LanguageId, ResourceName, ResourceValue, IsFromPlugin, IsTouched) VALUES
+  (1, 'Admin.Catalog.Products.Fields.ShortDescription', 'Short description', 0, 0), (1, 'Admin.Catalog.Products.Fields.FullDescription', 'Full description', 0, 0),
+  (1, 'Admin.Catalog.Products.Fields.ProductTags', 'Product tags', 0, 0), (1, 'Common.Keywords', 'Keywords', 0, 0),
+  (1, 'Admin.Catalog.Manufacturers', 'Manufacturers', 0, 0), (1, 'Admin.Catalog.Categories', 'Categories', 0, 0),
+  (1, 'Admin.Catalog.Products.Fields.Sku', 'SKU', 0, 0), (1, 'Admin.Catalog.Products.Fields.GTIN', 'GTIN (EAN)', 0, 0),
+  (1, 'Admin.Catalog.Products.Fields.ManufacturerPartNumber', 'Manufacturer part number', 0, 0),
+  (1, 'Search.Fields.SpecificationAttributeOptionName', 'Specification attribute options', 0, 0),
+  (1, 'Search.Fields.ProductAttributeOptionName', 'Variant attribute options', 0, 0),
+  (1, 'Admin.Configuration.Settings.Search.SearchFieldsNote', 'Without MegaSearch only these fields are searched.', 0, 0);
