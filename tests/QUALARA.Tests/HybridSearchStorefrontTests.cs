@@ -241,9 +241,9 @@ namespace QUALARA.Tests
         public async Task SearchResultImageBackfillFilter_gives_results_the_main_or_first_picture()
         {
             var html = await _client.GetStringAsync("/search?q=keyboard&t=images");
-            Assert.Matches($"data-id=\"{Id("main")}\">\\s*<img src=\"/media/{Id("mainFile")}/main.png\"", html);
-            Assert.Matches($"data-id=\"{Id("gallery")}\">\\s*<img src=\"/media/{Id("firstFile")}/first.png\"", html);
-            Assert.Contains($"data-id=\"{Id("plain")}\"><span", html);
+            Assert.Matches($"class=\"art\" data-id=\"{Id("main")}\">\\s*<img src=\"/media/{Id("mainFile")}/main.png\"", html);
+            Assert.Matches($"class=\"art\" data-id=\"{Id("gallery")}\">\\s*<img src=\"/media/{Id("firstFile")}/first.png\"", html);
+            Assert.Contains($"class=\"art\" data-id=\"{Id("plain")}\"><span", html);
         }
     }
 
