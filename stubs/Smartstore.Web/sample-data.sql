@@ -68,6 +68,16 @@ INSERT INTO OrderItem (Id, OrderItemGuid, OrderId, ProductId, Sku, Quantity, Uni
   (101, '6f1c7a52-0000-4000-8000-000000000401', 100, 1, 'KB-1', 2, 49.90, 99.80),
   (102, '6f1c7a52-0000-4000-8000-000000000402', 101, 1, 'KB-1', 1, 49.90, 49.90),
   (103, '6f1c7a52-0000-4000-8000-000000000403', 102, 2, 'NB-1', 1, 1299.00, 1299.00);
+-- HybridSearch storefront: labels of the admin search settings page (/Admin/Search/SearchSettings)
+INSERT INTO LocaleStringResource (LanguageId, ResourceName, ResourceValue, IsFromPlugin, IsTouched) VALUES
+  (1, 'Admin.Catalog.Products.Fields.ShortDescription', 'Short description', 0, 0), (1, 'Admin.Catalog.Products.Fields.FullDescription', 'Full description', 0, 0),
+  (1, 'Admin.Catalog.Products.Fields.ProductTags', 'Product tags', 0, 0), (1, 'Common.Keywords', 'Keywords', 0, 0),
+  (1, 'Admin.Catalog.Manufacturers', 'Manufacturers', 0, 0), (1, 'Admin.Catalog.Categories', 'Categories', 0, 0),
+  (1, 'Admin.Catalog.Products.Fields.Sku', 'SKU', 0, 0), (1, 'Admin.Catalog.Products.Fields.GTIN', 'GTIN (EAN)', 0, 0),
+  (1, 'Admin.Catalog.Products.Fields.ManufacturerPartNumber', 'Manufacturer part number', 0, 0),
+  (1, 'Search.Fields.SpecificationAttributeOptionName', 'Specification attribute options', 0, 0),
+  (1, 'Search.Fields.ProductAttributeOptionName', 'Variant attribute options', 0, 0),
+  (1, 'Admin.Configuration.Settings.Search.SearchFieldsNote', 'Without MegaSearch only these fields are searched.', 0, 0);
 -- Catalog search (HybridSearch index): delivery time, a second manufacturer, mice, a specification attribute, variant values
 INSERT INTO DeliveryTime (Id, Name, DisplayOrder) VALUES (100, 'Ready to ship', 1);
 INSERT INTO Manufacturer (Id, Name, Published, Deleted, DisplayOrder) VALUES (120, 'Fabrikam', 1, 0, 2);
