@@ -69,13 +69,11 @@ namespace QUALARA.Tests
             });
         }
 
-        public Task SettingsAsync(Action<HybridSearchSettings> change) => Task.FromResult(Shop.Run(async sp =>
+        public Task SettingsAsync(Action<HybridSearchSettings> change)
         {
-            var factory = sp.GetRequiredService<ISettingFactory>();
-            var settings = await factory.LoadSettingsAsync<HybridSearchSettings>();
-            change(settings);
-            return await factory.SaveSettingsAsync(settings);
-        }));
+            Shop.ChangeSettings(change);
+            return Task.CompletedTask;
+        }
 
         public T Db<T>(Func<SmartDbContext, Task<T>> fn) => Shop.Run(sp => fn(sp.GetRequiredService<SmartDbContext>()));
 
@@ -283,12 +281,9 @@ namespace QUALARA.Tests
         {
             await using var servers = await StubServers.StartAsync();
             using var shop = new ShopFactory();
+            shop.ChangeSettings<HybridSearchSettings>(s => (s.LicenseServerUrlOverride, s.HybridMenuEnabled, s.HybridMenuDisplayBrandMenu) = (servers.Url + "/license", true, true));
             shop.Run(async sp =>
             {
-                var factory = sp.GetRequiredService<ISettingFactory>();
-                var settings = await factory.LoadSettingsAsync<HybridSearchSettings>();
-                (settings.LicenseServerUrlOverride, settings.HybridMenuEnabled, settings.HybridMenuDisplayBrandMenu) = (servers.Url + "/license", true, true);
-                await factory.SaveSettingsAsync(settings);
                 var db = sp.GetRequiredService<SmartDbContext>();
                 var menu = new MenuEntity { SystemName = "Main", Title = "Main menu" };
                 db.Menus.Add(menu);

@@ -22,12 +22,7 @@ namespace QUALARA.Tests
             _servers = await StubServers.StartAsync();
             _shop = new ShopFactory();
             _client = _shop.Client();
-            _shop.Run(async sp =>
-            {
-                var settings = await sp.GetRequiredService<ISettingFactory>().LoadSettingsAsync<HybridSearchSettings>();
-                settings.LicenseServerUrlOverride = _servers.Url + "/license";
-                return await sp.GetRequiredService<ISettingFactory>().SaveSettingsAsync(settings);
-            });
+            _shop.ChangeSettings<HybridSearchSettings>(s => s.LicenseServerUrlOverride = _servers.Url + "/license");
             await PostFormAsync("Configure", ("LicenseServerUrlOverride", _servers.Url + "/license"), ("Enabled", "true"), ("MinTermLength", "3"));
         }
 

@@ -27,13 +27,9 @@ namespace QUALARA.Tests
             _servers = await StubServers.StartAsync();
             Shop = new ShopFactory();
             Client = Shop.Client();
+            Shop.ChangeSettings<HybridSearchSettings>(s => s.LicenseServerUrlOverride = _servers.Url + "/license");
             Shop.Run(async sp =>
             {
-                var factory = sp.GetRequiredService<ISettingFactory>();
-                var settings = await factory.LoadSettingsAsync<HybridSearchSettings>();
-                settings.LicenseServerUrlOverride = _servers.Url + "/license";
-                await factory.SaveSettingsAsync(settings);
-
                 var db = sp.GetRequiredService<SmartDbContext>();
                 var notebook = new Product { Name = "Gaming notebook", Sku = "NB-1" };
                 var keyboard = new Product { Name = "Wireless keyboard", Sku = "KB-1" };

@@ -36,16 +36,9 @@ namespace QUALARA.Tests
             Servers = await StubServers.StartAsync();
             Shop = new ShopFactory { TestServices = s => s.AddScoped<IQualaraLicenseService, OperationalLicense>() };
             Client = Shop.Client();
+            Shop.ChangeSettings<HybridSearchSettings>(s => (s.LicenseServerUrlOverride, s.OutputCacheEnabled, s.OutputCacheDuration, s.ShowSearchTime) = (Servers.Url + "/license", true, 120, true));
             Shop.Run(async sp =>
             {
-                var factory = sp.GetRequiredService<ISettingFactory>();
-                var settings = await factory.LoadSettingsAsync<HybridSearchSettings>();
-                settings.LicenseServerUrlOverride = Servers.Url + "/license";
-                settings.OutputCacheEnabled = true;
-                settings.OutputCacheDuration = 120;
-                settings.ShowSearchTime = true;
-                await factory.SaveSettingsAsync(settings);
-
                 var db = sp.GetRequiredService<SmartDbContext>();
                 var category = new Category { Name = "Keyboards", Published = true };
                 var manufacturer = new Manufacturer { Name = "Contoso", Published = true };
@@ -258,15 +251,7 @@ namespace QUALARA.Tests
             OutputCacheFilter.ResetRouteCache();
             _servers = await StubServers.StartAsync();
             _shop = new ShopFactory();
-            _shop.Run(async sp =>
-            {
-                var factory = sp.GetRequiredService<ISettingFactory>();
-                var settings = await factory.LoadSettingsAsync<HybridSearchSettings>();
-                settings.LicenseServerUrlOverride = _servers.Url + "/license";
-                settings.OutputCacheEnabled = true;
-                settings.ShowSearchTime = true;
-                return await factory.SaveSettingsAsync(settings);
-            });
+            _shop.ChangeSettings<HybridSearchSettings>(s => (s.LicenseServerUrlOverride, s.OutputCacheEnabled, s.ShowSearchTime) = (_servers.Url + "/license", true, true));
         }
 
         public async Task DisposeAsync()

@@ -53,14 +53,9 @@ namespace QUALARA.Tests
             Servers = await StubServers.StartAsync();
             Shop = new ShopFactory { TestServices = s => s.AddScoped<IQualaraLicenseService, OperationalLicense>() };
             Client = Shop.Client();
+            Shop.ChangeSettings<HybridSearchSettings>(s => { s.EnableVectorSearch = true; Configure(s, Servers.Url); });
             Shop.Run(async sp =>
             {
-                var factory = sp.GetRequiredService<ISettingFactory>();
-                var settings = await factory.LoadSettingsAsync<HybridSearchSettings>();
-                settings.EnableVectorSearch = true;
-                Configure(settings, Servers.Url);
-                await factory.SaveSettingsAsync(settings);
-
                 var db = sp.GetRequiredService<SmartDbContext>();
                 db.Categories.AddRange(
                     new Category { Id = 1, Name = "Computers" }, new Category { Id = 2, Name = "Notebooks", ParentId = 1 },

@@ -26,5 +26,15 @@ namespace QUALARA.Tests
             using var scope = base.Services.CreateScope();
             return fn(scope.ServiceProvider).GetAwaiter().GetResult();
         }
+
+        /// <summary>Loads the settings, changes them and saves them, as the Configure page does.</summary>
+        public void ChangeSettings<TSettings>(Action<TSettings> change) where TSettings : Smartstore.Core.Configuration.ISettings, new()
+            => Run(async sp =>
+            {
+                var factory = sp.GetRequiredService<Smartstore.Core.Configuration.ISettingFactory>();
+                var settings = await factory.LoadSettingsAsync<TSettings>();
+                change(settings);
+                return await factory.SaveSettingsAsync(settings);
+            });
     }
 }
