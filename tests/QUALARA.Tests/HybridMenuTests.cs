@@ -34,7 +34,7 @@ namespace QUALARA.Tests
             Servers = await StubServers.StartAsync();
             Shop = new ShopFactory { TestServices = s => s.AddScoped<IQualaraLicenseService, OperationalLicense>() };
             Client = Shop.Client();
-            await SettingsAsync(s => { s.LicenseServerUrlOverride = Servers.Url + "/license"; s.HybridMenuEnabled = true; });
+            Shop.ChangeSettings<HybridSearchSettings>(s => { s.LicenseServerUrlOverride = Servers.Url + "/license"; s.HybridMenuEnabled = true; });
             Shop.Run(async sp =>
             {
                 var db = sp.GetRequiredService<SmartDbContext>();
@@ -69,11 +69,6 @@ namespace QUALARA.Tests
             });
         }
 
-        public Task SettingsAsync(Action<HybridSearchSettings> change)
-        {
-            Shop.ChangeSettings(change);
-            return Task.CompletedTask;
-        }
 
         public T Db<T>(Func<SmartDbContext, Task<T>> fn) => Shop.Run(sp => fn(sp.GetRequiredService<SmartDbContext>()));
 
@@ -181,7 +176,7 @@ namespace QUALARA.Tests
         [Fact]
         public async Task Main_menu_renders_the_hybrid_menu_with_brands_and_diagnose_answers_the_pick()
         {
-            await f.SettingsAsync(s => (s.HybridMenuDisplayBrandMenu, s.HybridMenuBrandLinkPlacement) = (true, BrandPlacement.Append));
+            f.Shop.ChangeSettings<HybridSearchSettings>(s => (s.HybridMenuDisplayBrandMenu, s.HybridMenuBrandLinkPlacement) = (true, BrandPlacement.Append));
             var home = await f.Client.GetStringAsync("/");
             Assert.Contains("id=\"hybridmenu\"", home);
             Assert.DoesNotContain("id=\"main-menu\"", home);
@@ -201,7 +196,7 @@ namespace QUALARA.Tests
         [InlineData(BrandPlacement.Append, BrandDisplayType.Advanced, BrandSortOrder.DisplayOrder, BrandSortOrder.Alphabetical, false, "Alpha", "Zeta")]
         public async Task Brand_placement_and_sort_order(BrandPlacement placement, BrandDisplayType display, BrandSortOrder graphical, BrandSortOrder textual, bool first, string a, string b)
         {
-            await f.SettingsAsync(s => (s.HybridMenuDisplayBrandMenu, s.HybridMenuBrandLinkPlacement, s.HybridMenuBrandDisplayType, s.HybridMenuBrandSortOrderGraphical, s.HybridMenuBrandSortOrderTextual)
+            f.Shop.ChangeSettings<HybridSearchSettings>(s => (s.HybridMenuDisplayBrandMenu, s.HybridMenuBrandLinkPlacement, s.HybridMenuBrandDisplayType, s.HybridMenuBrandSortOrderGraphical, s.HybridMenuBrandSortOrderTextual)
                 = (true, placement, display, graphical, textual));
             var roots = Regex.Matches(await f.Client.GetStringAsync("/"), "class=\"hm-item\" data-id=\"([^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
             Assert.Equal(first ? 0 : roots.Count - 1, roots.IndexOf("brand"));
