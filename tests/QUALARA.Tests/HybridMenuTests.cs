@@ -99,20 +99,25 @@ namespace QUALARA.Tests
         public async Task Edit_page_shows_the_tab_and_saving_stores_the_record_with_localized_values(string page, string entityType, string nameField, string name)
         {
             var id = entityType == "Category" ? f.Child : f.MenuItemId;
-            var (field, value) = entityType == "Category" ? ("ParentCategoryId", f.Root.ToString()) : ("DisplayOrder", "2");
+            var (field, value) = entityType == "Category" ? ("ParentCategoryId", f.Root.ToString()) : ("Model", "/sale");
             var tabUrl = $"{Admin}HybridMenuTab?entityId={id}&entityType={entityType}";
-            Assert.Contains($"data-url=\"{tabUrl.Replace("&", "&amp;")}\"", await f.Client.GetStringAsync(page + id));
+            var edit = await f.Client.GetStringAsync(page + id);
+            Assert.Contains($"data-url=\"{tabUrl.Replace("&", "&amp;")}\"", edit);
 
+            // the browser posts every field of the page (the menu item's "Model" link among them), then the tab's
             const string P = "CustomProperties[hybridmenu].";
             var tab = await f.Client.GetStringAsync(tabUrl);
-            var post = await f.Client.PostAsync(page + id, new FormUrlEncodedContent(new Dictionary<string, string>
+            var form = Regex.Matches(edit, "name=\"([^\"]+)\" value=\"([^\"]*)\"").GroupBy(m => m.Groups[1].Value).ToDictionary(g => g.Key, g => WebUtility.HtmlDecode(g.First().Groups[2].Value));
+            foreach (var (k, v) in new Dictionary<string, string>
             {
-                ["Id"] = id.ToString(), [nameField] = name, [field] = value, ["Published"] = "true",
+                [nameField] = name, [field] = value, ["Published"] = "true",
                 [P + "__Type__"] = Attr(tab, P + "__Type__"), [P + "EntityId"] = id.ToString(), [P + "EntityType"] = entityType,
                 [P + "IsActive"] = "true", [P + "MaxItemsPerColumn"] = "9", [P + "Summary"] = "Master",
                 [P + "Locales[0].LanguageId"] = "2", [P + "Locales[0].Summary"] = "Deutsch"
-            }));
+            }) form[k] = v;
+            var post = await f.Client.PostAsync(page + id, new FormUrlEncodedContent(form));
             Assert.Equal(HttpStatusCode.Redirect, post.StatusCode);
+            Assert.Equal(value, Attr(await f.Client.GetStringAsync(page + id), field));
 
             var record = f.Db(db => db.QualaraHybridMenuRecords().AsNoTracking().SingleAsync(x => x.EntityId == id && x.EntityType == entityType));
             Assert.True(record.IsActive);

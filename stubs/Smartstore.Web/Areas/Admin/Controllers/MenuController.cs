@@ -41,7 +41,7 @@ namespace Smartstore.Web.Areas.Admin.Controllers
         }
 
         [HttpPost]
-        public async Task<IActionResult> EditItem(MenuItemModel model, IFormCollection form)
+        public async Task<IActionResult> EditItem([Bind(Prefix = "")] MenuItemModel model, IFormCollection form)
         {
             var item = await db.MenuItems.FindAsync(model.Id);
             if (item == null) return NotFound();
