@@ -158,6 +158,7 @@ namespace Smartstore.Core.Catalog.Search.Modelling
                 .OriginatesFrom(origin)
                 .WithLanguage(_services.WorkContext.WorkingLanguage)
                 .WithCurrency(_services.WorkContext.WorkingCurrency)
+                .VisibleOnly().PublishedOnly(true)
                 .BuildFacetMap(origin != "Search/InstantSearch");
             if (origin != "Search/InstantSearch")
                 query.CheckSpelling(_searchSettings.SpellCheckerMaxSuggestions, _searchSettings.SpellCheckerMinQueryLength, _searchSettings.SpellCheckerMaxHitCount);
