@@ -108,7 +108,14 @@ public partial class GigaSearchService
         _logger.LogInformation("HybridSearch GigaSearch: {Count} spec mappings ({Products} products)",
             specMappings.Count, _specByProduct.Count);
 
-        // ── 2. Product → Variant Attribute Options ──
+        // ── 2. Product → Variant Attribute Options (the id of the value's "vv" facet document: the first value per attribute and name) ──
+        var listControlTypeIds = new[] { 1, 2, 3, 40 };
+        var facetValueIds = _db.ProductVariantAttributeValues
+            .AsNoTracking()
+            .Where(x => x.ProductVariantAttribute.ProductAttribute.AllowFiltering && listControlTypeIds.Contains(x.ProductVariantAttribute.AttributeControlTypeId))
+            .GroupBy(x => new { x.ProductVariantAttribute.ProductAttributeId, x.Name })
+            .Select(g => new { g.Key.ProductAttributeId, g.Key.Name, Id = g.Min(x => x.Id) })
+            .ToDictionary(x => (x.ProductAttributeId, x.Name), x => x.Id);
         var variantMappings = _db.ProductVariantAttributeValues
             .AsNoTracking()
             .Where(pvav => pvav.ProductVariantAttribute.Product.Published && !pvav.ProductVariantAttribute.Product.Deleted)
@@ -116,7 +123,8 @@ public partial class GigaSearchService
             {
                 ProductId = pvav.ProductVariantAttribute.ProductId,
                 AttrId = pvav.ProductVariantAttribute.ProductAttributeId,
-                OptionId = pvav.Id
+                OptionId = pvav.Id,
+                pvav.Name
             })
             .ToList();
 
@@ -128,7 +136,7 @@ public partial class GigaSearchService
                 list = new List<(int, int)>(4);
                 _variantByProduct[m.ProductId] = list;
             }
-            list.Add((m.AttrId, m.OptionId));
+            list.Add((m.AttrId, facetValueIds.GetValueOrDefault((m.AttrId, m.Name), m.OptionId)));
         }
         _logger.LogInformation("HybridSearch GigaSearch: {Count} variant mappings ({Products} products)",
             variantMappings.Count, _variantByProduct.Count);

@@ -35,6 +35,8 @@ namespace QUALARA.HybridSearch.Services.Scope
         private readonly ILocalizedEntityService _localizedEntityService;
         private readonly CatalogSettings _catalogSettings;
         private readonly Microsoft.Extensions.Logging.ILogger<CatalogIndexCollector> _logger;
+        // (ProductAttributeId, value name) -> id of the group's "vv" facet document (its first value)
+        private readonly Dictionary<(int, string), int> _variantValueIds = new();
 
         public CatalogIndexCollector(
             SmartDbContext db,
@@ -784,7 +786,8 @@ namespace QUALARA.HybridSearch.Services.Scope
                 {
                     foreach (var value in pva.ProductVariantAttributeValues)
                     {
-                        doc.Add(new IndexField($"variant{pva.ProductAttributeId}_{value.Id}", value.Id));
+                        var valueId = _variantValueIds.GetValueOrDefault((pva.ProductAttributeId, value.Name), value.Id);
+                        doc.Add(new IndexField($"variant{pva.ProductAttributeId}_{valueId}", valueId));
 
                         if (!string.IsNullOrWhiteSpace(value.Name))
                         {
@@ -908,6 +911,7 @@ namespace QUALARA.HybridSearch.Services.Scope
                 .Include(x => x.ProductVariantAttribute)
                 .ThenInclude(x => x.ProductAttribute)
                 .Where(x => x.ProductVariantAttribute.ProductAttribute.AllowFiltering && listControlTypeIds.Contains(x.ProductVariantAttribute.AttributeControlTypeId))
+                .OrderBy(x => x.Id)
                 .ToListAsync(cancelToken))
                 .GroupBy(x => new { x.ProductVariantAttribute.ProductAttributeId, x.Name })
                 .ToList();
@@ -915,6 +919,7 @@ namespace QUALARA.HybridSearch.Services.Scope
             foreach (var group in values)
             {
                 var first = group.First();
+                _variantValueIds[(group.Key.ProductAttributeId, group.Key.Name)] = first.Id;
                 var doc = new IndexDocument(first.Id, "vv");
                 doc.Add(new IndexField("parentid", group.Key.ProductAttributeId).Store(true));
                 doc.Add(new IndexField("name", group.Key.Name ?? string.Empty).Store(true));
