@@ -252,7 +252,12 @@ namespace QUALARA.Tests
         [Fact]
         public async Task Bulk_clone_copies_the_published_products()
         {
-            var answer = await f.Client.GetStringAsync(Admin + "BulkClone?copies=2&minProductId=" + f.CloneSource);
+            var url = Admin + "BulkClone?copies=2&minProductId=" + f.CloneSource;
+            // a mass creation: a plain link or a form of another site creates nothing
+            Assert.Equal(HttpStatusCode.MethodNotAllowed, (await f.Client.GetAsync(url)).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await f.Client.PostAsync(url, null)).StatusCode);
+            var token = Regex.Match(await f.Client.GetStringAsync(Admin + "Configure"), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+            var answer = await (await f.Client.PostAsync(url, new FormUrlEncodedContent([new("__RequestVerificationToken", token)]))).Content.ReadAsStringAsync();
             Assert.StartsWith("BulkClone completed: 2 products created from 1 originals", answer);
             var clones = f.Db(db => db.Products.AsNoTracking().Where(x => x.Name.StartsWith("Clone source-")).ToListAsync());
             Assert.Equal(2, clones.Count);

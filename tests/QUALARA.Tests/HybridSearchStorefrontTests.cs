@@ -98,6 +98,10 @@ namespace QUALARA.Tests
             Assert.Equal(await first.Content.ReadAsStringAsync(), await second.Content.ReadAsStringAsync());
             Assert.StartsWith("MISS", CacheHeader(other));
             Assert.Contains("\"entries\":2", await _client.GetStringAsync("/Admin/hybridsearch/CacheStats"));
+            // another store's host with the same path has its own page
+            var otherStore = new HttpRequestMessage(HttpMethod.Get, "/?t=cache");
+            otherStore.Headers.Host = "store2.example";
+            Assert.StartsWith("MISS", CacheHeader(await _client.SendAsync(otherStore)));
 
             Assert.Contains("\"success\":true", await (await _client.PostAsync("/Admin/hybridsearch/ClearOutputCache", null)).Content.ReadAsStringAsync());
             Assert.Contains("\"entries\":0", await _client.GetStringAsync("/Admin/hybridsearch/CacheStats"));
@@ -175,6 +179,17 @@ namespace QUALARA.Tests
             Assert.NotNull(fresh);
             Assert.False(expired);
             Assert.Equal(120, duration);
+        }
+
+        [Fact]
+        public async Task Output_cache_lock_is_held_by_one_caller_at_a_time()
+        {
+            var gate = await Run(sp => Task.FromResult(sp.GetRequiredService<MemoryOutputCacheProvider>().GetLock("oc:test:lock")));
+            var handle = gate.Acquire(TimeSpan.Zero);
+            Assert.Throws<TimeoutException>(() => gate.Acquire(TimeSpan.FromMilliseconds(10)));
+            await Assert.ThrowsAsync<TimeoutException>(() => gate.AcquireAsync(TimeSpan.FromMilliseconds(10)));
+            handle.Release();
+            gate.Acquire(TimeSpan.Zero).Release();
         }
 
         [Fact]

@@ -110,7 +110,7 @@ namespace QUALARA.HybridSearch.Filters
                 return;
             }
 
-            // Build output cache key from route, path, query string, language, currency and customer roles
+            // Build output cache key from route, host, path, query string, language, currency and customer roles
             var languageId = _workContext.WorkingLanguage?.Id ?? 0;
             var currencyId = _workContext.WorkingCurrency?.Id ?? 0;
             var customerRoles = GetCustomerRoles();
@@ -248,7 +248,7 @@ namespace QUALARA.HybridSearch.Filters
         }
 
         /// <summary>
-        /// Build compact output cache key: oc:{RouteKey}:{SHA256Hash(routeKey + path + queryString)}.
+        /// Build compact output cache key: oc:{RouteKey}:{SHA256Hash(routeKey + host + path + queryString)}.
         /// Hash ensures fixed-length keys regardless of URL/QueryString length.
         /// </summary>
         private static string BuildCacheKey(HttpContext context, string routeKey)
@@ -264,6 +264,8 @@ namespace QUALARA.HybridSearch.Filters
         {
             var uniqueInput = new StringBuilder();
             uniqueInput.Append(routeKey);
+            uniqueInput.Append('|');
+            uniqueInput.Append(context.Request.Host);
             uniqueInput.Append('|');
             uniqueInput.Append(context.Request.Path);
             uniqueInput.Append('|');

@@ -82,7 +82,8 @@ public class BulkCloneController : AdminController
     /// Clone all products with Id >= minProductId, {copies} times each.
     /// Name gets a random 2-word suffix from a curated pool.
     /// </summary>
-    [HttpGet]
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     [Permission("catalog.product.create", true)]
     public async Task<IActionResult> BulkClone(
         int copies = 10000,

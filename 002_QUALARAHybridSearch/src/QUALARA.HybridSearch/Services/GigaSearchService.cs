@@ -383,7 +383,7 @@ public partial class GigaSearchService
         {
             var cnt = Array.BinarySearch(prices, 0, idx, (double)pp);
             if (cnt < 0) cnt = ~cnt; // index of next larger
-            else cnt++; // include exact match
+            else while (cnt < idx && prices[cnt] == pp) cnt++; // include every exact match
             results[pp] = cnt;
         }
 

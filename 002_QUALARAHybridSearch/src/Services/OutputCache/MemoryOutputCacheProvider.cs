@@ -19,6 +19,8 @@ namespace QUALARA.HybridSearch.Services.OutputCache
         private readonly ConcurrentDictionary<string, HashSet<string>> _routeIndex = new(StringComparer.OrdinalIgnoreCase);
         private readonly ILogger<MemoryOutputCacheProvider> _logger;
         private readonly ConcurrentDictionary<string, InMemoryLock> _locks = new();
+        // guards the HashSets of _tagIndex and _routeIndex
+        private readonly object _indexLock = new();
 
         public MemoryOutputCacheProvider(HybridSearchSettings settings, ILogger<MemoryOutputCacheProvider> logger)
         {
@@ -52,19 +54,22 @@ namespace QUALARA.HybridSearch.Services.OutputCache
 
             _cache[key] = item;
 
-            if (item.Tags != null)
+            lock (_indexLock)
             {
-                foreach (var tag in item.Tags)
+                if (item.Tags != null)
                 {
-                    _tagIndex.GetOrAdd(tag, _ =>
+                    foreach (var tag in item.Tags)
+                    {
+                        _tagIndex.GetOrAdd(tag, _ =>
+                            new HashSet<string>(StringComparer.OrdinalIgnoreCase)).Add(key);
+                    }
+                }
+
+                if (!string.IsNullOrEmpty(item.RouteKey))
+                {
+                    _routeIndex.GetOrAdd(item.RouteKey, _ =>
                         new HashSet<string>(StringComparer.OrdinalIgnoreCase)).Add(key);
                 }
-            }
-
-            if (!string.IsNullOrEmpty(item.RouteKey))
-            {
-                _routeIndex.GetOrAdd(item.RouteKey, _ =>
-                    new HashSet<string>(StringComparer.OrdinalIgnoreCase)).Add(key);
             }
 
             return Task.CompletedTask;
@@ -93,8 +98,11 @@ namespace QUALARA.HybridSearch.Services.OutputCache
         {
             var count = _cache.Count;
             _cache.Clear();
-            _tagIndex.Clear();
-            _routeIndex.Clear();
+            lock (_indexLock)
+            {
+                _tagIndex.Clear();
+                _routeIndex.Clear();
+            }
             _logger.LogInformation("HybridSearch OutputCache: Cleared all {Count} entries.", count);
             return Task.CompletedTask;
         }
@@ -129,9 +137,15 @@ namespace QUALARA.HybridSearch.Services.OutputCache
             int count = 0;
             foreach (var route in routes)
             {
-                if (_routeIndex.TryGetValue(route, out var keys))
+                string[] routeKeys = null;
+                lock (_indexLock)
                 {
-                    foreach (var key in keys.ToArray())
+                    if (_routeIndex.TryGetValue(route, out var keys))
+                        routeKeys = keys.ToArray();
+                }
+                if (routeKeys != null)
+                {
+                    foreach (var key in routeKeys)
                     {
                         if (_cache.TryRemove(key, out _))
                         {
@@ -168,12 +182,15 @@ namespace QUALARA.HybridSearch.Services.OutputCache
             int count = 0;
             foreach (var tag in tags)
             {
-                if (_tagIndex.TryRemove(tag, out var keys))
+                lock (_indexLock)
                 {
-                    foreach (var key in keys)
+                    if (_tagIndex.TryRemove(tag, out var keys))
                     {
-                        if (_cache.TryRemove(key, out _))
-                            count++;
+                        foreach (var key in keys)
+                        {
+                            if (_cache.TryRemove(key, out _))
+                                count++;
+                        }
                     }
                 }
             }
@@ -186,11 +203,14 @@ namespace QUALARA.HybridSearch.Services.OutputCache
 
         private void RemoveFromIndexes(string key)
         {
-            foreach (var idx in _tagIndex)
-                idx.Value.Remove(key);
+            lock (_indexLock)
+            {
+                foreach (var idx in _tagIndex)
+                    idx.Value.Remove(key);
 
-            foreach (var idx in _routeIndex)
-                idx.Value.Remove(key);
+                foreach (var idx in _routeIndex)
+                    idx.Value.Remove(key);
+            }
         }
 
         private class InMemoryLock : IDistributedLock
@@ -206,13 +226,15 @@ namespace QUALARA.HybridSearch.Services.OutputCache
 
             public ILockHandle Acquire(TimeSpan timeout, CancellationToken cancelToken = default)
             {
-                _semaphore.Wait(timeout, cancelToken);
+                if (!_semaphore.Wait(timeout, cancelToken))
+                    throw new TimeoutException($"Timeout while waiting for the lock '{Key}'.");
                 return new LockHandle(_semaphore);
             }
 
             public async Task<ILockHandle> AcquireAsync(TimeSpan timeout, CancellationToken cancelToken = default)
             {
-                await _semaphore.WaitAsync(timeout, cancelToken);
+                if (!await _semaphore.WaitAsync(timeout, cancelToken))
+                    throw new TimeoutException($"Timeout while waiting for the lock '{Key}'.");
                 return new LockHandle(_semaphore);
             }
 

@@ -169,6 +169,10 @@ public partial class LuceneIndexStore : IIndexStore
         _searcherManager?.Dispose();
         _searcherManager = null;
 
+        if (_writer != null && !_writer.IsClosed)
+            _writer.Dispose();
+        _writer = null;
+
         _directory?.Dispose();
         _directory = null;
         _logger.LogInformation("HybridSearch: SearcherManager reset for scope '{Scope}'.", _scope);

@@ -1218,7 +1218,10 @@ namespace QUALARA.HybridSearch.Services.Indexing
                 var luceneFilter = ConvertToFilter(searchFilter);
                 if (luceneFilter != null)
                 {
-                    var occur = MapOccurence(searchFilter.Occurence);
+                    // an attribute filter comes back already negated for MustNot (see ConvertAttributeToFilter)
+                    var occur = searchFilter is IAttributeSearchFilter && searchFilter.Occurence == SearchFilterOccurence.MustNot
+                        ? Occur.MUST
+                        : MapOccurence(searchFilter.Occurence);
                     booleanFilter.Add(new FilterClause(luceneFilter, occur));
                     hasFilters = true;
                 }

@@ -426,6 +426,8 @@ namespace QUALARA.HybridSearch.Services.Scope
                     }
                 }
 
+                price *= currency.Rate; // the price in this currency
+
                 var currencyCode = currency.CurrencyCode.ToLowerInvariant();
                 doc.Add(new IndexField($"price_c-{currencyCode}", (double)price));
 
