@@ -68,9 +68,12 @@ namespace QUALARA.Tests
         [Fact]
         public async Task Bulk_translation_of_UI_strings_only_leaves_content_alone()
         {
+            // an empty target-language string is filled in place
+            Db(db => { db.LocaleStringResources.Add(new LocaleStringResource { LanguageId = 2, ResourceName = "Common.Save", ResourceValue = "" }); return db.SaveChanges(); });
             Assert.Contains("true", await PostAsync("TranslateContent", ("translateUIData", "true"), ("translateContent", "false")));
 
             Assert.Equal("[DE] Save", GermanResource("Common.Save"));
+            Assert.Equal(1, Db(db => db.LocaleStringResources.Count(x => x.LanguageId == 2 && x.ResourceName == "Common.Save")));
             Assert.Null(German("Product", "Name"));
             Assert.Contains("\"completed\":true", await PostAsync("Progress"));
         }
@@ -78,15 +81,19 @@ namespace QUALARA.Tests
         [Fact]
         public async Task Bulk_translation_of_content_keeps_html_and_counts_usage()
         {
+            Db(db => { db.Manufacturers.Add(new Smartstore.Core.Catalog.Brands.Manufacturer { Name = "Contoso", Description = "Quiet <b>keys</b>" }); return db.SaveChanges(); });
             Assert.Contains("true", await PostAsync("TranslateContent", ("translateUIData", "false"), ("translateContent", "true")));
 
             Assert.Equal("[DE] Wireless keyboard", German("Product", "Name"));
             Assert.Equal("<p>[DE] Quiet <b>[DE] keys</b></p>", German("Product", "FullDescription"));
+            Assert.Equal("[DE] Quiet <b>[DE] keys</b>", German("Manufacturer", "Description"));
             Assert.Equal("[DE] Main menu", German("MenuRecord", "Title"));
             Assert.Null(GermanResource("Common.Save"));
             var progress = await PostAsync("Progress");
             Assert.Contains("\"progressMessage\":\"Translation started.\"", progress);
             Assert.Matches("\\d+ of \\d+ content values processed", progress);
+            var state = _shop.Run(sp => Task.FromResult(sp.GetRequiredService<QUALARA.TranslationService.ITranslationService>().GetTaskProgress()));
+            Assert.Equivalent(state, state.Clone(), strict: true);
 
             var usage = await PostAsync("GetDeepLAccountInfo");
             Assert.Contains("\"success\":true", usage);
@@ -163,6 +170,25 @@ namespace QUALARA.Tests
             Assert.Equal("Speichern", GermanResource("Common.Save"));
             Assert.Null(German("Product", "ShortDescription"));
             Assert.Equal("[DE] Wireless keyboard", German("Product", "Name"));
+        }
+
+        [Fact]
+        public void Data_service_deletes_a_localized_property_for_good()
+        {
+            var id = Db(db =>
+            {
+                var property = new LocalizedProperty { LanguageId = 1, LocaleKeyGroup = "Product", LocaleKey = "Name", EntityId = 1, LocaleValue = "" };
+                db.LocalizedProperties.Add(property);
+                db.SaveChanges();
+                return property.Id;
+            });
+            _shop.Run(sp =>
+            {
+                var data = sp.GetRequiredService<QUALARA.TranslationService.Service.IExternalDataService>();
+                data.DeleteLocalizedProperty(data.GetLocalizedPropertyById(id));
+                return Task.FromResult(0);
+            });
+            Assert.False(Db(db => db.LocalizedProperties.Any(x => x.Id == id)));
         }
 
         [Fact]

@@ -129,5 +129,16 @@ namespace QUALARA.Tests
             cache.Translate("fail", out _, "en", "de", out _, out _, out _, false, false, null);
             Assert.Equal(4, inner.Calls);
         }
+
+        [Fact]
+        public async Task Data_service_translator_refused_at_sign_in_reports_the_failure_per_call()
+        {
+            await using var servers = await StubServers.StartAsync();
+            var translator = new SmartTranslationService(new TranslationSettings { QualaraDataServicesUrl = servers.Url + "/license/" });
+
+            Assert.False(translator.Translate("Save", out var translation, "en", "de", out var status, out _, out _, false, false, null));
+            Assert.Equal(string.Empty, translation);
+            Assert.StartsWith("Invalid responsecode", status);
+        }
     }
 }

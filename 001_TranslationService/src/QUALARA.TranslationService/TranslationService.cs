@@ -459,7 +459,7 @@ namespace QUALARA.TranslationService
                                             ctrTranslated++;
                                         }
 
-                                        if (translation != null && translation.ResourceValue.Trim().Length > 0)
+                                        if (translation != null)
                                         {
                                             translation.ResourceValue = outputText;
                                             _externalDataService.Value.UpdateLocaleStringResource(translation);

@@ -399,6 +399,7 @@ namespace QUALARA.TranslationService.Service
         public void DeleteLocalizedProperty(LocalizedProperty lp)
         {
             _db.Value.LocalizedProperties.Remove(lp);
+            _db.Value.SaveChanges();
         }
 
         public void UpdateLocalizedProperty(LocalizedProperty lp)

@@ -161,8 +161,8 @@ public partial class DeepLTranslationService : ICRSTranslationService
         CollectLeafUnits(doc.DocumentNode, units);
 
         var toTranslate = units.Where(u => !string.IsNullOrWhiteSpace(u.InnerText)).ToList();
-        if (toTranslate.Count == 0)
-        {   // no text units found, translate the whole input
+        if (toTranslate.Count == 0 || doc.DocumentNode.ChildNodes.Any(c => c.NodeType == HtmlNodeType.Text && !string.IsNullOrWhiteSpace(HtmlEntity.DeEntitize(c.InnerText))))
+        {   // no text units found, or text at the top level: translate the whole input
             var one = await _translator.TranslateTextAsync(html, sourceLanguageCode, targetLanguageCode, opt);
             return one.Text;
         }

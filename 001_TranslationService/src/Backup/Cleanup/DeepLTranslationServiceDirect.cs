@@ -116,9 +116,10 @@ public partial class DeepLTranslationServiceDirect : ICRSTranslationService
         nrOfChars = nrOfCharsEffective = 0;
         try
         {
-            var task = _translator.TranslateText(text, sourceLangage, targetLanguage, glossaryId);
+            var task = _translator.TranslateText(text, autoDetectSrcLang ? null : sourceLangage, targetLanguage, glossaryId);
             translation = task.Result;
-            return true;
+            status = translation != null ? "ok" : "error no translation from DeepL";
+            return translation != null;
         }
         catch (Exception ex)
         {
@@ -152,12 +153,15 @@ public class DeepLTranslator
 
     public async Task<string> TranslateText(string text, string sourceLanguage, string targetLanguage, string glossaryId)
     {
-        var requestData = new Dictionary<string, string>
+        var requestData = new Dictionary<string, object>
         {
-            { "text", text },
-            { "source_lang", sourceLanguage },
+            { "text", new[] { text } },
             { "target_lang", targetLanguage }
         };
+        if (!string.IsNullOrEmpty(sourceLanguage))
+            requestData["source_lang"] = sourceLanguage;
+        if (!string.IsNullOrEmpty(glossaryId))
+            requestData["glossary_id"] = glossaryId;
 
         var jsonContent = new StringContent(JsonConvert.SerializeObject(requestData), Encoding.UTF8, "application/json");
 

@@ -28,9 +28,13 @@ public class TaskProgress : ICloneable<TaskProgress>
         var clone = new TaskProgress
         {
             ProgressMessage = ProgressMessage,
+            Details = Details,
+            Started = Started,
             Completed = Completed,
             RedirectUrl = RedirectUrl,
-            Success = Success
+            Success = Success,
+            ProgressStage = ProgressStage,
+            ProgressOverall = ProgressOverall
         };
         clone.Errors.AddRange(Errors);
         return clone;

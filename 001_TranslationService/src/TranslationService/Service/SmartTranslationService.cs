@@ -120,7 +120,8 @@ public partial class SmartTranslationService : ICRSTranslationService
         }
         catch (Exception ex)
         {
-            throw ex;
+            // no token: the service's calls report the failure
+            return null;
         }
 
         return null;
