@@ -47,15 +47,15 @@ internal class Module : ModuleBase, IConfigurable
         // Install settings
         await TrySaveSettingsAsync(new TranslationSettings
         {
-            DeepLInstructions = "Do not convert units. Keep measurements exactly as written (e.g., '186 mm' must stay '186 mm'); translate the html tag '<br>' always to upper case",
+            DeepLInstructions = TranslationDefaults.DeepLInstructions,
             // Some Language Codes are not supported by DeepL yet
-            DeepLInstructionsExcludedLanguages = "nb,uk",
+            DeepLInstructionsExcludedLanguages = TranslationDefaults.DeepLInstructionsExcludedLanguages,
             // Translate language resources and localized entities with HTML Encoded content
             HtmlDecodeTranslation = true,
             // When translating Word HTML, this setting decides whether to sanitize the HTML to make it cleaner.
             SanitizeWordHtmlBeforeTranslation = true,
             // Ignore tags in HTML content
-            HtmlContentIgnoreTags = "<br><br>;<br><br><br>",
+            HtmlContentIgnoreTags = TranslationDefaults.HtmlContentIgnoreTags,
         });
 
         await ImportLanguageResourcesAsync();
@@ -98,17 +98,17 @@ internal class Module : ModuleBase, IConfigurable
         await DeleteLanguageResourcesAsync();
 
         // Uninstall Content Translation Task
-        var task2 = await _taskStore.GetTaskByTypeAsync("QUALARA.TranslationService.ContentTranslationTask, QUALARA.TranslationService");
-        if (task2 != null)
+        var contentTask = await _taskStore.GetTaskByTypeAsync("QUALARA.TranslationService.ContentTranslationTask, QUALARA.TranslationService");
+        if (contentTask != null)
         {
-            await _taskStore.DeleteTaskAsync(task2);
+            await _taskStore.DeleteTaskAsync(contentTask);
         }
 
         // Uninstall Translation UI Import Task
-        var task1 = await _taskStore.GetTaskByTypeAsync("QUALARA.TranslationService.UiTranslationTask, QUALARA.TranslationService");
-        if (task1 != null)
+        var uiTask = await _taskStore.GetTaskByTypeAsync("QUALARA.TranslationService.UiTranslationTask, QUALARA.TranslationService");
+        if (uiTask != null)
         {
-            await _taskStore.DeleteTaskAsync(task1);
+            await _taskStore.DeleteTaskAsync(uiTask);
         }
     
         await base.UninstallAsync();
@@ -134,7 +134,7 @@ internal class DevToolsPermissionProvider : IPermissionProvider
                 CustomerRoleSystemName = SystemCustomerRoleNames.Administrators,
                 PermissionRecords = new[]
                 {
-                    new PermissionRecord { SystemName = "devtools" }
+                    new PermissionRecord { SystemName = DevToolsPermissions.Self }
                 }
             }
         };

@@ -194,7 +194,7 @@ namespace QUALARA.TranslationService
 
         public ServiceUsage GetUsageLive()
         {
-            return _qualaraTranslationService.GetUsageLiveAsync();
+            return _qualaraTranslationService.GetUsageLive();
         }
 
         [SaveSetting]
@@ -285,14 +285,14 @@ namespace QUALARA.TranslationService
             try
             {
                 bool sandboxMode = _settings.Sandbox; //ONLY use this while testing, so that nothing is actually translated but the roundtrip/connection test works
-                List<string> limitToLanguagList;
+                List<string> limitToLanguageList;
                 if (_settings.LimitToLanguageCodes != null && _settings.LimitToLanguageCodes.Trim().Length > 0)
                 {
-                    limitToLanguagList = _settings.LimitToLanguageCodes.ToLower().Split(',').ToList();
+                    limitToLanguageList = _settings.LimitToLanguageCodes.ToLower().Split(',').ToList();
                 }
                 else
                 {
-                    limitToLanguagList = new List<string>();
+                    limitToLanguageList = new List<string>();
                 }
                 List<string> correctionCharList;
                 if (_settings.CorrectionCharacters != null && _settings.CorrectionCharacters.Trim().Length > 0)
@@ -308,9 +308,9 @@ namespace QUALARA.TranslationService
                 var nrOfDefaultLanguageLocalizedProperties = 0;
                 var defaultLanguageId = _languageService.Value.GetMasterLanguageId();
                 var listActivatedLanguages = _languageService.Value.GetAllLanguages(false).Where(l => l.Id != defaultLanguageId).OrderBy(i => i.DisplayOrder).ToList();
-                if (limitToLanguagList.Any())
+                if (limitToLanguageList.Any())
                 {
-                    listActivatedLanguages = listActivatedLanguages.Where(i => limitToLanguagList.Contains(i.UniqueSeoCode.ToLower())).ToList();
+                    listActivatedLanguages = listActivatedLanguages.Where(i => limitToLanguageList.Contains(i.UniqueSeoCode.ToLower())).ToList();
                     if (!listActivatedLanguages.Any())
                     {
                         UpdateResult(setMsgLanguageCountLimit);
@@ -322,7 +322,7 @@ namespace QUALARA.TranslationService
                     UpdateResult(setMsgNoLanguagesActivated);
                     return false;
                 }
-                string activatedLangiuagesCaption = listActivatedLanguages.Aggregate("", (current, s) => current + s.UniqueSeoCode + ",");
+                string activatedLanguagesCaption = listActivatedLanguages.Aggregate("", (current, s) => current + s.UniqueSeoCode + ",");
                 var defaultLanguage = _languageService.Value.GetAllLanguages(true).Where(l => l.Id == defaultLanguageId).FirstOrDefault();
 
                 var data = new FormCollection(new Dictionary<string, Microsoft.Extensions.Primitives.StringValues>(), null);
@@ -381,7 +381,7 @@ namespace QUALARA.TranslationService
                         }
                         UpdateResult(setMsg =>
                         {
-                            setMsg.Details = string.Format(T("Plugins.QUALARA.TranslationService.ProcessingStringRessourcesInfo"), ctrFound + ctrNotFound, defaultLanguageStringResources.Count * listActivatedLanguages.Count, ctrTranslated, activatedLangiuagesCaption);
+                            setMsg.Details = string.Format(T("Plugins.QUALARA.TranslationService.ProcessingStringRessourcesInfo"), ctrFound + ctrNotFound, defaultLanguageStringResources.Count * listActivatedLanguages.Count, ctrTranslated, activatedLanguagesCaption);
                             setMsg.Completed = false;
                             setMsg.ProgressOverall = progressOverall;
                             setMsg.ProgressStage = progressStage;
@@ -558,7 +558,7 @@ namespace QUALARA.TranslationService
                                     UpdateResult(setMsg =>
                                     {
                                         setMsg.Details = string.Format(T("Plugins.QUALARA.TranslationService.ProcessingContentInfo"), ctrFound + ctrNotFound,
-                                            nrOfDefaultLanguageLocalizedProperties, ctrTranslated, activatedLangiuagesCaption);
+                                            nrOfDefaultLanguageLocalizedProperties, ctrTranslated, activatedLanguagesCaption);
                                         setMsg.Completed = false;
                                         setMsg.Success = false;
                                         setMsg.ProgressOverall = progressOverall;
@@ -902,9 +902,9 @@ namespace QUALARA.TranslationService
                 correctionProp.LocaleValue = finalOutputText;
                 _externalDataService.Value.UpdateLocalizedProperty(correctionProp);
                 s.LocaleValue = finalOutputText;
-                var s1 = _externalDataService.Value.GetLocalizedPropertyById(s.Id);
-                s1.LocaleValue = finalOutputText;
-                _externalDataService.Value.UpdateLocalizedProperty(s1);
+                var storedProp = _externalDataService.Value.GetLocalizedPropertyById(s.Id);
+                storedProp.LocaleValue = finalOutputText;
+                _externalDataService.Value.UpdateLocalizedProperty(storedProp);
                 return s;
             }
             return s;
@@ -954,11 +954,11 @@ namespace QUALARA.TranslationService
                 {
 
                     value = value.Trim();
-                    var eI = _externalDataService.Value.GetLocalizedProperties(entityId, localeKeyGroup).OrderByDescending(i => i.Id);
-                    var existingI = eI.Where(i => i.LanguageId == language && i.LocaleKey == localeKey && i.LocaleValue.Trim() == string.Empty);
-                    foreach (var lP in existingI)
+                    var entityProps = _externalDataService.Value.GetLocalizedProperties(entityId, localeKeyGroup).OrderByDescending(i => i.Id);
+                    var emptyProps = entityProps.Where(i => i.LanguageId == language && i.LocaleKey == localeKey && i.LocaleValue.Trim() == string.Empty);
+                    foreach (var emptyProp in emptyProps)
                     {
-                        _externalDataService.Value.DeleteLocalizedProperty(lP);
+                        _externalDataService.Value.DeleteLocalizedProperty(emptyProp);
                     }
                     var existing = _externalDataService.Value.GetLocalizedValue(language, entityId, localeKeyGroup, localeKey);
                     if (existing == null || existing.Trim() == string.Empty || this.summernoteEmptyPageTag.Contains(existing.Trim()))
@@ -1224,10 +1224,10 @@ namespace QUALARA.TranslationService
                 var products = await catalogSearchResult.GetHitsAsync();
                 foreach (var product in products)
                 {
-                    var s0 = _localizedEntityService.Value.GetLocalizedValue(s.Id, product.Id, "Product", "Name");
-                    if (s0 != null && s0 != string.Empty)
+                    var localizedValue = _localizedEntityService.Value.GetLocalizedValue(s.Id, product.Id, "Product", "Name");
+                    if (localizedValue != null && localizedValue != string.Empty)
                     {
-                        var seoResult = product.ValidateSlug(null, s0, false, s.Id);
+                        var seoResult = product.ValidateSlug(null, localizedValue, false, s.Id);
                         await this._urlService.Value.ApplySlugAsync(seoResult);
                         ctr++;
                     }
@@ -1239,10 +1239,10 @@ namespace QUALARA.TranslationService
                 Logger.Info($"translation: setting default values for {categories.Count} Category.");
                 foreach (var category in categories)
                 {
-                    var s0 = _localizedEntityService.Value.GetLocalizedValue(s.Id, category.Id, "Category", "Name");
-                    if (s0 != null && s0 != string.Empty)
+                    var localizedValue = _localizedEntityService.Value.GetLocalizedValue(s.Id, category.Id, "Category", "Name");
+                    if (localizedValue != null && localizedValue != string.Empty)
                     {
-                        var seoResult = category.ValidateSlug(null, s0, false, s.Id);
+                        var seoResult = category.ValidateSlug(null, localizedValue, false, s.Id);
                         await this._urlService.Value.ApplySlugAsync(seoResult);
                         ctr++;
                     }
@@ -1254,11 +1254,11 @@ namespace QUALARA.TranslationService
                 Logger.Info($"translation: setting default values for {manufacturers.Count} Manufacturer.");
                 foreach (var manufacturer in manufacturers)
                 {
-                    var s0 = _localizedEntityService.Value.GetLocalizedValue(s.Id, manufacturer.Id, "Manufacturer", "Name");
+                    var localizedValue = _localizedEntityService.Value.GetLocalizedValue(s.Id, manufacturer.Id, "Manufacturer", "Name");
                     {
-                        if (s0 != null && s0 != string.Empty)
+                        if (localizedValue != null && localizedValue != string.Empty)
                         {
-                            var seoResult = manufacturer.ValidateSlug(null, s0, false, s.Id);
+                            var seoResult = manufacturer.ValidateSlug(null, localizedValue, false, s.Id);
                             await this._urlService.Value.ApplySlugAsync(seoResult);
                             ctr++;
                         }
@@ -1271,19 +1271,19 @@ namespace QUALARA.TranslationService
                 Logger.Info($"translation: setting default values for {topics.Count} Topic.");
                 foreach (var topic in topics)
                 {
-                    var s0 = _localizedEntityService.Value.GetLocalizedValue(s.Id, topic.Id, "Topic", "Title");
-                    if (s0 != null && s0 != string.Empty)
+                    var localizedValue = _localizedEntityService.Value.GetLocalizedValue(s.Id, topic.Id, "Topic", "Title");
+                    if (localizedValue != null && localizedValue != string.Empty)
                     {
-                        var seoResult = topic.ValidateSlug(null, s0, false, s.Id);
+                        var seoResult = topic.ValidateSlug(null, localizedValue, false, s.Id);
                         await this._urlService.Value.ApplySlugAsync(seoResult);
                         ctr++;
                     }
                     else
                     {
-                        s0 = _localizedEntityService.Value.GetLocalizedValue(s.Id, topic.Id, "Topic", "ShortTitle");
-                        if (s0 != null && s0 != string.Empty)
+                        localizedValue = _localizedEntityService.Value.GetLocalizedValue(s.Id, topic.Id, "Topic", "ShortTitle");
+                        if (localizedValue != null && localizedValue != string.Empty)
                         {
-                            var seoResult = topic.ValidateSlug(null, s0, false, s.Id);
+                            var seoResult = topic.ValidateSlug(null, localizedValue, false, s.Id);
                             await this._urlService.Value.ApplySlugAsync(seoResult);
                             ctr++;
                         }
@@ -1452,10 +1452,10 @@ namespace QUALARA.TranslationService
         /// </summary>
         public async Task<bool> TranslateSingleEntity(int entityId, string localeKeyGroup, bool includeOptions = false)
         {
-            CancellationToken _cancellationToken = default;
-            _cancellationToken.ThrowIfCancellationRequested();
+            CancellationToken cancellationToken = default;
+            cancellationToken.ThrowIfCancellationRequested();
 
-            var result = await TranslateAsync(false, false, true, _cancellationToken, localeKeyGroup, entityId);
+            var result = await TranslateAsync(false, false, true, cancellationToken, localeKeyGroup, entityId);
 
             if (includeOptions)
             {
@@ -1464,16 +1464,16 @@ namespace QUALARA.TranslationService
                     var optionSetIds = await _db.Value.ProductAttributeOptionsSets
                         .Where(x => x.ProductAttributeId == entityId)
                         .Select(x => x.Id)
-                        .ToListAsync(_cancellationToken);
+                        .ToListAsync(cancellationToken);
 
                     var optionIds = await _db.Value.ProductAttributeOptions
                         .Where(x => optionSetIds.Contains(x.ProductAttributeOptionsSetId))
                         .Select(x => x.Id)
-                        .ToListAsync(_cancellationToken);
+                        .ToListAsync(cancellationToken);
 
                     foreach (var id in optionIds)
                     {
-                        await TranslateAsync(false, false, true, _cancellationToken, "ProductAttributeOption", id);
+                        await TranslateAsync(false, false, true, cancellationToken, "ProductAttributeOption", id);
                     }
                 }
                 else if (localeKeyGroup == "SpecificationAttribute")
@@ -1481,11 +1481,11 @@ namespace QUALARA.TranslationService
                     var optionIds = await _db.Value.SpecificationAttributeOptions
                         .Where(x => x.SpecificationAttributeId == entityId)
                         .Select(x => x.Id)
-                        .ToListAsync(_cancellationToken);
+                        .ToListAsync(cancellationToken);
 
                     foreach (var id in optionIds)
                     {
-                        await TranslateAsync(false, false, true, _cancellationToken, "SpecificationAttributeOption", id);
+                        await TranslateAsync(false, false, true, cancellationToken, "SpecificationAttributeOption", id);
                     }
                 }
                 else if (localeKeyGroup == "CheckoutAttribute")
@@ -1493,11 +1493,11 @@ namespace QUALARA.TranslationService
                     var optionIds = await _db.Value.CheckoutAttributeValues
                         .Where(x => x.CheckoutAttributeId == entityId)
                         .Select(x => x.Id)
-                        .ToListAsync(_cancellationToken);
+                        .ToListAsync(cancellationToken);
 
                     foreach (var id in optionIds)
                     {
-                        await TranslateAsync(false, false, true, _cancellationToken, "CheckoutAttributeValue", id);
+                        await TranslateAsync(false, false, true, cancellationToken, "CheckoutAttributeValue", id);
                     }
                 }
             }

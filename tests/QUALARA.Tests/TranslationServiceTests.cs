@@ -108,7 +108,7 @@ namespace QUALARA.Tests
                 return text != "fail";
             }
             public bool CheckLicense(string moduleName = "smartstore5.translation") => false;
-            public ServiceUsage GetUsageLiveAsync() => null;
+            public ServiceUsage GetUsageLive() => null;
         }
 
         [Fact]

@@ -91,7 +91,7 @@ namespace QUALARA.TranslationService.Controllers
             return View();
         }
 
-        [AuthorizeAdmin, Permission("devtools.read")]
+        [AuthorizeAdmin, Permission(DevToolsPermissions.Read)]
         [LoadSetting]
         public async Task<ActionResult> Configure(TranslationSettings settings)
         {
@@ -212,7 +212,7 @@ namespace QUALARA.TranslationService.Controllers
             return View(model);
         }
 
-        [HttpPost, AuthorizeAdmin, Permission("devtools.update"), SaveSetting]
+        [HttpPost, AuthorizeAdmin, Permission(DevToolsPermissions.Update), SaveSetting]
         public IActionResult Configure(TranslationSettingsModel model, TranslationSettings settings)
         {
             // Seed settings from the form via direct property writes and let
@@ -235,7 +235,7 @@ namespace QUALARA.TranslationService.Controllers
             settings.SmartTranslatorEnabled = false;
             settings.TranslateUnpublishedContent = model.TranslateUnpublishedContent;
             settings.AutoDetectSourceLanguage = model.AutoDetectSourceLanguage;
-            settings.HtmlContentIgnoreTags = string.IsNullOrWhiteSpace(model.HtmlContentIgnoreTags) ? "<br><br>;<br><br><br>" : model.HtmlContentIgnoreTags.Trim();
+            settings.HtmlContentIgnoreTags = string.IsNullOrWhiteSpace(model.HtmlContentIgnoreTags) ? TranslationDefaults.HtmlContentIgnoreTags : model.HtmlContentIgnoreTags.Trim();
             settings.LimitToLanguageCodes = model.LimitToLanguageCodes?.Trim();
             settings.TranslateAllShops = model.TranslateAllShops;
             settings.SendRawToDeepL = model.SendRawToDeepL;
@@ -247,8 +247,8 @@ namespace QUALARA.TranslationService.Controllers
             // licence
             settings.PluginLicenseKey = model.PluginLicenseKey?.Trim();
             settings.GlossaryId = model.GlossaryId?.Trim();
-            settings.DeepLInstructions = string.IsNullOrWhiteSpace(model.DeepLInstructions) ? "Do not convert units. Keep measurements exactly as written (e.g., '186 mm' must stay '186 mm'); translate the html tag '<br>' always to upper case" : model.DeepLInstructions.Trim();
-            settings.DeepLInstructionsExcludedLanguages = string.IsNullOrWhiteSpace(model.DeepLInstructionsExcludedLanguages) ? "nb,uk" : model.DeepLInstructionsExcludedLanguages.Trim();
+            settings.DeepLInstructions = string.IsNullOrWhiteSpace(model.DeepLInstructions) ? TranslationDefaults.DeepLInstructions : model.DeepLInstructions.Trim();
+            settings.DeepLInstructionsExcludedLanguages = string.IsNullOrWhiteSpace(model.DeepLInstructionsExcludedLanguages) ? TranslationDefaults.DeepLInstructionsExcludedLanguages : model.DeepLInstructionsExcludedLanguages.Trim();
             settings.DeepLResultMasking = model.DeepLResultMasking?.Trim();
             settings.LicenseServerUrlOverride = model.LicenseServerUrlOverride?.Trim();
             settings.LicensePublicKeyOverride = model.LicensePublicKeyOverride?.Trim();
@@ -269,7 +269,7 @@ namespace QUALARA.TranslationService.Controllers
         /// </summary>
         [HttpPost]
         [AuthorizeAdmin]
-        [Permission("devtools.update")]
+        [Permission(DevToolsPermissions.Update)]
         public async Task<IActionResult> ActivateLicense(string licenseKey)
         {
             if (string.IsNullOrWhiteSpace(licenseKey))
@@ -300,7 +300,7 @@ namespace QUALARA.TranslationService.Controllers
         /// </summary>
         [HttpPost]
         [AuthorizeAdmin]
-        [Permission("devtools.update")]
+        [Permission(DevToolsPermissions.Update)]
         public async Task<IActionResult> RemoveLicense()
         {
             try
@@ -320,7 +320,7 @@ namespace QUALARA.TranslationService.Controllers
         /// </summary>
         [HttpPost]
         [AuthorizeAdmin]
-        [Permission("devtools.update")]
+        [Permission(DevToolsPermissions.Update)]
         public async Task<IActionResult> AllowAutoActivation([FromServices] ILicenseStateStore store)
         {
             try
@@ -342,7 +342,7 @@ namespace QUALARA.TranslationService.Controllers
         /// </summary>
         [HttpPost]
         [AuthorizeAdmin]
-        [Permission("devtools.update")]
+        [Permission(DevToolsPermissions.Update)]
         public async Task<IActionResult> FetchPublicKey(
             [FromServices] QUALARA.Licensing.QualaraLicenseOptions options,
             [FromServices] Smartstore.Core.Configuration.ISettingFactory settingFactory)
@@ -642,7 +642,7 @@ namespace QUALARA.TranslationService.Controllers
         /// <summary>
         /// Returns a view that lets admins manually translate a single entity.
         /// </summary>
-        [AuthorizeAdmin, Permission("devtools.read")]
+        [AuthorizeAdmin, Permission(DevToolsPermissions.Read)]
         public async Task<IActionResult> TranslateEntityTab(int entityId, string entityTypeName)
         {
             var model = new TranslateEntityModel
@@ -657,7 +657,7 @@ namespace QUALARA.TranslationService.Controllers
         /// Translates a single entity.
         /// </summary>
         [HttpPost]
-        [AuthorizeAdmin, Permission("devtools.read")]
+        [AuthorizeAdmin, Permission(DevToolsPermissions.Read)]
         public async Task<ActionResult> TranslateEntity(int productId, string entityTypeName, bool includeOptions = false)
         {
             var success = false;

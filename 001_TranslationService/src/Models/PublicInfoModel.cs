@@ -14,5 +14,5 @@ public class PublicInfoModel : ModelBase
     public bool DisplayOnProductDetail { get; set; }
     public bool DisplayInCheckout { get; set; }
     public bool IsProductDetail { get; set; }
-    public bool IsInInCheckout { get; set; } 
+    public bool IsInCheckout { get; set; } 
 }

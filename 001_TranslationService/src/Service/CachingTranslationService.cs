@@ -37,6 +37,6 @@ namespace QUALARA.TranslationService.Service
 
         public bool CheckLicense(string moduleName = "smartstore5.translation") => _inner.CheckLicense(moduleName);
 
-        public ServiceUsage GetUsageLiveAsync() => _inner.GetUsageLiveAsync();
+        public ServiceUsage GetUsageLive() => _inner.GetUsageLive();
     }
 }

@@ -305,7 +305,7 @@ namespace QUALARA.TranslationService.Service
 
         public IList<NewsItem> GetAllNews()
         {
-            var blogItems = new List<NewsItem>();
+            var newsItems = new List<NewsItem>();
             try
             {
                 if (_db.Value.DataProvider.HasColumn("News", "Id"))
@@ -318,14 +318,14 @@ namespace QUALARA.TranslationService.Service
                     using DbDataReader rdr = cmd.ExecuteReader();
                     while (rdr.Read())
                     {
-                        blogItems.Add(new NewsItem { Id = (int)rdr["Id"], Title = rdr["Title"] == null ? "" : rdr["Title"].ToString(), Short = rdr["Short"] == null ? "" : rdr["Short"].ToString(), Full = rdr["Full"] == null ? "" : rdr["Full"].ToString(), MetaDescription = rdr["MetaDescription"] == null ? "" : rdr["MetaDescription"].ToString(), MetaKeywords = rdr["MetaKeywords"] == null ? "" : rdr["MetaKeywords"].ToString(), MetaTitle = rdr["MetaTitle"] == null ? "" : rdr["MetaTitle"].ToString() });
+                        newsItems.Add(new NewsItem { Id = (int)rdr["Id"], Title = rdr["Title"] == null ? "" : rdr["Title"].ToString(), Short = rdr["Short"] == null ? "" : rdr["Short"].ToString(), Full = rdr["Full"] == null ? "" : rdr["Full"].ToString(), MetaDescription = rdr["MetaDescription"] == null ? "" : rdr["MetaDescription"].ToString(), MetaKeywords = rdr["MetaKeywords"] == null ? "" : rdr["MetaKeywords"].ToString(), MetaTitle = rdr["MetaTitle"] == null ? "" : rdr["MetaTitle"].ToString() });
                     }
                 }
-                return blogItems;
+                return newsItems;
             }
             catch (Exception)
             {
-                return blogItems;
+                return newsItems;
             }
         }
 

@@ -8,6 +8,6 @@ namespace QUALARA.TranslationService.Service
 
         bool CheckLicense(string moduleName = "smartstore5.translation");
 
-        ServiceUsage GetUsageLiveAsync();
+        ServiceUsage GetUsageLive();
     }
 }

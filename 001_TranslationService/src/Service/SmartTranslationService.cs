@@ -178,7 +178,7 @@ public partial class SmartTranslationService : ICRSTranslationService
     /// <summary>
     /// Live service usage call
     /// </summary>
-    public ServiceUsage GetUsageLiveAsync()
+    public ServiceUsage GetUsageLive()
     {
         var data = new ServiceUsageRequest()
         {
@@ -187,9 +187,7 @@ public partial class SmartTranslationService : ICRSTranslationService
             GoogleAuthenticationKey = null
         };
 
-        var result = GetUsage(_bearerToken, new Uri(_baseUrl, "translation/usage"), data);
-
-        return result;
+        return GetUsage(_bearerToken, new Uri(_baseUrl, "translation/usage"), data);
     }
 
     /// <summary>
@@ -197,16 +195,16 @@ public partial class SmartTranslationService : ICRSTranslationService
     /// </summary>
     /// <param name="text">Text to translate</param>
     /// <param name="translation">Translated text</param>
-    /// <param name="sourceLangage">Source language code</param>
+    /// <param name="sourceLanguage">Source language code</param>
     /// <param name="targetLanguage">Target language code</param>
     /// <param name="status">Translation status code</param>
     /// <param name="nrOfChars">Nr of chars</param>
     /// <param name="nrOfCharsEffective">Nr of effective chars</param>
     /// <param name="autoDetectSrcLang">Auto detects source language</param>
     /// <param name="sandbox">Uses DeepL sandbox</param>
-    /// <param name="glossaryI">DeepL Glossary Id</param>
+    /// <param name="glossaryId">DeepL Glossary Id</param>
     /// <returns>True when the translation succeeded</returns>
-    public bool Translate(string text, out string translation, string sourceLangage, string targetLanguage, out string status, out int nrOfChars, out int nrOfCharsEffective, bool autoDetectSrcLang, bool sandbox, string glossaryI)
+    public bool Translate(string text, out string translation, string sourceLanguage, string targetLanguage, out string status, out int nrOfChars, out int nrOfCharsEffective, bool autoDetectSrcLang, bool sandbox, string glossaryId)
     {
         try
         {
@@ -216,13 +214,13 @@ public partial class SmartTranslationService : ICRSTranslationService
             if (autoDetectSrcLang)
             {
                 if (DeepLLanguageList.Contains(targetLanguage))
-                    sourceLangage = "??";
+                    sourceLanguage = "??";
             }
 
             var data = new TranslationRequest()
             {
                 RequestId = Guid.NewGuid().ToString(),
-                SourceLanguage = sourceLangage,
+                SourceLanguage = sourceLanguage,
                 TargetLanguage = targetLanguage,
                 DeepLAuthenticationKey = _settings.DeepLAuthenticationKey,
                 GoogleAuthenticationKey = _settings.GoogleAuthenticationKey,
@@ -355,7 +353,7 @@ public partial class SmartTranslationService : ICRSTranslationService
     /// <param name="data">TranslationRequest instance</param>
     /// <param name="sandbox">Uses DeepL sandbox</param>
     /// <returns>Translated text</returns>
-    private static string TranslateUncopressed(string bearerToken, Uri url, TranslationRequest data, out string status, bool sandbox = false)
+    private static string TranslateUncompressed(string bearerToken, Uri url, TranslationRequest data, out string status, bool sandbox = false)
     {
         status = string.Empty;
         using (var httpClient = new HttpClient(new HttpClientHandler()))

@@ -113,7 +113,7 @@ public partial class DeepLTranslationService : ICRSTranslationService
         return usage.Adapt<ServiceUsage>();
     }
 
-    public bool Translate(string text, out string translation, string sourceLangage, string targetLanguage, out string status, out int nrOfChars, out int nrOfCharsEffective, bool autoDetectSrcLang, bool sandbox, string glossaryId)
+    public bool Translate(string text, out string translation, string sourceLanguage, string targetLanguage, out string status, out int nrOfChars, out int nrOfCharsEffective, bool autoDetectSrcLang, bool sandbox, string glossaryId)
     {
         try
         {
@@ -127,11 +127,10 @@ public partial class DeepLTranslationService : ICRSTranslationService
 
             if (autoDetectSrcLang)
             {
-                sourceLangage = "??";
+                sourceLanguage = "??";
             }
 
-            var task = SingleText(targetLanguage, text, sourceLangage, glossaryId);
-            translation = task.Result.Value;
+            translation = SingleText(targetLanguage, text, sourceLanguage, glossaryId).Result.Value;
             status = "ok";
             return translation != null && translation != string.Empty;
         }
@@ -233,7 +232,7 @@ public partial class DeepLTranslationService : ICRSTranslationService
         }
     }
 
-    public async Task<KeyValuePair<string, string>> SingleText__(string targetLanguageCode, string text, string sourceLanguageCode = null, string glossaryId = null)
+    public async Task<KeyValuePair<string, string>> SingleTextKeepingPlaceholders(string targetLanguageCode, string text, string sourceLanguageCode = null, string glossaryId = null)
     {
         try
         {
@@ -276,10 +275,9 @@ public partial class DeepLTranslationService : ICRSTranslationService
         }
     }
 
-    QUALARA.TranslationServiceApiClient.Models.ServiceUsage ICRSTranslationService.GetUsageLiveAsync()
+    QUALARA.TranslationServiceApiClient.Models.ServiceUsage ICRSTranslationService.GetUsageLive()
     {
-        var task = GetUsageLiveAsync();
-        return task.Result;
+        return GetUsageLiveAsync().Result;
     }
 
     public bool CheckLicense(string moduleName = "smartstore5.translation")

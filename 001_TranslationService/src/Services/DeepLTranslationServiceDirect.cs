@@ -110,13 +110,13 @@ public partial class DeepLTranslationServiceDirect : ICRSTranslationService
         return null;
     }
 
-    public bool Translate(string text, out string translation, string sourceLangage, string targetLanguage, out string status, out int nrOfChars, out int nrOfCharsEffective, bool autoDetectSrcLang, bool sandbox, string glossaryId)
+    public bool Translate(string text, out string translation, string sourceLanguage, string targetLanguage, out string status, out int nrOfChars, out int nrOfCharsEffective, bool autoDetectSrcLang, bool sandbox, string glossaryId)
     {
         status = string.Empty;
         nrOfChars = nrOfCharsEffective = 0;
         try
         {
-            var task = _translator.TranslateText(text, autoDetectSrcLang ? null : sourceLangage, targetLanguage, glossaryId);
+            var task = _translator.TranslateText(text, autoDetectSrcLang ? null : sourceLanguage, targetLanguage, glossaryId);
             translation = task.Result;
             status = translation != null ? "ok" : "error no translation from DeepL";
             return translation != null;
@@ -128,10 +128,9 @@ public partial class DeepLTranslationServiceDirect : ICRSTranslationService
         }
     }
 
-    ServiceUsage ICRSTranslationService.GetUsageLiveAsync()
+    ServiceUsage ICRSTranslationService.GetUsageLive()
     {
-        var task = this.GetUsageLiveAsync();
-        return task.Result;
+        return GetUsageLiveAsync().Result;
     }
 }
 
@@ -192,8 +191,7 @@ public class DeepLTranslator
         {
             strResponse = r.ReadToEnd();
         }
-        var jsonResult = JObject.Parse(strResponse);
-        return jsonResult;
+        return JObject.Parse(strResponse);
     }
 }
 
