@@ -1,8 +1,6 @@
 using Smartstore.Core.Localization;
 using QUALARA.TranslationService.Service;
-using TS = QUALARA.TranslationService.Service;
 using QUALARA.TranslationService.Models;
-using SD = QUALARA.TranslationService.Service.ExternalDataService;
 
 namespace QUALARA.TranslationService
 {

@@ -7,8 +7,6 @@ using Smartstore.Core.Content.Menus;
 using Smartstore.Core.Content.Topics;
 using Smartstore.Core.Localization;
 using Smartstore.Core.Messaging;
-using TS = QUALARA.TranslationService.Service;
-using SDS= QUALARA.TranslationService.Service.ExternalDataService.PageStoryBlockTranslation;
 
 namespace QUALARA.TranslationService.Service
 {

@@ -297,9 +297,9 @@ public partial class SmartTranslationService : ICRSTranslationService
     {
         status = string.Empty;
 
-        var configuration = new HttpClientHandler();
-        configuration.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-        using (var httpClient = new HttpClient(configuration))
+        var handler = new HttpClientHandler();
+        handler.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+        using (var httpClient = new HttpClient(handler))
         {
             httpClient.DefaultRequestHeaders.Add("usesandbox", sandbox.ToString().ToLower());
             httpClient.DefaultRequestHeaders.Add("Accept-Encoding", "gzip");
