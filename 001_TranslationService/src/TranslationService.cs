@@ -237,35 +237,35 @@ namespace QUALARA.TranslationService
                 x.ProgressMessage = msg;
                 Logger.Info(msg);
             };
-            Action<TaskProgress> abortingRequested2_1 = x =>
+            Action<TaskProgress> abortingRequestedForLanguage = x =>
             {
                 var msg = string.Format(
                     T("Plugins.QUALARA.TranslationService.TranslationAbortingRequested"));
                 x.ProgressMessage = msg;
                 Logger.Info(msg);
             };
-            Action<TaskProgress> abortingRequested2_2 = x =>
+            Action<TaskProgress> abortingRequestedWhileFetching = x =>
             {
                 var msg = string.Format(
                     T("Plugins.QUALARA.TranslationService.TranslationAbortingRequested"));
                 x.ProgressMessage = msg;
                 Logger.Info(msg);
             };
-            Action<TaskProgress> abortingRequested3_1 = x =>
+            Action<TaskProgress> abortingRequestedForProperty = x =>
             {
                 var msg = string.Format(
                     T("Plugins.QUALARA.TranslationService.TranslationAbortingRequested"));
                 x.ProgressMessage = msg;
                 Logger.Info(msg);
             };
-            Action<TaskProgress> abortingRequested3_2 = x =>
+            Action<TaskProgress> abortingRequestedForTargetProperty = x =>
             {
                 var msg = string.Format(
                     T("Plugins.QUALARA.TranslationService.TranslationAbortingRequested"));
                 x.ProgressMessage = msg;
                 Logger.Info(msg);
             };
-            Action<TaskProgress> abortingRequested3_3 = x =>
+            Action<TaskProgress> abortingRequestedAfterTranslation = x =>
             {
                 var msg = string.Format(
                     T("Plugins.QUALARA.TranslationService.TranslationAbortingRequested"));
@@ -399,7 +399,7 @@ namespace QUALARA.TranslationService
                         {
                             if (cancellationToken.IsCancellationRequested)
                             {
-                                UpdateResult(abortingRequested2_1);
+                                UpdateResult(abortingRequestedForLanguage);
                                 cancellationToken.ThrowIfCancellationRequested();
                             }
 
@@ -439,18 +439,18 @@ namespace QUALARA.TranslationService
                                 string outputText = String.Empty;
                                 int apiCharsUsed = 0;
                                 int apiChars = 0;
-                                bool successFull = false;
+                                bool successful = false;
 
                                 if (stringResource.ResourceValue != String.Empty)
                                 {
-                                    successFull = _qualaraTranslationService.Translate(stringResource.ResourceValue, out outputText, sourceLanguageCode: this.MapLanguageCode(stringResource.Language.UniqueSeoCode, true), targetLanguageCode: this.MapLanguageCode(s.UniqueSeoCode), status: out status, charsUsed: out apiCharsUsed, charsLimit: out apiChars, autoDetectSourceLanguage: _settings.AutoDetectSourceLanguage, sandboxMode: sandboxMode, glossaryId: _settings.GlossaryId);
+                                    successful = _qualaraTranslationService.Translate(stringResource.ResourceValue, out outputText, sourceLanguageCode: this.MapLanguageCode(stringResource.Language.UniqueSeoCode, true), targetLanguageCode: this.MapLanguageCode(s.UniqueSeoCode), status: out status, charsUsed: out apiCharsUsed, charsLimit: out apiChars, autoDetectSourceLanguage: _settings.AutoDetectSourceLanguage, sandboxMode: sandboxMode, glossaryId: _settings.GlossaryId);
                                 }
                                 else
                                 {
                                     outputText = stringResource.ResourceValue;
-                                    successFull = true;
+                                    successful = true;
                                 }
-                                if (successFull)
+                                if (successful)
                                 {
                                     if (outputText != string.Empty)
                                     {
@@ -532,7 +532,7 @@ namespace QUALARA.TranslationService
                             {
                                 if (cancellationToken.IsCancellationRequested)
                                 {
-                                    UpdateResult(abortingRequested2_2);
+                                    UpdateResult(abortingRequestedWhileFetching);
                                     cancellationToken.ThrowIfCancellationRequested();
                                 }
                                 Logger.Warn($"aborted on translation error while data fetching:{d.KeyGroup}. page:{pager.CurrentPage}. details:{ex.ToString()}");
@@ -543,7 +543,7 @@ namespace QUALARA.TranslationService
                             {
                                 if (cancellationToken.IsCancellationRequested)
                                 {
-                                    UpdateResult(abortingRequested3_1);
+                                    UpdateResult(abortingRequestedForProperty);
                                     cancellationToken.ThrowIfCancellationRequested();
                                 }
 
@@ -578,7 +578,7 @@ namespace QUALARA.TranslationService
                                         {
                                             if (cancellationToken.IsCancellationRequested)
                                             {
-                                                UpdateResult(abortingRequested3_2);
+                                                UpdateResult(abortingRequestedForTargetProperty);
                                                 cancellationToken.ThrowIfCancellationRequested();
                                             }
 
@@ -645,14 +645,14 @@ namespace QUALARA.TranslationService
                                                     int apiCharsUsed = 0;
                                                     string outputText = String.Empty;
                                                     int apiChars = 0;
-                                                    bool successFull = false;
+                                                    bool successful = false;
                                                     var threadKey = this.CreateDictKey(s.LocaleValue, l.UniqueSeoCode);
                                                     if (!propertiesToCache.ContainsKey(threadKey))
                                                     {
-                                                        successFull = _qualaraTranslationService.Translate(s.LocaleValue, out outputText, sourceLanguageCode: this.MapLanguageCode(s.Language.UniqueSeoCode, true), targetLanguageCode: this.MapLanguageCode(l.UniqueSeoCode), status: out status, charsUsed: out apiCharsUsed, charsLimit: out apiChars, autoDetectSourceLanguage: _settings.AutoDetectSourceLanguage, sandboxMode: sandboxMode, glossaryId: _settings.GlossaryId);
+                                                        successful = _qualaraTranslationService.Translate(s.LocaleValue, out outputText, sourceLanguageCode: this.MapLanguageCode(s.Language.UniqueSeoCode, true), targetLanguageCode: this.MapLanguageCode(l.UniqueSeoCode), status: out status, charsUsed: out apiCharsUsed, charsLimit: out apiChars, autoDetectSourceLanguage: _settings.AutoDetectSourceLanguage, sandboxMode: sandboxMode, glossaryId: _settings.GlossaryId);
 
 
-                                                        if (successFull == false)
+                                                        if (successful == false)
                                                         {
                                                             translationFlawless = false;
                                                         }
@@ -663,11 +663,11 @@ namespace QUALARA.TranslationService
 
                                                         if (_settings.EnableTranslationLog == true)
                                                         {
-                                                            var message = $"translation log:success:{successFull}|id:{s.Id}|locKeyGroup:{s.LocaleKeyGroup}|locKey:{s.LocaleKey}|srcLang:{this.MapLanguageCode(s.Language.UniqueSeoCode, true)}|targetLang:{this.MapLanguageCode(l.UniqueSeoCode)}|src:{s.LocaleValue.Substring(0, Math.Min(s.LocaleValue.Length, 25))}|trg:{outputText.Substring(0, Math.Min(outputText.Length, 25))}"; Logger.Info(message);
+                                                            var message = $"translation log:success:{successful}|id:{s.Id}|locKeyGroup:{s.LocaleKeyGroup}|locKey:{s.LocaleKey}|srcLang:{this.MapLanguageCode(s.Language.UniqueSeoCode, true)}|targetLang:{this.MapLanguageCode(l.UniqueSeoCode)}|src:{s.LocaleValue.Substring(0, Math.Min(s.LocaleValue.Length, 25))}|trg:{outputText.Substring(0, Math.Min(outputText.Length, 25))}"; Logger.Info(message);
                                                         }
 
                                                         //Add result text to results cache
-                                                        if (successFull == true && !propertiesToCache.ContainsKey(threadKey))
+                                                        if (successful == true && !propertiesToCache.ContainsKey(threadKey))
                                                         {
                                                             propertiesToCache.Add(threadKey, outputText);
                                                         }
@@ -675,9 +675,9 @@ namespace QUALARA.TranslationService
                                                     else
                                                     {
                                                         outputText = propertiesToCache[threadKey];
-                                                        successFull = true;
+                                                        successful = true;
                                                     }
-                                                    if (successFull == true)
+                                                    if (successful == true)
                                                     {
                                                         if (outputText != String.Empty)
                                                         {
@@ -743,7 +743,7 @@ namespace QUALARA.TranslationService
 
                                                     if (cancellationToken.IsCancellationRequested)
                                                     {
-                                                        UpdateResult(abortingRequested3_3);
+                                                        UpdateResult(abortingRequestedAfterTranslation);
                                                         cancellationToken.ThrowIfCancellationRequested();
                                                     }
                                                     ctrNotFound++;
@@ -753,7 +753,7 @@ namespace QUALARA.TranslationService
                                             {
                                                 if (cancellationToken.IsCancellationRequested)
                                                 {
-                                                    UpdateResult(abortingRequested3_3);
+                                                    UpdateResult(abortingRequestedAfterTranslation);
                                                     cancellationToken.ThrowIfCancellationRequested();
                                                 }
                                                 Logger.Warn($"translation error on localized property id:{s.Id}. status:{status}. languageId:{s.LanguageId}. LocaleKeyGroup:{s.LocaleKeyGroup}. LocaleKey:{s.LocaleKey}. EntityId:{s.EntityId}. details:{ex.ToString()}");
@@ -945,7 +945,7 @@ namespace QUALARA.TranslationService
         /// <summary>
         /// Adds a hidden localized property with the given value when the language has no usable value for it yet.
         /// </summary>
-        private void CheckPropertyDefaultLanguage(string value, int language, int entityId, string localeKeyGroup, string localeKey, List<LocalizedProperty> list)
+        private void CheckPropertyDefaultLanguage(string value, int languageId, int entityId, string localeKeyGroup, string localeKey, List<LocalizedProperty> list)
         {
 
             if (value != null)
@@ -955,12 +955,12 @@ namespace QUALARA.TranslationService
 
                     value = value.Trim();
                     var entityProps = _externalDataService.Value.GetLocalizedProperties(entityId, localeKeyGroup).OrderByDescending(i => i.Id);
-                    var emptyProps = entityProps.Where(i => i.LanguageId == language && i.LocaleKey == localeKey && i.LocaleValue.Trim() == string.Empty);
+                    var emptyProps = entityProps.Where(i => i.LanguageId == languageId && i.LocaleKey == localeKey && i.LocaleValue.Trim() == string.Empty);
                     foreach (var emptyProp in emptyProps)
                     {
                         _externalDataService.Value.DeleteLocalizedProperty(emptyProp);
                     }
-                    var existing = _externalDataService.Value.GetLocalizedValue(language, entityId, localeKeyGroup, localeKey);
+                    var existing = _externalDataService.Value.GetLocalizedValue(languageId, entityId, localeKeyGroup, localeKey);
                     if (existing == null || existing.Trim() == string.Empty || this.summernoteEmptyPageTag.Contains(existing.Trim()))
                     {
                         var source = value.Convert<string>();
@@ -969,7 +969,7 @@ namespace QUALARA.TranslationService
                             // compute checksum
                             string sourceCheckSum = XxHash32.HashToUInt32(source.GetBytes()).ToString().FormatInvariant();
 
-                            _db.Value.LocalizedProperties.Add(new LocalizedProperty { LocaleKeyGroup = localeKeyGroup, LanguageId = language, LocaleKey = localeKey, EntityId = entityId, LocaleValue = source, IsHidden = true, CreatedOnUtc = _settings.LatestTranslationTimeUtc, CreatedBy = "QUALARA.TranslationService", MasterChecksum = sourceCheckSum, TranslatedOnUtc = DateTime.UtcNow });
+                            _db.Value.LocalizedProperties.Add(new LocalizedProperty { LocaleKeyGroup = localeKeyGroup, LanguageId = languageId, LocaleKey = localeKey, EntityId = entityId, LocaleValue = source, IsHidden = true, CreatedOnUtc = _settings.LatestTranslationTimeUtc, CreatedBy = "QUALARA.TranslationService", MasterChecksum = sourceCheckSum, TranslatedOnUtc = DateTime.UtcNow });
                         }
                     }
 
