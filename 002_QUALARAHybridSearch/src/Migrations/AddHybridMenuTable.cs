@@ -4,8 +4,6 @@ using Smartstore.Core.Data.Migrations;
 namespace QUALARA.HybridSearch.Migrations
 {
     /// <summary>
-    /// Phase 1 of the Hybrid Menu rollout.
-    ///
     /// Adds the <c>QualaraHybridMenu</c> table, which stores the per-category (or
     /// custom-entity) display configuration.  The <c>Schema.Table(...)
     /// .Exists()</c> guard makes this migration a no-op if the table

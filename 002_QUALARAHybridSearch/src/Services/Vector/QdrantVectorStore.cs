@@ -23,7 +23,7 @@ namespace QUALARA.HybridSearch.Services.Vector;
 ///   - payload     = { productId, languageId, name, price, published }
 ///   - point ids   = productId * 100000 + languageId  (encoded as unsigned long)
 ///
-/// SECURITY (per Vault Architecture v3.1 – plugin HTTP clients):
+/// SECURITY (plugin HTTP clients):
 ///   Every request shape is hardcoded inside this class. The URL + optional
 ///   API key come from the admin settings record (not user input), so the
 ///   URL -&gt; SSRF lint is not a concern; the allowlist host check in
@@ -63,7 +63,7 @@ public class QdrantVectorStore : IVectorStore, IDisposable
     /// Last error message from a failed Search call (HTTP status + body, or
     /// an exception body). Cleared on success. Surfaced by the admin Index
     /// page so operators don't have to grep host logs (which LoggingHostMiddleware
-    /// drops in v3.1.33).
+    /// drops).
     /// </summary>
     public string LastSearchError { get; private set; }
 
@@ -92,7 +92,7 @@ public class QdrantVectorStore : IVectorStore, IDisposable
     {
         get
         {
-            // Per-shop collections (Vault §3.1 stores-as-directories + §8 per-tenant
+            // Per-shop collections (stores as directories, per-tenant
             // data isolation). Operator can override the base name via the
             // QdrantCollectionName admin setting; the tenant key always appended.
             var baseName = CurrentSettings.QdrantCollectionName ?? "hybridsearch_products";
@@ -200,7 +200,7 @@ public class QdrantVectorStore : IVectorStore, IDisposable
         }
 
         // ---------------------------------------------------------------
-        // v3.8.0: Ensure payload indexes used by our search filter.
+        // Ensure payload indexes used by our search filter.
         // Qdrant requires explicit indexes on fields used in match/filter
         // clauses - new collections do NOT get them by default. Idempotent:
         // Qdrant returns success if the index already exists.
@@ -360,7 +360,7 @@ public class QdrantVectorStore : IVectorStore, IDisposable
 
         if ((int)statusCode < 200 || (int)statusCode >= 300)
         {
-            // v3.1.33: include body snippet + first 400 chars of request payload
+            // Include body snippet + first 400 chars of request payload
             // in the cached error - operators need both to debug filter problems
             // (Qdrant is strict about value types: languageId must be a plain int).
             LastSearchError = $"HTTP {(int)statusCode} {statusCode} - body: " +
@@ -472,7 +472,7 @@ public class QdrantVectorStore : IVectorStore, IDisposable
     /// <summary>
     /// Fetches stored embeddings for the given product ids in a single language
     /// back from Qdrant via scroll with an `in` filter on payload.productId. Used
-    /// by the on-demand cross-encoder rerank (v3.1.12) so the post-search pass
+    /// by the on-demand cross-encoder rerank so the post-search pass
     /// can re-score against the query vector without re-encoding product
     /// documents. Stays one round-trip per 500 products.
     /// </summary>
@@ -540,7 +540,7 @@ public class QdrantVectorStore : IVectorStore, IDisposable
     }
 
     // ------------------------------------------------------------------
-    // Admin diagnostics (v3.1.31) - go straight at the collection bypassing
+    // Admin diagnostics - go straight at the collection bypassing
     // the full vector_index pipeline. Useful for distinguishing "search is
     // broken" from "index failed" and for verifying payload encoding across
     // a real collection state.
