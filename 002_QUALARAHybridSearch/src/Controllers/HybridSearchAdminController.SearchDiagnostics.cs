@@ -155,8 +155,7 @@ namespace QUALARA.HybridSearch.Controllers
                     var hitIds = topDocs.ScoreDocs.Select(sd => 
                     {
                         var doc = reader.Document(sd.Doc);
-                        var idField = doc.Get("id");
-                        return idField;
+                        return doc.Get("id");
                     }).ToList();
                     result["rawHitIds"] = hitIds;
 

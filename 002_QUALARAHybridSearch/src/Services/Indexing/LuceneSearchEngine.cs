@@ -323,23 +323,23 @@ namespace QUALARA.HybridSearch.Services.Indexing
                         _skipVectorInjection = false;
                         var luceneOnly = searcher.Search(luceneOnlyQuery, luceneOnlyFilter, Math.Max(maxNeeded, 200));
                         var luceneProductIds = new HashSet<int>();
-                        var leaves2 = searcher.IndexReader.Leaves;
-                        var fc2 = new FieldCache.Int32s[leaves2.Count];
-                        var db2 = new int[leaves2.Count];
-                        for (int li = 0; li < leaves2.Count; li++)
+                        var luceneOnlyLeaves = searcher.IndexReader.Leaves;
+                        var luceneOnlyFc = new FieldCache.Int32s[luceneOnlyLeaves.Count];
+                        var luceneOnlyDb = new int[luceneOnlyLeaves.Count];
+                        for (int li = 0; li < luceneOnlyLeaves.Count; li++)
                         {
-                            fc2[li] = FieldCache.DEFAULT.GetInt32s(leaves2[li].AtomicReader, "id", false);
-                            db2[li] = leaves2[li].DocBase;
+                            luceneOnlyFc[li] = FieldCache.DEFAULT.GetInt32s(luceneOnlyLeaves[li].AtomicReader, "id", false);
+                            luceneOnlyDb[li] = luceneOnlyLeaves[li].DocBase;
                         }
                         foreach (var sd in luceneOnly.ScoreDocs)
                         {
                             int seg = 0;
-                            for (int j = leaves2.Count - 1; j >= 0; j--) { if (sd.Doc >= db2[j]) { seg = j; break; } }
-                            int pid = fc2[seg].Get(sd.Doc - db2[seg]);
+                            for (int j = luceneOnlyLeaves.Count - 1; j >= 0; j--) { if (sd.Doc >= luceneOnlyDb[j]) { seg = j; break; } }
+                            int pid = luceneOnlyFc[seg].Get(sd.Doc - luceneOnlyDb[seg]);
                             if (pid > 0) luceneProductIds.Add(pid);
                         }
-                        var ctx2 = _httpContextAccessor?.HttpContext;
-                        if (ctx2 != null) ctx2.Items["HybridSearch_LuceneProductIds"] = luceneProductIds;
+                        var httpContext = _httpContextAccessor?.HttpContext;
+                        if (httpContext != null) httpContext.Items["HybridSearch_LuceneProductIds"] = luceneProductIds;
                     }
                     catch { _skipVectorInjection = false; }
                 }
@@ -1227,9 +1227,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
                 }
             }
 
-            Lucene.Net.Search.Filter fltObj = hasFilters ? booleanFilter : null;
-
-            return (queryObj, fltObj);
+            return (queryObj, hasFilters ? booleanFilter : null);
         }
 
         /// <summary>

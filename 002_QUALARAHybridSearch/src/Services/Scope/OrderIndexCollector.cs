@@ -294,7 +294,7 @@ namespace QUALARA.HybridSearch.Services.Scope
 
             var billingAddrs = await _db.Orders.AsNoTracking()
                 .Where(o => !o.Deleted && o.BillingAddressId > 0)
-                .Select(o => new { o.Id, BillingAddressId = (int)o.BillingAddressId })
+                .Select(o => new { o.Id, o.BillingAddressId })
                 .ToListAsync(cancelToken);
             foreach (var ba in billingAddrs)
                 addressCustomerMap.TryAdd(ba.BillingAddressId, ("billing", ba.Id));
