@@ -36,7 +36,7 @@ public partial class HybridSearchAdminController : AdminController
                 .Select(c => new { c.LanguageId, c.ProductCount, c.ComputedOnUtc })
                 .ToListAsync();
 
-            var similarityToptop = await _db.QualaraCategorySimilarities()
+            var similarityTop = await _db.QualaraCategorySimilarities()
                 .AsNoTracking()
                 .Where(s => s.CategoryA == testCategoryId.Value)
                 .OrderBy(s => s.LanguageId)
@@ -45,7 +45,7 @@ public partial class HybridSearchAdminController : AdminController
                 .Take(50)
                 .ToListAsync();
 
-            testResult = new { categoryId = testCategoryId.Value, centroids = testRows, similarityTop = similarityToptop };
+            testResult = new { categoryId = testCategoryId.Value, centroids = testRows, similarityTop };
         }
 
         return Json(new

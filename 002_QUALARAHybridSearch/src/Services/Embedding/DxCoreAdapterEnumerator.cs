@@ -367,9 +367,9 @@ internal static class DxCoreAdapterEnumerator
     {
         try
         {
-            int hr2 = getPropertySize(adapterPtr, property, out UIntPtr sizeU);
+            int sizeHr = getPropertySize(adapterPtr, property, out UIntPtr sizeU);
             ulong size = (ulong)sizeU;
-            if (hr2 != 0 || size == 0 || size > 1024) return "(unknown)";
+            if (sizeHr != 0 || size == 0 || size > 1024) return "(unknown)";
             var buf = Marshal.AllocHGlobal((int)size);
             try
             {
