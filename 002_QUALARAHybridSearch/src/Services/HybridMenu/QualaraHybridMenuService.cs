@@ -150,7 +150,7 @@ namespace QUALARA.HybridSearch.Services.HybridMenu
                             return Array.Empty<Product>();
                         }
                         var products = await _db.Products.AsNoTracking()
-                            .Where(p => ids.Contains(p.Id) && p.Published && !p.Deleted && (int)p.Visibility <= (int)ProductVisibility.SearchResults && p.ParentGroupedProductId == 0)
+                            .Where(p => ids.Contains(p.Id) && p.Published && !p.Deleted && p.Visibility <= ProductVisibility.SearchResults && p.ParentGroupedProductId == 0)
                             .ToListAsync(ct);
                         return products.OrderBy(p => Array.IndexOf(ids, p.Id)).ToList();
                     }
@@ -191,7 +191,7 @@ namespace QUALARA.HybridSearch.Services.HybridMenu
                         }
                         var hitIds = hits.Select(h => h.ProductId).Take(max).ToArray();
                         var products = await _db.Products.AsNoTracking()
-                            .Where(p => hitIds.Contains(p.Id) && p.Published && !p.Deleted && (int)p.Visibility <= (int)ProductVisibility.SearchResults && p.ParentGroupedProductId == 0)
+                            .Where(p => hitIds.Contains(p.Id) && p.Published && !p.Deleted && p.Visibility <= ProductVisibility.SearchResults && p.ParentGroupedProductId == 0)
                             .ToListAsync(ct);
                         return products.OrderBy(p => Array.IndexOf(hitIds, p.Id)).ToList();
                     }
