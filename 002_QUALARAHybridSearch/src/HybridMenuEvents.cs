@@ -279,7 +279,7 @@ namespace QUALARA.HybridSearch
             });
 
             // Optional alphabetical sort of the brand list; otherwise the DB order is kept.
-            var sortAlpha = (_settings.HybridMenuBrandDisplayType == default(Domain.HybridMenu.BrandDisplayType) && _settings.HybridMenuBrandSortOrderGraphical == default(Domain.HybridMenu.BrandSortOrder))
+            var sortAlpha = (_settings.HybridMenuBrandDisplayType == Domain.HybridMenu.BrandDisplayType.Simple && _settings.HybridMenuBrandSortOrderGraphical == Domain.HybridMenu.BrandSortOrder.Alphabetical)
                 || (_settings.HybridMenuBrandDisplayType == Domain.HybridMenu.BrandDisplayType.Advanced && _settings.HybridMenuBrandSortOrderTextual == Domain.HybridMenu.BrandSortOrder.Alphabetical);
             if (sortAlpha)
             {
@@ -289,7 +289,7 @@ namespace QUALARA.HybridSearch
             brandNode.AppendRange(menuItems);
 
             // Placement: first or last among the root entries.
-            if (_settings.HybridMenuBrandLinkPlacement == default(Domain.HybridMenu.BrandPlacement))
+            if (_settings.HybridMenuBrandLinkPlacement == Domain.HybridMenu.BrandPlacement.Prepend)
             {
                 message.Root.Prepend(brandNode);
             }

@@ -2,6 +2,7 @@ using QUALARA.HybridSearch.Configuration;
 using Microsoft.Extensions.Logging;
 using Smartstore.Caching;
 using Smartstore.Core.Catalog;
+using Smartstore.Core.Catalog.Attributes;
 using Smartstore.Core.Data;
 using Microsoft.EntityFrameworkCore;
 using System.Diagnostics;
@@ -109,7 +110,7 @@ public partial class GigaSearchService
             specMappings.Count, _specByProduct.Count);
 
         // ── 2. Product → Variant Attribute Options (the id of the value's "vv" facet document: the first value per attribute and name) ──
-        var listControlTypeIds = new[] { 1, 2, 3, 40 };
+        var listControlTypeIds = new[] { (int)AttributeControlType.DropdownList, (int)AttributeControlType.RadioList, (int)AttributeControlType.Checkboxes, (int)AttributeControlType.ColorSquares };
         var facetValueIds = _db.ProductVariantAttributeValues
             .AsNoTracking()
             .Where(x => x.ProductVariantAttribute.ProductAttribute.AllowFiltering && listControlTypeIds.Contains(x.ProductVariantAttribute.AttributeControlTypeId))

@@ -286,7 +286,7 @@ namespace QUALARA.HybridSearch.Services.Scope
 
             // Visibility flags: efficient range filtering
             var visibility = (int)product.Visibility;
-            foreach (var v in new[] { 0, 10, 20, 30 }.Where(v => v >= visibility))
+            foreach (var v in new[] { (int)ProductVisibility.Full, (int)ProductVisibility.SearchResults, (int)ProductVisibility.ProductPage, (int)ProductVisibility.Hidden }.Where(v => v >= visibility))
             {
                 doc.Add(new("visibility", v));
             }
@@ -907,7 +907,7 @@ namespace QUALARA.HybridSearch.Services.Scope
         private async Task<List<IIndexOperation>> BuildVariantValueOperationsAsync(AcquireWriterContext context, CancellationToken cancelToken)
         {
             var operations = new List<IIndexOperation>();
-            var listControlTypeIds = new[] { 1, 2, 3, 40 }; // DropdownList, RadioList, Checkboxes, ColorSquares
+            var listControlTypeIds = new[] { (int)AttributeControlType.DropdownList, (int)AttributeControlType.RadioList, (int)AttributeControlType.Checkboxes, (int)AttributeControlType.ColorSquares };
 
             var values = (await _db.ProductVariantAttributeValues.AsNoTracking()
                 .Include(x => x.ProductVariantAttribute)

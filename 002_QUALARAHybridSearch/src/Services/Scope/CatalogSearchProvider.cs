@@ -360,7 +360,6 @@ public partial class CatalogSearchProvider : SearchProviderBase
 
                 long count;
 
-                var facetFilter = facetValue;
                 FacetValue? priceRangeCopy = null;
                 if (isPriceFacet && facetValue.Value != null && !facetValue.IsRange)
                 {
@@ -396,7 +395,7 @@ public partial class CatalogSearchProvider : SearchProviderBase
                         Descriptor = descriptor
                     };
 
-                    count = await searchEngine.GetFacetCountAsync(facetFilter, context);
+                    count = await searchEngine.GetFacetCountAsync(facetValue, context);
                 }
 
                 if (isPriceFacet && gigaPriceCounts == null)
@@ -980,14 +979,13 @@ public partial class CatalogSearchProvider : SearchProviderBase
                 continue;
 
             var parentSelectedOptions = selectedByParent.TryGetValue(parentId, out var parentSelected) ? parentSelected : null;
-            var isGroupFiltered = hasFilteredGroups;
 
             Dictionary<int, int>? groupSortedSetCountsPerSpec = null;
             Dictionary<(int, int), int>? groupSortedSetCountsPerVariant = null;
 
             var hasSelectedOptionsInGroup = selectedOptionIdsByParent.ContainsKey(parentId);
 
-            if (isGroupFiltered && _settings.EnableCacheBoost && _fullResultProductIds is { Count: > 0 }
+            if (hasFilteredGroups && _settings.EnableCacheBoost && _fullResultProductIds is { Count: > 0 }
                 && !hasSelectedOptionsInGroup)
             {
                 if (isSpecAttr)
@@ -999,21 +997,19 @@ public partial class CatalogSearchProvider : SearchProviderBase
                     groupSortedSetCountsPerVariant = filteredVariantCounts;
                 }
             }
-            else if (isGroupFiltered)
+            else if (hasFilteredGroups)
             {
                 if (searchEngine is LuceneSearchEngine baselineEngine)
                 {
                     var currentParentOptionIds = selectedOptionIdsByParent.GetValueOrDefault(parentId);
-                    var currentParentId = parentId;
-                    var isSpec = isSpecAttr;
                     var productIdsWithoutThisGroup = baselineEngine.GetProductIdsExcluding(
-                        $"{descriptorKey}_{currentParentId}",
+                        $"{descriptorKey}_{parentId}",
                         f =>
                         {
                             var fn = f.FieldName;
                             if (string.IsNullOrEmpty(fn)) return false;
-                            if (fn == $"attr_group_{currentParentId}" || fn == $"vari_group_{currentParentId}") return true;
-                            if (currentParentOptionIds is not null && isSpec
+                            if (fn == $"attr_group_{parentId}" || fn == $"vari_group_{parentId}") return true;
+                            if (currentParentOptionIds is not null && isSpecAttr
                                 && fn.StartsWith("attr", StringComparison.Ordinal)
                                 && !fn.StartsWith("attrname", StringComparison.Ordinal)
                                 && !fn.StartsWith("attr_group_", StringComparison.Ordinal)
@@ -1083,12 +1079,12 @@ public partial class CatalogSearchProvider : SearchProviderBase
 
                 long count = 0;
 
-                if (isGroupFiltered && groupSortedSetCountsPerSpec != null && isSpecAttr)
+                if (hasFilteredGroups && groupSortedSetCountsPerSpec != null && isSpecAttr)
                 {
                     groupSortedSetCountsPerSpec.TryGetValue(child.Value.EntityId, out var specCount);
                     count = specCount;
                 }
-                else if (isGroupFiltered && groupSortedSetCountsPerVariant != null && !isSpecAttr)
+                else if (hasFilteredGroups && groupSortedSetCountsPerVariant != null && !isSpecAttr)
                 {
                     groupSortedSetCountsPerVariant.TryGetValue((parentId, child.Value.EntityId), out var varCount);
                     count = varCount;
@@ -1149,7 +1145,7 @@ public partial class CatalogSearchProvider : SearchProviderBase
 
             if (_settings.EnableDebugLogging)
             {
-                var groupCountMethod = isGroupFiltered ? "PerGroupRelaxed"
+                var groupCountMethod = hasFilteredGroups ? "PerGroupRelaxed"
                     : (sortedSetCounts != null ? "SortedSetDocValues"
                     : (sortedSetCountsPerSpec != null || sortedSetCountsPerVariant != null ? "GigaSearch"
                     : "OpenBitSetDISI"));
