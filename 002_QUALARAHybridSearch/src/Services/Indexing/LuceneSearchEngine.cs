@@ -203,9 +203,9 @@ namespace QUALARA.HybridSearch.Services.Indexing
                 var topDocs = searcher.Search(query, 1);
                 if (topDocs.TotalHits > 0)
                 {
-                    var doc = topDocs.ScoreDocs[0];
-                    var document = searcher.Doc(doc.Doc);
-                    return new LuceneSearchHit(document, doc.Score);
+                    var scoreDoc = topDocs.ScoreDocs[0];
+                    var document = searcher.Doc(scoreDoc.Doc);
+                    return new LuceneSearchHit(document, scoreDoc.Score);
                 }
             }
             finally
@@ -987,13 +987,13 @@ namespace QUALARA.HybridSearch.Services.Indexing
                     ? Query.SpellCheckerMaxSuggestions
                     : _settings.SpellCheckerMaxSuggestions;
 
-                var query = Query.DefaultTerm.ToLowerInvariant();
+                var searchTerm = Query.DefaultTerm.ToLowerInvariant();
                 var suggestions = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 using var spellChecker = new SpellChecker(spellCheckerDir);
-                foreach (var suggestion in spellChecker.SuggestSimilar(query, maxSuggestions, null, null, SuggestMode.SUGGEST_ALWAYS))
+                foreach (var suggestion in spellChecker.SuggestSimilar(searchTerm, maxSuggestions, null, null, SuggestMode.SUGGEST_ALWAYS))
                 {
-                    if (!suggestion.Equals(query, StringComparison.OrdinalIgnoreCase))
+                    if (!suggestion.Equals(searchTerm, StringComparison.OrdinalIgnoreCase))
                     {
                         suggestions.Add(suggestion);
                     }
@@ -1241,7 +1241,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
         /// </summary>
         private Lucene.Net.Search.Query BuildTextQueryFromCombined(ICombinedSearchFilter combined)
         {
-            var mode = _settings.HitsContainAllSearchedTerms;
+            var allTermsMustMatch = _settings.HitsContainAllSearchedTerms;
             var minLen = _settings.MinTermLength;
 
             // Step 1: Collect analyzable fields (non-analyzed text filters)
@@ -1263,7 +1263,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
                 return null;
 
             // Step 2: Build query — all searched terms MUST match (AND between words)
-            if (mode)
+            if (allTermsMustMatch)
             {
                 var combinedBool = new BooleanQuery();
                 var words = fields
@@ -1309,7 +1309,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
         private Lucene.Net.Search.Query BuildSearchTermQuery(string term)
         {
             var word = term.ToLowerInvariant();
-            var mode = _settings.HitsContainAllSearchedTerms;
+            var allTermsMustMatch = _settings.HitsContainAllSearchedTerms;
             var minLen = _settings.MinTermLength;
 
             // Build field list from boost settings
@@ -1331,7 +1331,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
                     fields.Add((f, null));
             }
 
-            if (mode)
+            if (allTermsMustMatch)
             {
                 // AND-mode: each search word MUST match across all fields (OR between fields)
                 var words = word.Split(' ', StringSplitOptions.RemoveEmptyEntries)
@@ -1376,8 +1376,8 @@ namespace QUALARA.HybridSearch.Services.Indexing
         }
         private void AddAnalyzedFieldQueries(BooleanQuery parent, string fieldName, string term, float? boost, string culture)
         {
-            var queries = GetAnalyzedTokens(fieldName, term);
-            if (queries.Count == 0)
+            var tokens = GetAnalyzedTokens(fieldName, term);
+            if (tokens.Count == 0)
             {
                 var fallback = new WildcardQuery(new Term(fieldName, $"*{term}*"));
                 if (boost.HasValue) fallback.Boost = boost.Value;
@@ -1385,18 +1385,18 @@ namespace QUALARA.HybridSearch.Services.Indexing
                 return;
             }
 
-            foreach (var q in queries)
+            foreach (var token in tokens)
             {
-                if (q.Length >= _settings.MinTermLength)
+                if (token.Length >= _settings.MinTermLength)
                 {
-                    var query = new WildcardQuery(new Term(fieldName, $"*{q}*"));
+                    var query = new WildcardQuery(new Term(fieldName, $"*{token}*"));
                     if (boost.HasValue) query.Boost = boost.Value;
                     parent.Add(query, Occur.SHOULD);
 
                     // Also search culture-specific version
                     if (!string.IsNullOrEmpty(culture))
                     {
-                        var cultureQuery = new WildcardQuery(new Term(IndexField.CreateName(fieldName, culture), $"*{q}*"));
+                        var cultureQuery = new WildcardQuery(new Term(IndexField.CreateName(fieldName, culture), $"*{token}*"));
                         if (boost.HasValue) cultureQuery.Boost = boost.Value;
                         parent.Add(cultureQuery, Occur.SHOULD);
                     }
@@ -1740,7 +1740,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
 
                 sw.Stop();
 
-                _vectorProductScores = vectorResults.GroupBy(r => r.ProductId).ToDictionary(g => g.Key, g => g.Max(r => (double)r.Score));
+                _vectorProductScores = vectorResults.GroupBy(r => r.ProductId).ToDictionary(g => g.Key, g => g.Max(r => r.Score));
                 _vectorProductIds = new HashSet<int>(_vectorProductScores.Keys);
 
                 if (_settings.EnableDebugLogging || _settings.LogPerformance)
