@@ -107,10 +107,10 @@ namespace QUALARA.HybridSearch.Controllers
                         var tc = await _indexProvider.GetSearchEngine(store, tq).CountAsync();
                         var f = allFilters[i];
                         string desc;
-                        if (f is IRangeSearchFilter rf2)
-                            desc = $"Range:{rf2.FieldName}[{rf2.Term}..{rf2.UpperTerm}]";
-                        else if (f is ICombinedSearchFilter cf2)
-                            desc = $"Combined:{string.Join(",", cf2.Filters.OfType<IAttributeSearchFilter>().Select(x => x.FieldName ?? ""))}";
+                        if (f is IRangeSearchFilter rf)
+                            desc = $"Range:{rf.FieldName}[{rf.Term}..{rf.UpperTerm}]";
+                        else if (f is ICombinedSearchFilter cf)
+                            desc = $"Combined:{string.Join(",", cf.Filters.OfType<IAttributeSearchFilter>().Select(x => x.FieldName ?? ""))}";
                         else if (f is IAttributeSearchFilter af)
                             desc = $"Attr:{af.FieldName}={af.Term}({af.TypeCode})";
                         else
