@@ -248,8 +248,8 @@ namespace QUALARA.HybridSearch.Controllers
         }
 
         /// <summary>
-        /// Test the actual frontend search pipeline: SearchFactory + CatalogSearchQueryFactory.
-        /// This comes closest to simulating the /catalogsearch?q=ball request.
+        /// Test the actual frontend search pipeline: the CatalogSearchQueryFactory.
+        /// This comes closest to simulating the /search?q=ball request.
         /// </summary>
         [HttpGet]
         [Permission("configuration.setting.read", true)]
@@ -271,7 +271,7 @@ namespace QUALARA.HybridSearch.Controllers
                 // Set the query string (same as the frontend action)
                 HttpContext.Request.QueryString = new Microsoft.AspNetCore.Http.QueryString("?q=" + Uri.EscapeDataString(q ?? string.Empty));
 
-                // This is exactly what CatalogSearchController.SearchProducts does
+                // This is exactly what SearchController.Search does
                 var searchQuery = await factory.CreateFromQueryAsync();
 
                 result["defaultTerm"] = searchQuery.DefaultTerm;

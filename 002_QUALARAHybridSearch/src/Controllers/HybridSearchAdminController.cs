@@ -124,7 +124,7 @@ namespace QUALARA.HybridSearch.Controllers
                     if (ContainsBgeModel(System.IO.Path.Combine(contentRoot, configured))) return true;
                 }
 
-                // Default direct path the BgeM3OnnxProvider looks for. Same ContainsBgeModel
+                // Default direct path the OnnxEmbeddingService looks for. Same ContainsBgeModel
                 // semantics so a missing dir falls through to the next candidate.
                 if (ContainsBgeModel(System.IO.Path.Combine(contentRoot, "Modules", "QUALARA.HybridSearch", "App_Data", "Models", "bge-m3-onnx"))) return true;
 

@@ -10,7 +10,7 @@ namespace QUALARA.HybridSearch.Migrations;
 ///   <item><c>BgPictureOpacity</c> — the picture's 0-100 darkening scrim.</item>
 ///   <item><c>BgPictureCover</c>  — edge-to-edge cover instead of the capped centered strip.</item>
 /// </list>
-/// The picture itself reuses the existing <c>BackgroundPictureId</c>. Additive
+/// The picture itself reuses the existing <c>BgPictureId</c>. Additive
 /// only; idempotent (column existence guards).
 /// </summary>
 [MigrationVersion("2026-06-04 21:00:00", "QUALARA.HybridSearch: HybridMenu BG-Picture opacity/cover (per-category)")]

@@ -19,7 +19,7 @@ namespace QUALARA.HybridSearch.Domain.HybridMenu
         [Required]
         public int LanguageId { get; set; }
 
-        /// <summary>Raw BLOB: packed float32 vector (DimensionCount × 4 bytes).</summary>
+        /// <summary>Raw BLOB: packed float32 vector (VectorDim × 4 bytes).</summary>
         [Required]
         public byte[] Vector { get; set; } = null!;
 

@@ -1232,7 +1232,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
 
         /// <summary>
         /// Builds a text Query from a CombinedSearchFilter (multi-field search).
-        /// Uses the term from the filter (set by the module provider, e.g. ProductSearchQuery)
+        /// Uses the term from the filter (set by the module provider, e.g. CatalogSearchQuery)
         /// and creates WildcardQuery clauses across all provided fields.
         ///
         /// When HitsContainAllSearchedTerms is true, each search word is combined with AND (Must):
