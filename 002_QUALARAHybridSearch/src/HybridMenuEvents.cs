@@ -262,7 +262,7 @@ namespace QUALARA.HybridSearch
 
                 files.TryGetValue(m.MediaFileId ?? 0, out var file);
 
-                var item = new MenuItem
+                return new MenuItem
                 {
                     Id = "brand-" + m.Id,
                     EntityId = m.Id,
@@ -274,8 +274,6 @@ namespace QUALARA.HybridSearch
                     RouteValues = new RouteValueDictionary { { "SeName", m.GetActiveSlug() } },
                     ImageUrl = _services.MediaService.GetUrl(file, null, string.Empty, true)
                 };
-
-                return item;
             });
 
             // Optional alphabetical sort of the brand list; otherwise the DB order is kept.

@@ -279,11 +279,9 @@ public partial class LuceneIndexStore : IIndexStore
             if (!System.IO.Directory.Exists(_indexPath))
                 return 0;
 
-            long size = await Task.FromResult(new DirectoryInfo(_indexPath)
+            return await Task.FromResult(new DirectoryInfo(_indexPath)
                 .EnumerateFiles("*", SearchOption.AllDirectories)
                 .Sum(f => f.Length));
-
-            return size;
         }
         catch
         {

@@ -46,13 +46,12 @@ namespace QUALARA.HybridSearch.Services.Scope
             TaskExecutionContext taskContext,
             CancellationToken cancelToken = default)
         {
-            var context = new AcquireWriterContext(reason, cancelToken)
+            return new AcquireWriterContext(reason, cancelToken)
             {
                 Languages = await _db.Languages.AsNoTracking().OrderBy(x => x.DisplayOrder).ToListAsync(cancelToken),
                 Currencies = await _db.Currencies.AsNoTracking().Where(x => x.Published).ToListAsync(cancelToken),
                 Stores = await _db.Stores.AsNoTracking().OrderBy(x => x.DisplayOrder).ToListAsync(cancelToken)
             };
-            return context;
         }
 
         public async Task<IndexCollectorResult> CollectAsync(
