@@ -228,22 +228,22 @@ namespace QUALARA.HybridSearch.Services.HybridMenu
                 var simBatch = new List<QualaraCategorySimilarity>();
                 var projKeys = catProjection.Keys.ToArray();
 
-                foreach (var dirId in projKeys)
+                foreach (var catId in projKeys)
                 {
-                    var dirVec = catProjection[dirId].Vec;
+                    var catVec = catProjection[catId].Vec;
                     // Rokon-szűrés: a felmenők és a leszármazottak kimaradnak,
                     // csak a szülő-fán kívüli kategóriák kerülnek a listába.
-                    var ancestors = AncestorsOf(dirId, parentMap);
-                    var descendants = DescendantsOf(dirId, allCats.Select(c => (c.Id, c.ParentId)));
+                    var ancestors = AncestorsOf(catId, parentMap);
+                    var descendants = DescendantsOf(catId, allCats.Select(c => (c.Id, c.ParentId)));
 
                     var neighbours = new List<(int Id, double Score)>();
                     foreach (var otherId in projKeys)
                     {
-                        if (otherId == dirId) continue;
+                        if (otherId == catId) continue;
                         if (ancestors.Contains(otherId)) continue;   // felmenő (szülő, dede szülő)
                         if (descendants.Contains(otherId)) continue; // lemenő (gyerek, unoka)
                         var otherVec = catProjection[otherId].Vec;
-                        var score = Dot(dirVec, otherVec);
+                        var score = Dot(catVec, otherVec);
                         neighbours.Add((otherId, score));
                     }
 
@@ -256,7 +256,7 @@ namespace QUALARA.HybridSearch.Services.HybridMenu
                     {
                         simBatch.Add(new QualaraCategorySimilarity
                         {
-                            CategoryA = dirId,
+                            CategoryA = catId,
                             CategoryB = top[i].Id,
                             LanguageId = langId,
                             Score = top[i].Score,
