@@ -118,7 +118,7 @@ public class BulkCloneController : AdminController
 
             while (remaining > 0)
             {
-                var batch = Math.Min(remaining, batchSize);
+                var batch = Math.Min(remaining, Math.Max(batchSize, 1));
 
                 // Re-query the source product for each batch, after the change tracker was cleared.
                 var product = await _db.Products

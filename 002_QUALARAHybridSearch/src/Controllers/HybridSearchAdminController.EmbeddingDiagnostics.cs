@@ -73,6 +73,7 @@ public partial class HybridSearchAdminController : AdminController
             }
             catch
             {
+                dmlOpts.Dispose();
                 continue;
             }
 

@@ -158,7 +158,7 @@ namespace QUALARA.HybridSearch.Controllers
             {
                 try
                 {
-                    var sessionOptions = new Microsoft.ML.OnnxRuntime.SessionOptions
+                    using var sessionOptions = new Microsoft.ML.OnnxRuntime.SessionOptions
                     {
                         GraphOptimizationLevel = Microsoft.ML.OnnxRuntime.GraphOptimizationLevel.ORT_ENABLE_ALL,
                         ExecutionMode = Microsoft.ML.OnnxRuntime.ExecutionMode.ORT_SEQUENTIAL,
@@ -255,7 +255,7 @@ namespace QUALARA.HybridSearch.Controllers
             // Always run CPU baseline
             try
             {
-                var sessionOptions = new Microsoft.ML.OnnxRuntime.SessionOptions
+                using var sessionOptions = new Microsoft.ML.OnnxRuntime.SessionOptions
                 {
                     GraphOptimizationLevel = Microsoft.ML.OnnxRuntime.GraphOptimizationLevel.ORT_ENABLE_ALL,
                     LogSeverityLevel = Microsoft.ML.OnnxRuntime.OrtLoggingLevel.ORT_LOGGING_LEVEL_ERROR

@@ -324,7 +324,7 @@ namespace QUALARA.HybridSearch.Controllers
             {
                 var basePath = _indexProvider is LuceneIndexProvider lip && lip.BaseDirectory != null
                     ? System.IO.Path.Combine(lip.BaseDirectory, "Catalog")
-                    : @"C:\work\example\shop\src\Smartstore.Web\App_Data\Tenants\Default\QUALARA.Lucene\Catalog";
+                    : System.IO.Path.Combine(((Smartstore.Engine.IApplicationContext)HttpContext.RequestServices.GetService(typeof(Smartstore.Engine.IApplicationContext))).TenantRoot.Root, "QUALARA.Lucene", "Catalog");
 
                 if (!System.IO.Directory.Exists(basePath))
                 {

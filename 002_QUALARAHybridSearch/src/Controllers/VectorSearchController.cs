@@ -117,9 +117,9 @@ namespace QUALARA.HybridSearch.Controllers
                 {
                     slugs = await _db.UrlRecords
                         .AsNoTracking()
-                        .Where(u => u.EntityName == "Product" && productIds.Contains(u.EntityId) && u.IsActive)
+                        .Where(u => u.EntityName == "Product" && productIds.Contains(u.EntityId) && u.IsActive && (u.LanguageId == _workContext.WorkingLanguage.Id || u.LanguageId == 0))
                         .GroupBy(u => u.EntityId)
-                        .Select(g => new { EntityId = g.Key, Slug = g.FirstOrDefault().Slug })
+                        .Select(g => new { EntityId = g.Key, Slug = g.OrderByDescending(u => u.LanguageId).FirstOrDefault().Slug })
                         .ToDictionaryAsync(x => x.EntityId, x => x.Slug);
                 }
                 else

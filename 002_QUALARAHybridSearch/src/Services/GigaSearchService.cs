@@ -96,18 +96,19 @@ public partial class GigaSearchService
             .Select(psam => new { psam.ProductId, psam.SpecificationAttributeOptionId })
             .ToList();
 
-        _specByProduct = new Dictionary<int, List<int>>();
+        var specByProduct = new Dictionary<int, List<int>>();
         foreach (var m in specMappings)
         {
-            if (!_specByProduct.TryGetValue(m.ProductId, out var list))
+            if (!specByProduct.TryGetValue(m.ProductId, out var list))
             {
                 list = new List<int>(4);
-                _specByProduct[m.ProductId] = list;
+                specByProduct[m.ProductId] = list;
             }
             list.Add(m.SpecificationAttributeOptionId);
         }
+        _specByProduct = specByProduct;
         _logger.LogInformation("HybridSearch GigaSearch: {Count} spec mappings ({Products} products)",
-            specMappings.Count, _specByProduct.Count);
+            specMappings.Count, specByProduct.Count);
 
         // ── 2. Product → Variant Attribute Options (the id of the value's "vv" facet document: the first value per attribute and name) ──
         var listControlTypeIds = new[] { (int)AttributeControlType.DropdownList, (int)AttributeControlType.RadioList, (int)AttributeControlType.Checkboxes, (int)AttributeControlType.ColorSquares };
@@ -129,18 +130,19 @@ public partial class GigaSearchService
             })
             .ToList();
 
-        _variantByProduct = new Dictionary<int, List<(int, int)>>();
+        var variantByProduct = new Dictionary<int, List<(int, int)>>();
         foreach (var m in variantMappings)
         {
-            if (!_variantByProduct.TryGetValue(m.ProductId, out var list))
+            if (!variantByProduct.TryGetValue(m.ProductId, out var list))
             {
                 list = new List<(int, int)>(4);
-                _variantByProduct[m.ProductId] = list;
+                variantByProduct[m.ProductId] = list;
             }
             list.Add((m.AttrId, facetValueIds.GetValueOrDefault((m.AttrId, m.Name), m.OptionId)));
         }
+        _variantByProduct = variantByProduct;
         _logger.LogInformation("HybridSearch GigaSearch: {Count} variant mappings ({Products} products)",
-            variantMappings.Count, _variantByProduct.Count);
+            variantMappings.Count, variantByProduct.Count);
 
         // ── 3. Product → Categories ──
         var catMappings = _db.ProductCategories
@@ -149,16 +151,17 @@ public partial class GigaSearchService
             .Select(pc => new { pc.ProductId, pc.CategoryId })
             .ToList();
 
-        _categoryByProduct = new Dictionary<int, List<int>>();
+        var categoryByProduct = new Dictionary<int, List<int>>();
         foreach (var m in catMappings)
         {
-            if (!_categoryByProduct.TryGetValue(m.ProductId, out var list))
+            if (!categoryByProduct.TryGetValue(m.ProductId, out var list))
             {
                 list = new List<int>(2);
-                _categoryByProduct[m.ProductId] = list;
+                categoryByProduct[m.ProductId] = list;
             }
             list.Add(m.CategoryId);
         }
+        _categoryByProduct = categoryByProduct;
 
         // ── 4. Product → Manufacturers ──
         var manufMappings = _db.ProductManufacturers
@@ -167,16 +170,17 @@ public partial class GigaSearchService
             .Select(pm => new { pm.ProductId, pm.ManufacturerId })
             .ToList();
 
-        _manufacturerByProduct = new Dictionary<int, List<int>>();
+        var manufacturerByProduct = new Dictionary<int, List<int>>();
         foreach (var m in manufMappings)
         {
-            if (!_manufacturerByProduct.TryGetValue(m.ProductId, out var list))
+            if (!manufacturerByProduct.TryGetValue(m.ProductId, out var list))
             {
                 list = new List<int>(1);
-                _manufacturerByProduct[m.ProductId] = list;
+                manufacturerByProduct[m.ProductId] = list;
             }
             list.Add(m.ManufacturerId);
         }
+        _manufacturerByProduct = manufacturerByProduct;
 
         // ── 5. Product → DeliveryTime ──
         _deliveryByProduct = _db.Products
@@ -200,12 +204,6 @@ public partial class GigaSearchService
     {
         lock (_lock)
         {
-            _specByProduct = null;
-            _variantByProduct = null;
-            _categoryByProduct = null;
-            _manufacturerByProduct = null;
-            _deliveryByProduct = null;
-            _priceByProduct = null;
             _cacheLoaded = false;
         }
         _cache.RemoveByPattern("hybridsearch:giga:*");

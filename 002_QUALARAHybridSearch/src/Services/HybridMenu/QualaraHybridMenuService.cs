@@ -189,11 +189,11 @@ namespace QUALARA.HybridSearch.Services.HybridMenu
                         {
                             return Array.Empty<Product>();
                         }
-                        var hitIds = hits.Select(h => h.ProductId).Take(max).ToArray();
+                        var hitIds = hits.Select(h => h.ProductId).ToArray();
                         var products = await _db.Products.AsNoTracking()
                             .Where(p => hitIds.Contains(p.Id) && p.Published && !p.Deleted && p.Visibility <= ProductVisibility.SearchResults && p.ParentGroupedProductId == 0)
                             .ToListAsync(ct);
-                        return products.OrderBy(p => Array.IndexOf(hitIds, p.Id)).ToList();
+                        return products.OrderBy(p => Array.IndexOf(hitIds, p.Id)).Take(max).ToList();
                     }
                 default:
                     return Array.Empty<Product>();

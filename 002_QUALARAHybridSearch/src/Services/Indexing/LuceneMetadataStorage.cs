@@ -121,8 +121,8 @@ public partial class LuceneMetadataStorage : IFacetMetadataStorage
             // Query for ALL documents of this doctype
             var doctypeQuery = new TermQuery(new Term("doctype", context.DocumentType));
 
-            // Use a large collector to get all matching documents
-            const int maxDocs = 10000;
+            // Use a collector as large as the index to get all matching documents
+            var maxDocs = Math.Max(1, searcher.IndexReader.MaxDoc);
             var topDocs = searcher.Search(doctypeQuery, maxDocs);
 
             if (topDocs.TotalHits == 0)

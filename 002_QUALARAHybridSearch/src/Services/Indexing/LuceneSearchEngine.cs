@@ -352,7 +352,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
                 // Debug: track duplicate Lucene docs / EntityIds
                 if (_settings.EnableDebugLogging)
                 {
-                    var seenIds = new Dictionary<int, (int Pos, int LuceneDoc, float Score, string DocType)>();
+                    var seenIds = new Dictionary<(string DocType, int Id), (int Pos, int LuceneDoc, float Score, string DocType)>();
                     for (var i = skip; i < end; i++)
                     {
                         var scoreDoc = topDocs.ScoreDocs[i];
@@ -360,7 +360,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
                         var hit = new LuceneSearchHit(document, scoreDoc.Score);
                         var dt = document.Get("doctype") ?? "(none)";
 
-                        if (hit.EntityId > 0 && seenIds.TryGetValue(hit.EntityId, out var prior))
+                        if (hit.EntityId > 0 && seenIds.TryGetValue((dt, hit.EntityId), out var prior))
                         {
                             _logger.LogWarning(
                                 "HybridSearch DEDUP: duplicate EntityId={Id}. First hit: pos={Pos1}, luceneDoc={LDoc1}, score={Score1}, doctype='{DT1}'. Duplicate: pos={Pos2}, luceneDoc={LDoc2}, score={Score2}, doctype='{DT2}'.",
@@ -370,7 +370,7 @@ namespace QUALARA.HybridSearch.Services.Indexing
                         }
 
                         if (hit.EntityId > 0)
-                            seenIds[hit.EntityId] = (i, scoreDoc.Doc, scoreDoc.Score, dt);
+                            seenIds[(dt, hit.EntityId)] = (i, scoreDoc.Doc, scoreDoc.Score, dt);
 
                         hits.Add(hit);
                     }
@@ -391,11 +391,15 @@ namespace QUALARA.HybridSearch.Services.Indexing
                 }
                 else
                 {
+                    var seenIds = new HashSet<(string DocType, int Id)>();
                     for (var i = skip; i < end; i++)
                     {
                         var scoreDoc = topDocs.ScoreDocs[i];
                         var document = searcher.Doc(scoreDoc.Doc);
-                        hits.Add(new LuceneSearchHit(document, scoreDoc.Score));
+                        var hit = new LuceneSearchHit(document, scoreDoc.Score);
+                        if (hit.EntityId > 0 && !seenIds.Add((document.Get("doctype") ?? "(none)", hit.EntityId)))
+                            continue; // Skip duplicate — keep first/higher-scored instance
+                        hits.Add(hit);
                     }
                 }
                 var hitsMs = sw.ElapsedMilliseconds;

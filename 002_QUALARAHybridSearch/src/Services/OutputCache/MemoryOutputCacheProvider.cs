@@ -38,7 +38,8 @@ namespace QUALARA.HybridSearch.Services.OutputCache
                 if (item.IsValid(DateTime.UtcNow))
                     return Task.FromResult(item);
 
-                _cache.TryRemove(key, out _);
+                if (_cache.TryRemove(key, out _))
+                    RemoveFromIndexes(key);
             }
 
             return Task.FromResult<OutputCacheItem>(null);
@@ -189,7 +190,10 @@ namespace QUALARA.HybridSearch.Services.OutputCache
                         foreach (var key in keys)
                         {
                             if (_cache.TryRemove(key, out _))
+                            {
+                                RemoveFromIndexes(key);
                                 count++;
+                            }
                         }
                     }
                 }

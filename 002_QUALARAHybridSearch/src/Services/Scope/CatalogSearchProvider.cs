@@ -1125,8 +1125,9 @@ public partial class CatalogSearchProvider : SearchProviderBase
                     {
                         count = await searchEngine.GetFacetCountAsync(facetValue, context);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        _logger?.LogWarning(ex, "HybridSearch: Counting facet value {Field} failed.", fieldName);
                     }
                 }
 

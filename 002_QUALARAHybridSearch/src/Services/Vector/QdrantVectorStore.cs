@@ -269,8 +269,8 @@ public class QdrantVectorStore : IVectorStore, IDisposable
 
         if (result == null)
         {
-            _logger.LogWarning(
-                "QdrantVectorStore: Upsert of {Count} points failed.", qdrantPoints.Count);
+            throw new InvalidOperationException(
+                $"QdrantVectorStore: Upsert of {qdrantPoints.Count} points failed.");
         }
     }
 
@@ -459,7 +459,8 @@ public class QdrantVectorStore : IVectorStore, IDisposable
     public async Task DeleteCollectionAsync(CancellationToken ct = default)
     {
         using var request = CreateRequest(HttpMethod.Delete, $"/collections/{Collection}");
-        await SendAsync(request, ct);
+        if (await SendAsync(request, ct) == null)
+            throw new InvalidOperationException($"QdrantVectorStore: Collection '{Collection}' could not be deleted.");
         _logger.LogInformation("QdrantVectorStore: Collection '{Collection}' deleted.", Collection);
     }
 
