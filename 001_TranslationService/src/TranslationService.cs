@@ -288,7 +288,7 @@ namespace QUALARA.TranslationService
                 List<string> limitToLanguageList;
                 if (_settings.LimitToLanguageCodes != null && _settings.LimitToLanguageCodes.Trim().Length > 0)
                 {
-                    limitToLanguageList = _settings.LimitToLanguageCodes.ToLower().Split(',').ToList();
+                    limitToLanguageList = _settings.LimitToLanguageCodes.ToLower().Split(',', StringSplitOptions.TrimEntries).ToList();
                 }
                 else
                 {
@@ -796,7 +796,7 @@ namespace QUALARA.TranslationService
                 Action<TaskProgress> backendError = x =>
                 {
                     var msg = string.Format(
-                        T("Plugins.QUALARA.TranslationService.TranslationFinished" + " with error: " + ex.ToString()));
+                        T("Plugins.QUALARA.TranslationService.TranslationFinished") + " with error: {0}", ex.ToString());
                     x.Completed = true;
                     x.Success = false;
                     x.Started = false;
@@ -845,7 +845,7 @@ namespace QUALARA.TranslationService
         private LocalizedProperty ImproveTextQuality(LocalizedProperty s, bool sandbox)
         {
             var correctionLanguageCodeTarget = s.Language.UniqueSeoCode == "en" ? "de" : "en";
-            var correctionLanguage = _languageService.Value.GetAllLanguages(false).Where(i => i.UniqueSeoCode == "$$").FirstOrDefault();
+            var correctionLanguage = _languageService.Value.GetAllLanguages(true).Where(i => i.UniqueSeoCode == "xx").FirstOrDefault();
             if (correctionLanguage == null)
             {
                 correctionLanguage = new Smartstore.Core.Localization.Language
@@ -1204,6 +1204,8 @@ namespace QUALARA.TranslationService
             catch (Exception ex)
             {
                 Logger.Error($"translation: error setting default resources: {ex}");
+                _db.Value.DetachEntities<LocalizedProperty>();
+                throw;
             }
         }
 
@@ -1295,7 +1297,7 @@ namespace QUALARA.TranslationService
             }
 
             Logger.Info($"translation: SetSeoUrlTags finished {string.Empty}");
-            return false;
+            return true;
         }
 
         public async Task TranslateAsync(CancellationToken cancelToken, DateTime? lastExecutedUtc, int masterLanguageId, List<Smartstore.Core.Localization.Language> listActivatedLanguages)

@@ -105,7 +105,7 @@ namespace QUALARA.TranslationService.Controllers
                 DeepLAccountLimit = settings.DeepLAccountLimit,
                 DeepLAccountLimitReached = settings.DeepLAccountLimitReached,
                 DeepLAccountCount = settings.DeepLAccountCount,
-                DeepLRemainingChars = settings.DeepLAccountLimit - _settings.DeepLAccountCount,
+                DeepLRemainingChars = settings.DeepLAccountLimit - settings.DeepLAccountCount,
                 DeepLEnabled = settings.DeepLEnabled,
                 GoogleTranslationEnabled = false,
                 TextImprovemenEnabled = settings.TextImprovemenEnabled,
@@ -480,8 +480,10 @@ namespace QUALARA.TranslationService.Controllers
                 {
                     success = true;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Logger.Error(ex, "TranslateContent failed");
+                    UpdateResult(x => { x.Completed = true; x.Success = false; x.Started = false; x.Errors.Add(ex.Message); });
                     success = false;
                 }
             }

@@ -106,6 +106,7 @@ public partial class DeepLTranslationServiceDirect : ICRSTranslationService
         }
         catch (Exception)
         {
+            throw;
         }
         return null;
     }
